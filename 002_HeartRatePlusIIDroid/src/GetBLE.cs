@@ -1,0 +1,22 @@
+using nexus.protocols.ble;
+
+namespace HeartRatePlusII.Droid
+{
+	class GetBLE : IGetBLE
+	{
+		IBluetoothLowEnergyAdapter IGetBLE.GetBLE()
+		{
+			// Any failure to obtain the adapter returns null instead of throwing.
+			try
+			{
+				IBluetoothLowEnergyAdapter bluetoothLowEnergyAdapter = BluetoothLowEnergyAdapter.ObtainDefaultAdapter(Android.App.Application.Context);
+				return bluetoothLowEnergyAdapter;
+			}
+			catch
+			{
+				return null;
+			}
+		}
+
+	}
+}
