@@ -5,7 +5,6 @@ using System.Linq;
 using HeartRatePlusII.Resources;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
 using Microsoft.AppCenter.Crashes;
 
 namespace HeartRatePlusII

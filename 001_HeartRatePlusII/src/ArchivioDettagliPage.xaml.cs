@@ -108,7 +108,7 @@ namespace HeartRatePlusII
 
                 ICommand deleteFileCommand = new Command(async (async) =>
                 {
-                  if (await DisplayAlert(Resources.AppResource.String76, Resources.AppResource.String102, Resources.AppResource.String81, Resources.AppResource.String82)==true)
+                  if (await DisplayAlert(HeartRatePlusII.Resources.AppResource.String76, HeartRatePlusII.Resources.AppResource.String102, HeartRatePlusII.Resources.AppResource.String81, HeartRatePlusII.Resources.AppResource.String82)==true)
                   {
                     // The index is taken before removal so that, once the entry is gone, the same
                     // index points at the following session. If the deleted session was last, the
@@ -272,7 +272,7 @@ namespace HeartRatePlusII
             
             Label labelData = new Label
             {
-                Text = Resources.AppResource.String44 + " : ",
+                Text = HeartRatePlusII.Resources.AppResource.String44 + " : ",
                 StyleClass = new List<string> { "sottoTitolo" },
                 VerticalOptions = LayoutOptions.CenterAndExpand,
                 HorizontalOptions = LayoutOptions.Start,
@@ -297,7 +297,7 @@ namespace HeartRatePlusII
 
             Label labelDurata = new Label
             {
-                Text = Resources.AppResource.String45 + " : ",
+                Text = HeartRatePlusII.Resources.AppResource.String45 + " : ",
                 StyleClass = new List<string> { "sottoTitolo" },
                 VerticalOptions = LayoutOptions.CenterAndExpand,
                 HorizontalOptions = LayoutOptions.Start,
@@ -318,7 +318,7 @@ namespace HeartRatePlusII
 
             Label labelBreathType = new Label
             {
-                Text = Resources.AppResource.String22 + " : ",
+                Text = HeartRatePlusII.Resources.AppResource.String22 + " : ",
                 StyleClass = new List<string> { "sottoTitolo" },
                 VerticalOptions = LayoutOptions.CenterAndExpand,
                 HorizontalOptions = LayoutOptions.Start,
@@ -341,7 +341,7 @@ namespace HeartRatePlusII
 
             Label labelStruttura = new Label
             {
-                Text = Resources.AppResource.String93 + " : ",
+                Text = HeartRatePlusII.Resources.AppResource.String93 + " : ",
                 StyleClass = new List<string> { "sottoTitolo" },
                 VerticalOptions = LayoutOptions.CenterAndExpand,
                 HorizontalOptions = LayoutOptions.Start,
@@ -364,7 +364,7 @@ namespace HeartRatePlusII
 
             Label labelScoreType = new Label
             {
-                Text = Resources.AppResource.String1 + " (" + Resources.AppResource.String46 + ") : ",
+                Text = HeartRatePlusII.Resources.AppResource.String1 + " (" + HeartRatePlusII.Resources.AppResource.String46 + ") : ",
                 StyleClass = new List<string> { "sottoTitolo" },
                 VerticalOptions = LayoutOptions.CenterAndExpand,
                 HorizontalOptions = LayoutOptions.Start,
@@ -462,7 +462,7 @@ namespace HeartRatePlusII
           fileHRP = LeggiFile(fileName);
 
           // Shows the 1-based position among all sessions, such as "(2/5)".
-          labelFrame.Text = " " + Resources.AppResource.String2 + " > " + Resources.AppResource.String48 + " (" + (App.archiveFileList.FindIndex(x => x.FileName == fileName) + 1).ToString() + "/" + App.archiveFileList.Count.ToString()+ ")";
+          labelFrame.Text = " " + HeartRatePlusII.Resources.AppResource.String2 + " > " + HeartRatePlusII.Resources.AppResource.String48 + " (" + (App.archiveFileList.FindIndex(x => x.FileName == fileName) + 1).ToString() + "/" + App.archiveFileList.Count.ToString()+ ")";
 
           try
           {
@@ -652,7 +652,7 @@ namespace HeartRatePlusII
                                 {
                                     fileHRP.FrameID.Add(indice.ToString());
                                     fileHRP.TimeStamp.Add(double.Parse(linea[1], System.Globalization.CultureInfo.InvariantCulture));
-                                    fileHRP.RR.Add((int)(double.Parse(linea[2], System.Globalization.CultureInfo.InvariantCulture) * 1000));
+                                    fileHRP.RR.Add((int)(double.Parse(linea[2], System.Globalization.CultureInfo.InvariantCulture)));
                                     fileHRP.BPM.Add((int)(double.Parse(linea[3], System.Globalization.CultureInfo.InvariantCulture)));
                                     fileHRP.Score.Add((int)double.Parse(linea[4], System.Globalization.CultureInfo.InvariantCulture));
                                     indice++;

@@ -43,7 +43,7 @@ namespace HeartRatePlusII
         /// Call before ReadAvRed so a frame is read only once data is available.
         /// </summary>
         bool DatiDisponibili();
-        RedFrame.Frame ReadAvRed();
+        Frame ReadAvRed();
         void WriteCameraParameters();
     }
 

@@ -13,7 +13,6 @@ using Xamarin.Forms.Xaml;
 
 namespace HeartRatePlusII
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class MainPage : ContentPage
     {
         private void Init()
@@ -210,7 +209,7 @@ namespace HeartRatePlusII
             var lineareCV = new AreaSeries()
             { // area sotto la banda di coerenza
                 Color = Color.Green.ToOxyColor(),
-                LineStyle = LineStyle.Hidden
+                LineStyle = LineStyle.None
             };
             // Green band centred on the breathing frequency 1/secCicoloRespiro, 0.02 Hz either
             // side. With a 10 s cycle it spans 0.08 to 0.12 Hz; with 5 s it spans 0.18 to 0.22 Hz,

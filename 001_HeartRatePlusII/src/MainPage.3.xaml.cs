@@ -29,7 +29,7 @@ namespace HeartRatePlusII
             App.ActiveSession = !App.ActiveSession;
 
             bool flash = Convert.ToBoolean(DependencyService.Get<IGetVariables>().GetVariable("statoFlash"));
-            string imgScelta = DependencyService.Get<IGetVariables>().GetVariable("immagineSfondoScelta");
+            string imgScelta = DependencyService.Get<IGetVariables>().GetVariable("ImmagineSfondoScelta");
 
             if (App.ActiveSession)
             {

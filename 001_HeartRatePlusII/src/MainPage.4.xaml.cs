@@ -175,11 +175,11 @@ namespace HeartRatePlusII
                                 // Outside test mode X is the cumulative beat time in seconds. For
                                 // example, intervals of 800, 1000 and 900 ms give X = 0.8, 1.8 and
                                 // 2.7.
-                                XVal[i] = App.RR[App.RR.Count - N] / 1000;
+                                XVal[i] = App.RR[App.RR.Count - N] / 1000.0;
                             }
                             else
                             {
-                                XVal[i] = XVal[i-1] + App.RR[App.RR.Count - (N - i)] / 1000;
+                                XVal[i] = XVal[i-1] + App.RR[App.RR.Count - (N - i)] / 1000.0;
                             }
                         }
                         else
@@ -327,10 +327,10 @@ namespace HeartRatePlusII
                 serieRettangoloRespiro = new AreaSeries() { Color = Color.Green.ToOxyColor(), LineStyle = OxyPlot.LineStyle.None };
                 // The rectangle spans ±0.02 around the breathing frequency. For example,
                 // secCicoloRespiro = 10 gives 0.08 to 0.12.
-                serieRettangoloRespiro.Points.Add(new DataPoint((1 / App.secCicoloRespiro) - 0.02, 0));
-                serieRettangoloRespiro.Points.Add(new DataPoint((1 / App.secCicoloRespiro) - 0.02, maxValueStep));
-                serieRettangoloRespiro.Points.Add(new DataPoint((1 / App.secCicoloRespiro) + 0.02, maxValueStep));
-                serieRettangoloRespiro.Points.Add(new DataPoint((1 / App.secCicoloRespiro) + 0.02, 0));
+                serieRettangoloRespiro.Points.Add(new DataPoint((1.0 / App.secCicoloRespiro) - 0.02, 0));
+                serieRettangoloRespiro.Points.Add(new DataPoint((1.0 / App.secCicoloRespiro) - 0.02, maxValueStep));
+                serieRettangoloRespiro.Points.Add(new DataPoint((1.0 / App.secCicoloRespiro) + 0.02, maxValueStep));
+                serieRettangoloRespiro.Points.Add(new DataPoint((1.0 / App.secCicoloRespiro) + 0.02, 0));
 
                 //Aree di VLF, LF e HF
                 double heightLines = 12 * maxValueStep / 100;
@@ -391,7 +391,7 @@ namespace HeartRatePlusII
             // The bin frequency is taken as i * passiFreq, treating the NOUT bins as evenly spread
             // over 0 to 0.5 instead of reading WK1. For example, NOUT = 101 gives steps of 0.005.
             passiFreq = 0.5 / (NOUT - 1);
-            XRettangoloRespiro = 1 / App.secCicoloRespiro;
+            XRettangoloRespiro = 1.0 / App.secCicoloRespiro;
             massimoSpettro = WK2[JMAX];
             percentualeDiScarto = 0.25;
             // Bins below 25 % of the peak are left out of both sums, so low-level noise does not

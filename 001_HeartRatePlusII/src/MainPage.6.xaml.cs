@@ -20,24 +20,8 @@ using Xamarin.Forms.Xaml;
 
 namespace HeartRatePlusII
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class MainPage : ContentPage
     {
-        private string errorDetection;
-        private int contBattitiPersi = 0;
-        private TimeSpan ts;
-        private string semaforoBluetooth;
-        private AbsoluteLayout layoutAbs;
-        readonly SKCanvasView AreaRespiro;
-        private string TipoSensoreAttivo;
-        private Label punteggio;
-        private Label tempo;
-        private Image imgHeart;
-        private MyFrame StartFrame, MiddleFrame, EndFrame, framePulsazioni;
-        private Image CoherenceBackgroundImageCustom;
-        private Label Start;
-        private ContentView popUpAssenzaBattitoBluetooth;
-        private List<int> RRTemporaryBuffer;
 
         // Torna il più piccolo valore repentino che la funzione di derivata ha "acquisito" fino ad ora.
         // I valori intesi come "repentino" sono quelli estratti rispetto al "contesto" dei valori stessi
@@ -369,8 +353,6 @@ namespace HeartRatePlusII
             // Called after saving, so the review check sees the updated count.
             RequestReview();
         }
-
-        event EventHandler Starting;
 
         void onStarting(object sender, EventArgs args)
         {

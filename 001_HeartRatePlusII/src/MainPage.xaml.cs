@@ -7,7 +7,6 @@ using OxyPlot.Axes;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
-using Point = OxyPlot.Point;
 using Xamarin.Essentials;
 using Plugin.SimpleAudioPlayer;
 using Math = System.Math;

@@ -52,7 +52,7 @@ namespace HeartRatePlusII
                     line.IsVisible = true;
                     AbsoluteLayout.SetLayoutBounds(line, new Rectangle(0, -layoutAbs.Padding.Top, 1, 1));
                 }
-                labelFrame.Text = " " + Resources.AppResource.String120 + " ";
+                labelFrame.Text = " " + HeartRatePlusII.Resources.AppResource.String120 + " ";
                 double v = 0;
                 if (Device.RuntimePlatform == "Android")
                 { v = -4; }
@@ -60,7 +60,7 @@ namespace HeartRatePlusII
                 // 4 extra units up.
                 AbsoluteLayout.SetLayoutBounds(labelFrame, new Rectangle(10, -labelFrame.FontSize / 2 + v, labelFrame.Width, labelFrame.Height));
 
-                htmlSource.Html = Resources.AppResource.String126.Replace("linkPrivacy", Resources.AppResource.String125);
+                htmlSource.Html = HeartRatePlusII.Resources.AppResource.String126.Replace("linkPrivacy", HeartRatePlusII.Resources.AppResource.String125);
                 WebViewer.Source = htmlSource;
                 Myframe.BorderColor = App.CombinazioneScelta.Cornici;
                 // Convert.ToBoolean returns false for a missing (null) key, so both permissions
@@ -71,11 +71,11 @@ namespace HeartRatePlusII
             catch (System.Exception) { }
         }
 
-        async void CrashPermission_CheckedChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        async void CrashPermission_CheckedChanged(object sender, CheckedChangedEventArgs e)
         {
             await SecureStorage.SetAsync("CrashPermission",CrashPermission.IsChecked.ToString());
         }
-        async void AnalyticsPermission_CheckedChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        async void AnalyticsPermission_CheckedChanged(object sender, CheckedChangedEventArgs e)
         {
             await SecureStorage.SetAsync ("AnalyticsPermission", AnalyticsPermission.IsChecked.ToString());
             // Storage is written before analytics is toggled, so the saved choice exists even if

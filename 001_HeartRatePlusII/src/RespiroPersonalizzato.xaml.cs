@@ -6,7 +6,6 @@ using Xamarin.Forms;
 
 namespace HeartRatePlusII
 {
-	[global::Xamarin.Forms.Xaml.XamlFilePathAttribute("RespiroPersonalizzato.xaml")]
 	[global::Xamarin.Forms.Xaml.XamlCompilationAttribute(global::Xamarin.Forms.Xaml.XamlCompilationOptions.Compile)]
 	public partial class RespiroPersonalizzato : global::Xamarin.Forms.ContentPage
 	{

@@ -38,10 +38,10 @@ namespace HeartRatePlusII
 
             List<string> estiloStackLayout = new List<string>();
             estiloStackLayout.Add("evidenziato");
-            sceltaSensoreFrame.Class = estiloStackLayout;
-            sceltaSensoreLabel.Class = estiloStackLayout;
-            sceltaFlashFrame.Class = estiloStackLayout;
-            sceltaFlashLabel.Class = estiloStackLayout;
+            sceltaSensoreFrame.@class = estiloStackLayout;
+            sceltaSensoreLabel.@class = estiloStackLayout;
+            sceltaFlashFrame.@class = estiloStackLayout;
+            sceltaFlashLabel.@class = estiloStackLayout;
             iconDropDownSensore.Source = "more2xblack.png";
             iconDropDownFlash.Source = "more2xblack.png";
             // Created here so that Cancel calls made before the first scan have an object to act
@@ -165,9 +165,9 @@ namespace HeartRatePlusII
                     panelSceltaSensore.IsVisible = false;
                     List<string> estiloStackLayout = new List<string>();
                     estiloStackLayout.Add("evidenziato");
-                    sceltaSensoreFrame.Class = estiloStackLayout;
-                    sceltaSensoreLabel.Class = estiloStackLayout;
-                    infoBLEee.Class = estiloStackLayout;
+                    sceltaSensoreFrame.@class = estiloStackLayout;
+                    sceltaSensoreLabel.@class = estiloStackLayout;
+                    infoBLEee.@class = estiloStackLayout;
                     iconDropDownSensore.Source = "more2xblack.png";
 
                     if (sceltaSensoreLabel.Text == "Bluetooth")
@@ -183,9 +183,9 @@ namespace HeartRatePlusII
                 {
                     List<string> estiloStackLayout = new List<string>();
                     estiloStackLayout.Add("nonEvidenziato");
-                    sceltaSensoreFrame.Class = estiloStackLayout;
-                    sceltaSensoreLabel.Class = estiloStackLayout;
-                    infoBLEee.Class = estiloStackLayout;
+                    sceltaSensoreFrame.@class = estiloStackLayout;
+                    sceltaSensoreLabel.@class = estiloStackLayout;
+                    infoBLEee.@class = estiloStackLayout;
                     iconDropDownSensore.Source = "less2xwhite.png";
 
                     panelSceltaSensore.IsVisible = true;
@@ -207,8 +207,8 @@ namespace HeartRatePlusII
                 panelSceltaSensore.IsVisible = false;
                 List<string> estiloStackLayout = new List<string>();
                 estiloStackLayout.Add("evidenziato");
-                sceltaSensoreFrame.Class = estiloStackLayout;
-                sceltaSensoreLabel.Class = estiloStackLayout;
+                sceltaSensoreFrame.@class = estiloStackLayout;
+                sceltaSensoreLabel.@class = estiloStackLayout;
                 iconDropDownSensore.Source = "more2xblack.png";
                 PanelBLE.IsVisible = false;
                 panelOpzioniCamera.IsVisible = true;
@@ -233,7 +233,7 @@ namespace HeartRatePlusII
                 {                    
                     List<string> estiloStackLayout = new List<string>();
                     estiloStackLayout.Add("nonEvidenziato");
-                    infoBLEee.Class = estiloStackLayout;
+                    infoBLEee.@class = estiloStackLayout;
                     sceltaSensoreLabel.VerticalOptions = LayoutOptions.CenterAndExpand;
                     ShowPopUpAvvisoBluetooth = true;
                     infoBLEee.IsVisible = true;
@@ -265,16 +265,16 @@ namespace HeartRatePlusII
                     panelSceltaFlash.IsVisible = false;
                     List<string> estiloStackLayout = new List<string>();
                     estiloStackLayout.Add("evidenziato");
-                    sceltaFlashFrame.Class = estiloStackLayout;
-                    sceltaFlashLabel.Class = estiloStackLayout;
+                    sceltaFlashFrame.@class = estiloStackLayout;
+                    sceltaFlashLabel.@class = estiloStackLayout;
                     iconDropDownFlash.Source = "more2xblack.png";
                 }
                 else
                 {
                     List<string> estiloStackLayout = new List<string>();
                     estiloStackLayout.Add("nonEvidenziato");
-                    sceltaFlashFrame.Class = estiloStackLayout;
-                    sceltaFlashLabel.Class = estiloStackLayout;
+                    sceltaFlashFrame.@class = estiloStackLayout;
+                    sceltaFlashLabel.@class = estiloStackLayout;
                     iconDropDownFlash.Source = "less2xwhite.png";
                     panelSceltaFlash.IsVisible = true;
                 }
@@ -290,8 +290,8 @@ namespace HeartRatePlusII
                 panelSceltaFlash.IsVisible = false;
                 List<string> estiloStackLayout = new List<string>();
                 estiloStackLayout.Add("evidenziato");
-                sceltaFlashFrame.Class = estiloStackLayout;
-                sceltaFlashLabel.Class = estiloStackLayout;
+                sceltaFlashFrame.@class = estiloStackLayout;
+                sceltaFlashLabel.@class = estiloStackLayout;
                 iconDropDownFlash.Source = "more2xblack.png";
 
                 // Saved as a string that Convert.ToBoolean reads back in Init.
@@ -308,8 +308,8 @@ namespace HeartRatePlusII
                 panelSceltaFlash.IsVisible = false;
                 List<string> estiloStackLayout = new List<string>();
                 estiloStackLayout.Add("evidenziato");
-                sceltaFlashFrame.Class = estiloStackLayout;
-                sceltaFlashLabel.Class = estiloStackLayout;
+                sceltaFlashFrame.@class = estiloStackLayout;
+                sceltaFlashLabel.@class = estiloStackLayout;
                 iconDropDownFlash.Source = "more2xblack.png";
 
                 DependencyService.Get<IGetVariables>().SaveVariable("statoFlash", "False");
@@ -769,8 +769,8 @@ namespace HeartRatePlusII
                                 panelSceltaSensore.IsVisible = false;
                                 List<string> estiloStackLayout = new List<string>();
                                 estiloStackLayout.Add("evidenziato");
-                                sceltaSensoreFrame.Class = estiloStackLayout;
-                                sceltaSensoreLabel.Class = estiloStackLayout;
+                                sceltaSensoreFrame.@class = estiloStackLayout;
+                                sceltaSensoreLabel.@class = estiloStackLayout;
                                 iconDropDownSensore.Source = "more2xblack.png";
                                 PanelBLE.IsVisible = false;
                                 panelOpzioniCamera.IsVisible = true;
@@ -874,8 +874,8 @@ namespace HeartRatePlusII
                 List<string> estiloStackLayout = new List<string>();
                 estiloStackLayout.Clear();
                 estiloStackLayout.Add("nonEvidenziato");
-                sceltaSensoreFrame.Class = estiloStackLayout;
-                sceltaSensoreLabel.Class = estiloStackLayout;
+                sceltaSensoreFrame.@class = estiloStackLayout;
+                sceltaSensoreLabel.@class = estiloStackLayout;
                 iconDropDownSensore.Source = "less2xwhite.png";
             }
 
