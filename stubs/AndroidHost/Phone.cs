@@ -70,11 +70,11 @@ namespace StandIns.AndroidHost
         }
 
         /// <summary>Reads the commands, runs each on the main looper and then shows the screen.</summary>
-        public void ReadCommands()
+        public void ReadCommands(TextReader input)
         {
             loaded.Wait();
             string line;
-            while ((line = Console.In.ReadLine()) != null)
+            while ((line = input.ReadLine()) != null)
             {
                 line = line.Trim();
                 if (line.Length == 0 || line.StartsWith("#"))
@@ -98,9 +98,9 @@ namespace StandIns.AndroidHost
             {
                 if (!stopped)
                     Sleep();
+                Console.Out.Flush();
+                Looper.MainLooper.Quit();
             });
-            Console.Out.Flush();
-            Environment.Exit(0);
         }
 
         void OnMain(Action action)

@@ -15,11 +15,24 @@ using Android.OS;
 
 namespace StandIns.AndroidHost
 {
-    static class Program
+    public static class Program
     {
         const string Usage = "usage: AndroidHost --data DIR [--camera FILE] [--ble FILE] [--bluetooth off] [--notifications off]";
 
         static int Main(string[] args)
+        {
+            var output = TextWriter.Synchronized(new StreamWriter(Console.OpenStandardOutput(), new UTF8Encoding(false)) { AutoFlush = true });
+            int code = Run(args, Console.In, output);
+            output.Flush();
+            Environment.Exit(code);
+            return code;
+        }
+
+        /// <summary>
+        /// Plays the phone on this thread until the commands end with quit; a test runs it in its
+        /// own process this way.
+        /// </summary>
+        public static int Run(string[] args, TextReader input, TextWriter output)
         {
             string data = null;
             for (int i = 0; i < args.Length; i++)
@@ -44,7 +57,6 @@ namespace StandIns.AndroidHost
 
             // Xamarin.Android's Console.Out: a synchronized writer around the log writer, whose
             // field "stdout" holds the real output.
-            var output = TextWriter.Synchronized(new StreamWriter(Console.OpenStandardOutput(), new UTF8Encoding(false)) { AutoFlush = true });
             Console.SetOut(new AndroidLogWriter(output));
 
             // Everything the app keeps lives under DIR; as on Android, the personal folder is the
@@ -63,7 +75,7 @@ namespace StandIns.AndroidHost
             SynchronizationContext.SetSynchronizationContext(new SyncContext());
             var phone = new Phone(Assembly.Load("HeartRatePlusII.Droid"));
             new Handler(Looper.MainLooper).Post(phone.Launch);
-            new Thread(phone.ReadCommands) { IsBackground = true, Name = "input" }.Start();
+            new Thread(() => phone.ReadCommands(input)) { IsBackground = true, Name = "input" }.Start();
             Looper.Loop();
             return 0;
         }
