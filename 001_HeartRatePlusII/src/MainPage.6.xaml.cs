@@ -178,7 +178,7 @@ namespace HeartRatePlusII
                                             {
                                                 // Each RR value is two bytes, low byte first:
                                                 // value[i - 1] is the low byte and value[i] the high
-                                                // byte, so bytes 0x20, 0x03 give 0x0320 = 800. The
+                                                // byte, so 0x20, 0x03 give 800/1024 s = 781 ms. The
                                                 // loop runs only while i < value.Count(), so a
                                                 // trailing unpaired byte is dropped.
                                                 for (int i = 3; i < value.Count(); i += 2)                   // Estraggo tutti i valori RR nella lista RR temporanea
@@ -186,7 +186,7 @@ namespace HeartRatePlusII
                                                     int t = value[i];
                                                     t <<= 8;
                                                     t |= value[i - 1];
-                                                    RRTemporaryBuffer.Add(t);
+                                                    RRTemporaryBuffer.Add((int)Math.Round(t * 1000 / 1024.0));
                                                 }
                                             }
                                         }
@@ -203,7 +203,7 @@ namespace HeartRatePlusII
                                                     int t = value[i];
                                                     t <<= 8;
                                                     t |= value[i - 1];
-                                                    RRTemporaryBuffer.Add(t);
+                                                    RRTemporaryBuffer.Add((int)Math.Round(t * 1000 / 1024.0));
                                                 }
                                             }
                                         }
