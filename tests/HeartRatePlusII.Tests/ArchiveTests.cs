@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using HeartRatePlusII.Resources;
@@ -13,22 +14,26 @@ namespace HeartRatePlusII.Tests
         static readonly string Score = AppResource.String43 + ": ";
 
         /// <summary>
-        /// A session file as App.ArchiviaSessione writes it (FILEFORMAT 2 unless told): Balanced
-        /// 10 s, 40/10/40/10, then one F row per RR of rr (ms): time, RR, BPM, coherence.
+        /// A session file as App.ArchiviaSessione writes it: FILEFORMAT 2, Balanced 10 s,
+        /// 40/10/40/10, scores 55/73, 125.7 s, each header "KEY\tVALUE" given replacing its
+        /// default, then the F rows.
         /// </summary>
-        static void Session(Phone phone, string name, string average, string date, int[] rr, string format = "2", string max = "73", string duration = "125.7", string t1 = "40")
+        static void Session(Phone phone, string name, string date, string[] rows, params string[] headers)
         {
             Directory.CreateDirectory(phone.Files);
-            var lines = new[] { "FILEFORMAT\t" + format, "TIMESTAMP\t" + date, "DURATION\t" + duration, "BREATH-TYPE\tBalanced", "BREATH-PERIOD\t10",
-                "BREATH-T1\t" + t1, "BREATH-T2\t10", "BREATH-T3\t40", "BREATH-T4\t10", "SCORE-MAX\t" + max, "SCORE-AVERAGE\t" + average }
-                .Select(h => "H\t" + h).Concat(new[] { "#", "#", "#\tTIMESTAMP\tRR (ms)\tBPM (beats per min)\tCOHERENCE SCORE (%)" }).ToList();
+            var given = headers.ToDictionary(h => h.Split('\t')[0]);
+            var lines = new[] { "FILEFORMAT\t2", "TIMESTAMP\t" + date, "DURATION\t125.7", "BREATH-TYPE\tBalanced", "BREATH-PERIOD\t10", "BREATH-T1\t40",
+                "BREATH-T2\t10", "BREATH-T3\t40", "BREATH-T4\t10", "SCORE-MAX\t73", "SCORE-AVERAGE\t55" }
+                .Select(h => "H\t" + given.GetValueOrDefault(h.Split('\t')[0], h)).Concat(new[] { "#", "#", "#\tTIMESTAMP\tRR (ms)\tBPM (beats per min)\tCOHERENCE SCORE (%)" });
+            File.WriteAllLines(Path.Combine(phone.Files, name + ".hrp"), lines.Concat(rows));
+        }
+
+        /// <summary>Format 2 F rows: time (s), RR (ms) 800, 825, 850, 875..., BPM, coherence 0, 5, 10...</summary>
+        static string[] Beats(int count)
+        {
             double time = 0;
-            for (int i = 0; i < rr.Length; i++)
-            {
-                time += rr[i] / 1000.0;
-                lines.Add("F\t" + time.ToString(System.Globalization.CultureInfo.InvariantCulture) + "\t" + rr[i] + "\t" + 60000 / rr[i] + "\t" + i * 5);
-            }
-            File.WriteAllLines(Path.Combine(phone.Files, name + ".hrp"), lines);
+            return Enumerable.Range(0, count).Select(i => 800 + i % 4 * 25)
+                .Select((rr, i) => "F\t" + (time += rr / 1000.0).ToString(System.Globalization.CultureInfo.InvariantCulture) + "\t" + rr + "\t" + 60000 / rr + "\t" + i * 5).ToArray();
         }
 
         /// <summary>Camera frames (30 a second) of a 72 bpm pulse swaying with a 10 s breath, as in README.md.</summary>
@@ -42,14 +47,12 @@ namespace HeartRatePlusII.Tests
             }).ToArray();
         }
 
-        static int[] Beats(int count) => Enumerable.Range(0, count).Select(i => 800 + i % 4 * 25).ToArray();
-
         /// <summary>Three sessions: 2024-03-05 (score 55, 20 beats), 2024-03-06 (score 71, 12 beats), 2023-12-31 (score 87.6, 8 beats).</summary>
         static void ThreeSessions(Phone phone)
         {
-            Session(phone, "2024-03-05-10-20-30", "55", "2024/03/05-10:20:30-GMT+01:00", Beats(20));
-            Session(phone, "2024-03-06-11-00-00", "71", "2024/03/06-11:00:00-GMT+01:00", Beats(12), max: "90", duration: "61");
-            Session(phone, "2023-12-31-23-59-59", "87.6", "2023/12/31-23:59:59-GMT+01:00", Beats(8), duration: "30");
+            Session(phone, "2024-03-05-10-20-30", "2024/03/05-10:20:30-GMT+01:00", Beats(20));
+            Session(phone, "2024-03-06-11-00-00", "2024/03/06-11:00:00-GMT+01:00", Beats(12), "SCORE-AVERAGE\t71", "SCORE-MAX\t90", "DURATION\t61");
+            Session(phone, "2023-12-31-23-59-59", "2023/12/31-23:59:59-GMT+01:00", Beats(8), "SCORE-AVERAGE\t87.6", "DURATION\t30");
         }
 
         /// <summary>The screen printed after the nth (from 1) command line that starts with command.</summary>
@@ -75,8 +78,8 @@ namespace HeartRatePlusII.Tests
         {
             using (var phone = new Phone())
             {
-                Session(phone, "2024-03-05-10-20-30", "55", "2024/03/05-10:20:30-GMT+01:00", Beats(20));
-                Session(phone, "2024-03-06-11-00-00", "abc", "2024/03/06-11:00:00-GMT+01:00", Beats(20));
+                Session(phone, "2024-03-05-10-20-30", "2024/03/05-10:20:30-GMT+01:00", Beats(20));
+                Session(phone, "2024-03-06-11-00-00", "2024/03/06-11:00:00-GMT+01:00", Beats(20), "SCORE-AVERAGE\tabc");
                 string camera = phone.Write("pulse.txt", Pulse(30));
 
                 string output = phone.Run(Open + "; tab 0; tap " + AppResource.String18 + "...; answer Allow; wait 1; tap " + AppResource.String11
@@ -169,6 +172,70 @@ namespace HeartRatePlusII.Tests
                 Assert.DoesNotContain(AppResource.String48, list);
                 Assert.DoesNotContain(Score, list);
                 Assert.Empty(Directory.GetFiles(phone.Files, "*.hrp"));
+            }
+        }
+
+        [Fact]
+        public void FormatOneScoresAreFractionsAndItsRrSecondsFormatTwoIsTakenAsStored()
+        {
+            using (var phone = new Phone())
+            {
+                // Format 1: time in column 3, RR (s) in 9, BPM in 10, score in 11; a 0 RR row is dropped.
+                Session(phone, "2019-09-25-07-30-43", "2019/09/25-07:30:43-GMT+02:00", new[] { "0.8127", "0.000000", "0.9001", "0.7555" }
+                    .Select((rr, i) => "F\t" + i + "\tx\t" + i + ".5\tx\tx\tx\tx\tx\t" + rr + "\t74\t41").ToArray(), "FILEFORMAT\t1", "SCORE-AVERAGE\t0.873", "SCORE-MAX\t0.734");
+                Session(phone, "2024-03-05-10-20-30", "2024/03/05-10:20:30-GMT+01:00", Beats(4), "SCORE-AVERAGE\t0.873");
+
+                string output = phone.Run(Open + "; tap 2019/09/25 07:30:43; tap share.png");
+
+                Assert.Equal("2024/03/05 10:20:30 0% | 2019/09/25 07:30:43 87%", Rows(After(output, "tab 1")));
+                string shown = After(output, "tap 2019/09/25");
+                Assert.Contains(" :  87%  / 73%", shown);
+                Assert.Contains("plot: LineSeries 3 pts, LineSeries 3 pts, LineSeries 3 pts", shown);
+                Assert.Equal(new[] { "0.5,812,74,41%", "2.5,900,74,41%", "3.5,755,74,41%" }, File.ReadAllLines(Path.Combine(phone.Data, "cache", "HeartRatePlusPRO.csv")).Skip(8));
+            }
+        }
+
+        [Fact]
+        public void UnreadableValuesShowErrAndAShortHeaderStillLists()
+        {
+            using (var phone = new Phone())
+            {
+                Session(phone, "2024-03-05-10-20-30", "2024/03/05-10:20:30", Beats(4), "DURATION\t0", "BREATH-T1\tx", "SCORE-AVERAGE\t12", "SCORE-MAX\tn/a");
+                Session(phone, "2024-03-06-11-00-00", "2024/03/06-11:00:00-GMT+01:00", Beats(4), "DURATION\tabc");
+                File.WriteAllLines(Path.Combine(phone.Files, "2024-03-07-12-00-00.hrp"), new[] { "H\tFILEFORMAT", "H\tSCORE-AVERAGE\t44" });
+
+                string output = phone.Run(Open + "; tap 2024/03/05 10:20:30; swipe right " + AppResource.String44);
+
+                Assert.Equal("2024/03/07 12:00:00 0 | 2024/03/06 11:00:00 55% | 2024/03/05 10:20:30 12%", Rows(After(output, "tab 1")));
+                string shown = After(output, "tap 2024/03/05");
+                Assert.Contains(AppResource.String44 + " :  ERR", shown);
+                Assert.Contains(AppResource.String45 + " :  ERR", shown);
+                Assert.Contains("ERR  " + AppResource.String93, shown);
+                Assert.Contains(" :  ERR  / ERR", shown);
+                Assert.Contains(AppResource.String45 + " :  ERR", After(output, "swipe right"));
+            }
+        }
+
+        [Fact]
+        public void FileNamesShowTheTimeBeforeAnUnderscoreOrThemselvesAndOpen()
+        {
+            using (var phone = new Phone())
+            {
+                Session(phone, "2019-09-25-07-30-43_LF_L_HF_VHF_2", "2019/09/25-07:30:43-GMT+02:00", Beats(4), "SCORE-AVERAGE\t61");
+                Session(phone, "my session", "2020/01/01-10:00:00-GMT+01:00", Beats(6));
+                Session(phone, "2024-03-05-10-20-30", "2024/03/05-10:20:30-GMT+01:00", Beats(8));
+
+                string output = phone.Run(Open + "; tap 2019/09/25 07:30:43; back; tap my session");
+
+                Assert.Equal("my session 55% | 2024/03/05 10:20:30 55% | 2019/09/25 07:30:43 61%", Rows(After(output, "tab 1")));
+                string underscore = After(output, "tap 2019/09/25");
+                Assert.Contains(Title + " (3/3)", underscore);
+                Assert.Contains("2019/09/25 - 07:30:43", underscore);
+                Assert.Contains(" :  61%  / 73%", underscore);
+                string named = After(output, "tap my session");
+                Assert.Contains(Title + " (1/3)", named);
+                Assert.Contains("2020/01/01 - 10:00:00", named);
+                Assert.Contains("plot: LineSeries 6 pts, LineSeries 6 pts, LineSeries 6 pts", named);
             }
         }
     }
