@@ -233,7 +233,9 @@ namespace StandIns.AndroidHost
 
         static readonly Regex Link = new Regex("<a\\s[^>]*href\\s*=\\s*[\"']([^\"']*)[\"'][^>]*>(.*?)</a>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
-        /// <summary>A web view's text without tags; links as [text].</summary>
+        static readonly Regex StyleSheet = new Regex("<link\\s[^>]*href\\s*=\\s*[\"']([^\"']*\\.css)[\"']", RegexOptions.IgnoreCase);
+
+        /// <summary>A web view's text without tags; links as [text]; the stylesheet that colours it first.</summary>
         static string WebText(WebView web)
         {
             if (web.Source is UrlWebViewSource url)
@@ -241,12 +243,13 @@ namespace StandIns.AndroidHost
             string html = (web.Source as HtmlWebViewSource)?.Html;
             if (string.IsNullOrEmpty(html))
                 return null;
+            var sheet = StyleSheet.Match(html);
             html = Regex.Replace(html, "<(head|style|script)[^>]*>.*?</\\1>", " ", RegexOptions.IgnoreCase | RegexOptions.Singleline);
             html = Link.Replace(html, m => "[" + m.Groups[2].Value + "]");
             html = Regex.Replace(html, "<(br|/p|/h\\d|/li|/div)[^>]*>", "\n", RegexOptions.IgnoreCase);
             html = System.Net.WebUtility.HtmlDecode(Regex.Replace(html, "<[^>]+>", ""));
             var lines = html.Split('\n').Select(l => Regex.Replace(l, "\\s+", " ").Trim()).Where(l => l.Length > 0);
-            return string.Join("\n", lines);
+            return (sheet.Success ? "style: " + sheet.Groups[1].Value + "\n" : "") + string.Join("\n", lines);
         }
 
         /// <summary>Prints the page in view: title, tabs, toolbar, then each visible thing, line by line.</summary>
