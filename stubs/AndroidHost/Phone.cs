@@ -154,7 +154,11 @@ namespace StandIns.AndroidHost
                     Report(int.TryParse(rest, out int tab) ? screen.Tab(tab) : "tab: say a number");
                     break;
                 case "back":
-                    if (!Xamarin.Forms.Application.Current.MainPage.SendBackButtonPressed())
+                    if (dialogs.LastOrDefault() is AlertArguments open)
+                        Answer(open.Cancel ?? open.Accept);
+                    else if (dialogs.LastOrDefault() is ActionSheetArguments sheet)
+                        Answer(sheet.Cancel);
+                    else if (!Xamarin.Forms.Application.Current.MainPage.SendBackButtonPressed())
                         Report("back: nothing to go back to");
                     break;
                 case "sleep":

@@ -46,7 +46,7 @@ namespace HeartRatePlusII.Tests
             using (var phone = new Phone())
             {
                 var rows = new[] { R.String23, R.String21, R.String15, R.String49, R.String50, R.String69 };
-                string output = phone.Run(Open() + "tab 2; " + string.Join("; ", rows.Select(r => "tap " + r + "; back")) + "; tap " + R.String120);
+                string output = phone.Run(Open() + "tab 2; " + string.Join("; ", rows.Select(r => "tap " + r + "; back")) + "; back; tap " + R.String120);
 
                 string overview = After(output, "tab 2");
                 Assert.Contains(R.scelta1 + ", " + R.flash + " " + R.yes, overview);
@@ -58,7 +58,7 @@ namespace HeartRatePlusII.Tests
                 foreach (var row in rows)
                     Assert.Contains(Page(row), After(output, "tap " + row));
                 Assert.Contains(R.String122 + "  [ ]", After(output, "tap " + R.String120));
-                Assert.Contains(App.versione, After(output, "back", rows.Length));
+                Assert.Contains(App.versione, After(output, "back", rows.Length + 1));
             }
         }
 
