@@ -320,7 +320,7 @@ namespace HeartRatePlusII.Tests
         [Fact]
         public void ACrashIsReportedAtTheNextStartWithConsentOrAfterAsking()
         {
-            // A breathing-flash setting that is no boolean makes the Start tap throw outside any
+            // A flash setting (statoFlash) that is no boolean makes the Start tap throw outside any
             // try: the run ends with an unhandled exception after App Center started.
             string crash = MeasuringTests.Tabs + "; tap " + AppResource.String100 + "; " + MeasuringTests.StartTap;
             string pending(Phone p) => Path.Combine(p.Data, "appcenter", "pending.txt");
