@@ -9,7 +9,7 @@ namespace HeartRatePlusII.Tests
     /// <summary>C. The archive (tab 1) and the session details, through the host.</summary>
     public class ArchiveTests
     {
-        static readonly string Open = "tap " + AppResource.String124 + "; tap " + AppResource.String100 + "; tap " + AppResource.String100 + "; tab 1";
+        static readonly string Open = Phone.FirstStart + "; tab 1";
         static readonly string Title = AppResource.String2 + " > " + AppResource.String48;
         static readonly string Score = AppResource.String43 + ": ";
 
@@ -36,34 +36,12 @@ namespace HeartRatePlusII.Tests
                 .Select((rr, i) => "F\t" + (time += rr / 1000.0).ToString(System.Globalization.CultureInfo.InvariantCulture) + "\t" + rr + "\t" + 60000 / rr + "\t" + i * 5).ToArray();
         }
 
-        /// <summary>Camera frames (30 a second) of a 72 bpm pulse swaying with a 10 s breath, as in README.md.</summary>
-        static string[] Pulse(int seconds)
-        {
-            double phase = 0;
-            return Enumerable.Range(0, seconds * 30).Select(i =>
-            {
-                phase += (1.2 + 0.12 * System.Math.Sin(2 * System.Math.PI * i / 300)) / 30;
-                return (120 - 6 * System.Math.Exp(-6 * (phase % 1))).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
-            }).ToArray();
-        }
-
         /// <summary>Three sessions: 2024-03-05 (score 55, 20 beats), 2024-03-06 (score 71, 12 beats), 2023-12-31 (score 87.6, 8 beats).</summary>
         static void ThreeSessions(Phone phone)
         {
             Session(phone, "2024-03-05-10-20-30", "2024/03/05-10:20:30-GMT+01:00", Beats(20));
             Session(phone, "2024-03-06-11-00-00", "2024/03/06-11:00:00-GMT+01:00", Beats(12), "SCORE-AVERAGE\t71", "SCORE-MAX\t90", "DURATION\t61");
             Session(phone, "2023-12-31-23-59-59", "2023/12/31-23:59:59-GMT+01:00", Beats(8), "SCORE-AVERAGE\t87.6", "DURATION\t30");
-        }
-
-        /// <summary>The screen printed after the nth (from 1) command line that starts with command.</summary>
-        static string After(string output, string command, int nth = 1)
-        {
-            int at = -1;
-            for (int i = 0; i < nth; i++)
-                at = output.IndexOf("> " + command, at + 1);
-            Assert.True(at >= 0, "no screen after " + command + " #" + nth + "\n" + output);
-            int end = output.IndexOf("\n---", at);
-            return output.Substring(at, end - at);
         }
 
         /// <summary>The archive list as "NAME SCORE" rows, newest first; a row's name is the last text above its score.</summary>
@@ -80,17 +58,16 @@ namespace HeartRatePlusII.Tests
             {
                 Session(phone, "2024-03-05-10-20-30", "2024/03/05-10:20:30-GMT+01:00", Beats(20));
                 Session(phone, "2024-03-06-11-00-00", "2024/03/06-11:00:00-GMT+01:00", Beats(20), "SCORE-AVERAGE\tabc");
-                string camera = phone.Write("pulse.txt", Pulse(30));
+                string camera = phone.Write("pulse.txt", Phone.Camera(Phone.Paced(72, 30)));
 
-                string output = phone.Run(Open + "; tab 0; tap " + AppResource.String18 + "...; answer Allow; wait 1; tap " + AppResource.String11
-                    + "; wait 23; tap BPM:; tab 1", "--camera", camera);
+                string output = phone.Run(Open + "; tab 0; " + Phone.StartSession + "; wait 23; tap BPM:; tab 1", "--camera", camera);
 
-                Assert.Equal("2024/03/06 11:00:00 ERR | 2024/03/05 10:20:30 55%", Rows(After(output, "tab 1")));
-                string recorded = Directory.GetFiles(phone.Files, "*.hrp").Select(Path.GetFileNameWithoutExtension).Single(f => !f.StartsWith("2024"));
+                Assert.Equal("2024/03/06 11:00:00 ERR | 2024/03/05 10:20:30 55%", Rows(Phone.After(output, "tab 1")));
+                string recorded = phone.Archives.Select(Path.GetFileNameWithoutExtension).Single(f => !f.StartsWith("2024"));
                 string average = File.ReadAllLines(Path.Combine(phone.Files, recorded + ".hrp")).Single(l => l.StartsWith("H\tSCORE-AVERAGE\t")).Split('\t')[2];
                 string[] parts = recorded.Split('-');
                 string name = parts[0] + "/" + parts[1] + "/" + parts[2] + " " + parts[3] + ":" + parts[4] + ":" + parts[5];
-                Assert.Equal(name + " " + average + "% | 2024/03/06 11:00:00 ERR | 2024/03/05 10:20:30 55%", Rows(After(output, "tab 1", 2)));
+                Assert.Equal(name + " " + average + "% | 2024/03/06 11:00:00 ERR | 2024/03/05 10:20:30 55%", Rows(Phone.After(output, "tab 1", 2)));
             }
         }
 
@@ -104,7 +81,7 @@ namespace HeartRatePlusII.Tests
                 string output = phone.Run(Open + "; tap 2024/03/05 10:20:30; swipe left " + AppResource.String44 + "; swipe right "
                     + AppResource.String44 + "; swipe right " + AppResource.String44);
 
-                string shown = After(output, "tap 2024/03/05");
+                string shown = Phone.After(output, "tap 2024/03/05 10:20:30");
                 Assert.Contains(Title + " (2/3)", shown);
                 Assert.Contains(AppResource.String44 + " :  2024/03/05 - 10:20:30", shown);
                 Assert.Contains(AppResource.String45 + " :  02:05", shown);
@@ -113,15 +90,15 @@ namespace HeartRatePlusII.Tests
                 Assert.Contains(AppResource.String1 + " (" + AppResource.String46 + ") :  55%  / 73%", shown);
                 Assert.Equal(2, shown.Split('\n').Count(l => l == "plot: LineSeries 20 pts, LineSeries 20 pts, LineSeries 20 pts"));
 
-                string next = After(output, "swipe left");
+                string next = Phone.After(output, "swipe left " + AppResource.String44);
                 Assert.Contains(Title + " (3/3)", next);
                 Assert.Contains(AppResource.String44 + " :  2023/12/31 - 23:59:59", next);
                 Assert.Contains(AppResource.String45 + " :  00:30", next);
                 Assert.Contains("87%  / 73%", next);
                 Assert.Contains("plot: LineSeries 8 pts, LineSeries 8 pts, LineSeries 8 pts", next);
 
-                Assert.Contains(Title + " (2/3)", After(output, "swipe right"));
-                string first = After(output, "swipe right", 2);
+                Assert.Contains(Title + " (2/3)", Phone.After(output, "swipe right " + AppResource.String44));
+                string first = Phone.After(output, "swipe right " + AppResource.String44, 2);
                 Assert.Contains(Title + " (1/3)", first);
                 Assert.Contains(AppResource.String44 + " :  2024/03/06 - 11:00:00", first);
                 Assert.Contains(AppResource.String45 + " :  01:01", first);
@@ -160,18 +137,18 @@ namespace HeartRatePlusII.Tests
                 string output = phone.Run(Open + "; tap 2024/03/05 10:20:30; tap delete.png; answer " + AppResource.String82 + "; back; tap 2024/03/05 10:20:30; tap delete.png; answer "
                     + AppResource.String81 + "; tap delete.png; answer " + AppResource.String81 + "; tap delete.png; answer " + AppResource.String81);
 
-                Assert.Contains("alert: " + AppResource.String76 + " | " + AppResource.String102 + "  [" + AppResource.String81 + "] [" + AppResource.String82 + "]", After(output, "tap delete.png"));
-                Assert.Contains(Title + " (2/3)", After(output, "answer " + AppResource.String82));
-                Assert.Contains("2024/03/05 10:20:30", After(output, "back"));
-                string next = After(output, "answer " + AppResource.String81);
+                Assert.Contains("alert: " + AppResource.String76 + " | " + AppResource.String102 + "  [" + AppResource.String81 + "] [" + AppResource.String82 + "]", Phone.After(output, "tap delete.png"));
+                Assert.Contains(Title + " (2/3)", Phone.After(output, "answer " + AppResource.String82));
+                Assert.Contains("2024/03/05 10:20:30", Phone.After(output, "back"));
+                string next = Phone.After(output, "answer " + AppResource.String81);
                 Assert.Contains(Title + " (2/2)", next);
                 Assert.Contains("2023/12/31 - 23:59:59", next);
-                Assert.Contains(Title + " (1/1)", After(output, "answer " + AppResource.String81, 2));
-                string list = After(output, "answer " + AppResource.String81, 3);
+                Assert.Contains(Title + " (1/1)", Phone.After(output, "answer " + AppResource.String81, 2));
+                string list = Phone.After(output, "answer " + AppResource.String81, 3);
                 Assert.Contains("tabs: 0 " + AppResource.String1 + " | 1 " + AppResource.String2 + " *", list);
                 Assert.DoesNotContain(AppResource.String48, list);
                 Assert.DoesNotContain(Score, list);
-                Assert.Empty(Directory.GetFiles(phone.Files, "*.hrp"));
+                Assert.Empty(phone.Archives);
             }
         }
 
@@ -187,8 +164,8 @@ namespace HeartRatePlusII.Tests
 
                 string output = phone.Run(Open + "; tap 2019/09/25 07:30:43; tap share.png");
 
-                Assert.Equal("2024/03/05 10:20:30 0% | 2019/09/25 07:30:43 87%", Rows(After(output, "tab 1")));
-                string shown = After(output, "tap 2019/09/25");
+                Assert.Equal("2024/03/05 10:20:30 0% | 2019/09/25 07:30:43 87%", Rows(Phone.After(output, "tab 1")));
+                string shown = Phone.After(output, "tap 2019/09/25 07:30:43");
                 Assert.Contains(" :  87%  / 73%", shown);
                 Assert.Contains("plot: LineSeries 3 pts, LineSeries 3 pts, LineSeries 3 pts", shown);
                 Assert.Equal(new[] { "0.5,812,74,41%", "2.5,900,74,41%", "3.5,755,74,41%" }, File.ReadAllLines(Path.Combine(phone.Data, "cache", "HeartRatePlusPRO.csv")).Skip(8));
@@ -206,13 +183,13 @@ namespace HeartRatePlusII.Tests
 
                 string output = phone.Run(Open + "; tap 2024/03/05 10:20:30; swipe right " + AppResource.String44);
 
-                Assert.Equal("2024/03/07 12:00:00 0 | 2024/03/06 11:00:00 55% | 2024/03/05 10:20:30 12%", Rows(After(output, "tab 1")));
-                string shown = After(output, "tap 2024/03/05");
+                Assert.Equal("2024/03/07 12:00:00 0 | 2024/03/06 11:00:00 55% | 2024/03/05 10:20:30 12%", Rows(Phone.After(output, "tab 1")));
+                string shown = Phone.After(output, "tap 2024/03/05 10:20:30");
                 Assert.Contains(AppResource.String44 + " :  ERR", shown);
                 Assert.Contains(AppResource.String45 + " :  ERR", shown);
                 Assert.Contains("ERR  " + AppResource.String93, shown);
                 Assert.Contains(" :  ERR  / ERR", shown);
-                Assert.Contains(AppResource.String45 + " :  ERR", After(output, "swipe right"));
+                Assert.Contains(AppResource.String45 + " :  ERR", Phone.After(output, "swipe right " + AppResource.String44));
             }
         }
 
@@ -227,12 +204,12 @@ namespace HeartRatePlusII.Tests
 
                 string output = phone.Run(Open + "; tap 2019/09/25 07:30:43; back; tap my session");
 
-                Assert.Equal("my session 55% | 2024/03/05 10:20:30 55% | 2019/09/25 07:30:43 61%", Rows(After(output, "tab 1")));
-                string underscore = After(output, "tap 2019/09/25");
+                Assert.Equal("my session 55% | 2024/03/05 10:20:30 55% | 2019/09/25 07:30:43 61%", Rows(Phone.After(output, "tab 1")));
+                string underscore = Phone.After(output, "tap 2019/09/25 07:30:43");
                 Assert.Contains(Title + " (3/3)", underscore);
                 Assert.Contains("2019/09/25 - 07:30:43", underscore);
                 Assert.Contains(" :  61%  / 73%", underscore);
-                string named = After(output, "tap my session");
+                string named = Phone.After(output, "tap my session");
                 Assert.Contains(Title + " (1/3)", named);
                 Assert.Contains("2020/01/01 - 10:00:00", named);
                 Assert.Contains("plot: LineSeries 6 pts, LineSeries 6 pts, LineSeries 6 pts", named);

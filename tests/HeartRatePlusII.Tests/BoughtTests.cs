@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using HeartRatePlusII.Resources;
 using Xunit;
 
@@ -19,13 +18,8 @@ namespace HeartRatePlusII.Tests
             Plugin.InAppBilling.InAppBillingImplementation.MarkPurchasedByTest("hr_bluetooth");
             using (var phone = new Phone())
             {
-                // 110 s of a 72 bpm pulse.
-                double phase = 0;
-                string camera = phone.Write("pulse.txt", Enumerable.Range(0, 3300).Select(i =>
-                {
-                    phase += 1.2 / 30;
-                    return (120 - 6 * Math.Exp(-6 * (phase % 1))).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
-                }));
+                // 110 s of a 72 bpm pulse swaying with a 10 s breath.
+                string camera = phone.Write("pulse.txt", Phone.Camera(Phone.Paced(72, 110)));
                 string commands = string.Join("\n", "tap " + AppResource.String124, "tap " + AppResource.String100, "tap " + AppResource.String100,
                     "tab 2", "tap " + AppResource.String69, "wait 1", "back", "tab 0",
                     "tap " + AppResource.String18, "answer Allow", "wait 1.5", "tap " + AppResource.String11, "wait 100", "tap BPM:", "quit");
@@ -47,7 +41,7 @@ namespace HeartRatePlusII.Tests
                 string afterTrial = screen.Substring(screen.IndexOf("> wait 100"));
                 Assert.Contains("0:01:4", afterTrial);
                 Assert.DoesNotContain(AppResource.String58, afterTrial);
-                Assert.Single(Directory.GetFiles(phone.Files, "*.hrp"));
+                Assert.Single(phone.Archives);
             }
         }
     }

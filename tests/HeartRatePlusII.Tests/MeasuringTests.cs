@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using System.Xml.Linq;
 using HeartRatePlusII.Resources;
 using Xunit;
 
@@ -18,55 +17,7 @@ namespace HeartRatePlusII.Tests
     /// </summary>
     public class MeasuringTests
     {
-        internal static readonly string Tabs = "tap " + AppResource.String124 + "; tap " + AppResource.String100;
         internal static readonly string StartTap = "tap " + AppResource.String18 + "...";
-        /// <summary>The first tap asks the camera permission and does not start; the next one (the label reads Stop) does.</summary>
-        internal static readonly string Start = StartTap + "; answer Allow; wait 1; tap " + AppResource.String11;
-
-        /// <summary>RR intervals in ms at BPM whose spacing sways with a 10 s breath.</summary>
-        internal static List<double> Paced(double bpm, double seconds)
-        {
-            var rr = new List<double>();
-            for (double t = 0; t < seconds * 1000; t += rr[rr.Count - 1])
-                rr.Add(Math.Round(60000 / bpm * (1 - 0.1 * Math.Sin(2 * Math.PI * t / 10000))));
-            return rr;
-        }
-
-        /// <summary>One mean brightness per frame (30 a second): a dip at each beat on a steady level.</summary>
-        internal static IEnumerable<string> Camera(IList<double> rr)
-        {
-            double beat = 0;
-            int k = 0;
-            for (int i = 0; ; i++)
-            {
-                double t = i * 1000.0 / 30;
-                while (k < rr.Count && beat + rr[k] <= t)
-                    beat += rr[k++];
-                if (k == rr.Count)
-                    yield break;
-                yield return (120 - 6 * Math.Exp(-6 * (t - beat) / rr[k])).ToString("0.00", CultureInfo.InvariantCulture);
-            }
-        }
-
-        /// <summary>Shared preferences the app finds at its first start.</summary>
-        internal static void Prefs(Phone phone, params string[] keysAndValues)
-        {
-            Directory.CreateDirectory(Path.Combine(phone.Data, "shared_prefs"));
-            var map = new XElement("map");
-            for (int i = 0; i < keysAndValues.Length; i += 2)
-                map.Add(new XElement("string", new XAttribute("name", keysAndValues[i]), keysAndValues[i + 1]));
-            new XDocument(new XDeclaration("1.0", "utf-8", "yes"), map).Save(Path.Combine(phone.Data, "shared_prefs", "HeartRate.xml"));
-        }
-
-        /// <summary>What the host printed after each command, in order, each starting with the command.</summary>
-        internal static string[] Screens(string output) => output.Split("\n> ").Skip(1).ToArray();
-
-        internal static string After(string output, string command) => Screens(output).Last(s => s.StartsWith(command + "\n"));
-
-        internal static string[] Archives(Phone phone) => Directory.GetFiles(phone.Files, "*.hrp");
-
-        internal static int[] ArchivedRR(string file) =>
-            File.ReadLines(file).Where(l => l.StartsWith("F\t")).Select(l => int.Parse(l.Split('\t')[2])).ToArray();
 
         internal static string Heading(string asset) =>
             Regex.Match(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Assets", asset)), "<h2>(.*?)</h2>").Groups[1].Value;
@@ -78,14 +29,14 @@ namespace HeartRatePlusII.Tests
         {
             using (var phone = new Phone())
             {
-                string first = phone.Run(Tabs + "; tap " + AppResource.String98);
-                Assert.Contains(Heading("PopUpIntro/Intro_en.html"), After(first, "tap " + AppResource.String100));
-                Assert.Contains(AppResource.String3 + " > " + AppResource.String69, After(first, "tap " + AppResource.String98));
+                string first = phone.Run(Phone.AcceptPrivacy + "; tap " + AppResource.String98);
+                Assert.Contains(Heading("PopUpIntro/Intro_en.html"), Phone.After(first, "tap " + AppResource.String100));
+                Assert.Contains(AppResource.String3 + " > " + AppResource.String69, Phone.After(first, "tap " + AppResource.String98));
                 Assert.Equal("True", phone.Pref("VisualizzaPopUpIniziale"));
 
                 string second = phone.Run("tap " + AppResource.String99 + "; tap " + AppResource.String100);
-                Assert.Contains("[x]  " + AppResource.String99, After(second, "tap " + AppResource.String99));
-                Assert.DoesNotContain(Heading("PopUpIntro/Intro_en.html"), After(second, "tap " + AppResource.String100));
+                Assert.Contains("[x]  " + AppResource.String99, Phone.After(second, "tap " + AppResource.String99));
+                Assert.DoesNotContain(Heading("PopUpIntro/Intro_en.html"), Phone.After(second, "tap " + AppResource.String100));
                 Assert.Equal("False", phone.Pref("VisualizzaPopUpIniziale"));
 
                 Assert.DoesNotContain(Heading("PopUpIntro/Intro_en.html"), phone.Run("screen"));
@@ -97,43 +48,43 @@ namespace HeartRatePlusII.Tests
         {
             using (var phone = new Phone())
             {
-                var rr = Paced(72, 60);
-                string camera = phone.Write("pulse.txt", Camera(rr));
-                Prefs(phone, "suonaBattito", "True");
+                var rr = Phone.Paced(72, 60);
+                string camera = phone.Write("pulse.txt", Phone.Camera(rr));
+                phone.Prefs("suonaBattito", "True");
 
-                string output = phone.Run(Tabs + "; tap " + AppResource.String100 + "; " + StartTap + "; answer Deny; answer " + AppResource.String81
+                string output = phone.Run(Phone.FirstStart + "; " + StartTap + "; answer Deny; answer " + AppResource.String81
                     + "; wait 1; tap " + AppResource.String11 + "; answer Allow; wait 1; tap " + AppResource.String11
                     + "; wait 22; swipe left plot:#2; swipe left plot:#2; tap BPM:"
                     + "; wait 1; " + StartTap + "; wait 3; tap " + AppResource.String11, "--camera", camera);
 
-                Assert.Contains("alert: " + AppResource.String76 + " | " + AppResource.String113, After(output, "answer Deny"));
-                Assert.Contains("intent: android.settings.APPLICATION_DETAILS_SETTINGS", After(output, "answer " + AppResource.String81));
-                string measuring = After(output, "wait 22");
+                Assert.Contains("alert: " + AppResource.String76 + " | " + AppResource.String113, Phone.After(output, "answer Deny"));
+                Assert.Contains("intent: android.settings.APPLICATION_DETAILS_SETTINGS", Phone.After(output, "answer " + AppResource.String81));
+                string measuring = Phone.After(output, "wait 22");
                 Assert.Contains("torch on", measuring);
                 Assert.InRange(int.Parse(Regex.Match(measuring, "BPM: (\\d+)").Groups[1].Value), 62, 82);
                 Assert.Matches("0:00:2\\d", measuring);
                 Assert.Contains("sound: play inspira3.wav", output);
                 Assert.Contains("sound: play espira3.wav", output);
                 Assert.Contains("sound: play HospitalBeep.m4v", output);
-                var charts = Screens(output).Where(s => s.StartsWith("swipe left")).ToArray();
+                var charts = Phone.Screens(output).Where(s => s.StartsWith("swipe left")).ToArray();
                 Assert.Matches("(?s)\n" + AppResource.String19 + "\n.*plot: LineSeries 61 pts, LineSeries 61 pts, LineSeries [1-9]\\d pts", charts[0]);
                 Assert.Matches("(?s)\n" + AppResource.String20 + "\n.*plot: LineSeries \\d\\d+ pts, AreaSeries", charts[1]);
 
-                string stopped = After(output, "tap BPM:");
+                string stopped = Phone.After(output, "tap BPM:");
                 Assert.Contains("torch off", stopped);
                 Assert.Contains(AppResource.String18 + "...", stopped);
                 int score = Score(stopped);
-                var file = Assert.Single(Archives(phone));
+                var file = Assert.Single(phone.Archives);
                 Assert.Matches("^\\d{4}-\\d\\d-\\d\\d-\\d\\d-\\d\\d-\\d\\d\\.hrp$", Path.GetFileName(file));
                 var lines = File.ReadAllLines(file);
                 Assert.Equal("H\tFILEFORMAT\t2", lines[0]);
                 Assert.Equal("H\tSCORE-AVERAGE\t" + score, lines[10]);
-                int[] archived = ArchivedRR(file);
+                int[] archived = Phone.ArchivedRR(file);
                 Assert.InRange(archived.Length, 16, 30);
                 Assert.All(archived, r => Assert.InRange(r, rr.Min() - 40, rr.Max() + 40));
 
-                Assert.Contains("0:00:0", After(output, "tap " + AppResource.String11));
-                Assert.Single(Archives(phone));
+                Assert.Contains("0:00:0", Phone.After(output, "tap " + AppResource.String11, -1));
+                Assert.Single(phone.Archives);
             }
         }
 
@@ -143,16 +94,16 @@ namespace HeartRatePlusII.Tests
             using (var phone = new Phone())
             {
                 string camera = phone.Write("flat.txt", Enumerable.Repeat("120", 600));
-                string output = phone.Run(Tabs + "; tap " + AppResource.String100 + "; " + Start + "; wait 9; wait 5; tap " + AppResource.String56, "--camera", camera);
+                string output = phone.Run(Phone.FirstStart + "; " + Phone.StartSession + "; wait 9; wait 5; tap " + AppResource.String56, "--camera", camera);
 
-                Assert.DoesNotContain(AppResource.String52, After(output, "wait 9"));
-                string popUp = After(output, "wait 5");
+                Assert.DoesNotContain(AppResource.String52, Phone.After(output, "wait 9"));
+                string popUp = Phone.After(output, "wait 5");
                 Assert.Contains(AppResource.String52, popUp);
                 Assert.Contains("torch off", popUp);
-                string closed = After(output, "tap " + AppResource.String56);
+                string closed = Phone.After(output, "tap " + AppResource.String56);
                 Assert.DoesNotContain(AppResource.String52, closed);
                 Assert.Contains(AppResource.String18 + "...", closed);
-                Assert.Empty(Archives(phone));
+                Assert.Empty(phone.Archives);
             }
         }
 
@@ -161,11 +112,11 @@ namespace HeartRatePlusII.Tests
         {
             using (var phone = new Phone())
             {
-                Prefs(phone, "secondiCicloRespiro", "6");
-                string output = phone.Run(Tabs + "; tap " + AppResource.String100 + "; tap Slower.png; tap Slower.png"
+                phone.Prefs("secondiCicloRespiro", "6");
+                string output = phone.Run(Phone.FirstStart + "; tap Slower.png; tap Slower.png"
                     + string.Concat(Enumerable.Repeat("; tap Faster.png", 11)));
 
-                int[] periods = Screens(output).Skip(3).Take(13).Select(s => int.Parse(Regex.Match(s, " : (\\d+) s\n").Groups[1].Value)).ToArray();
+                int[] periods = Phone.Screens(output).Skip(3).Take(13).Select(s => int.Parse(Regex.Match(s, " : (\\d+) s\n").Groups[1].Value)).ToArray();
                 Assert.Equal(new[] { 5, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15, 15 }, periods);
                 Assert.Equal("15", phone.Pref("secondiCicloRespiro"));
             }
@@ -176,11 +127,11 @@ namespace HeartRatePlusII.Tests
         {
             using (var phone = new Phone())
             {
-                string output = phone.Run(Tabs + "; tap " + AppResource.String100
+                string output = phone.Run(Phone.FirstStart
                     + "; swipe left plot:#2; swipe left plot:#2; swipe left plot:#2; swipe right plot:#2; swipe right plot:#2; swipe right plot:#2");
 
                 string[] titles = { AppResource.String19, AppResource.String20, AppResource.String20, AppResource.String19, AppResource.String1, AppResource.String1 };
-                var swipes = Screens(output).Where(s => s.StartsWith("swipe")).ToArray();
+                var swipes = Phone.Screens(output).Where(s => s.StartsWith("swipe")).ToArray();
                 Assert.Equal(titles.Length, swipes.Length);
                 for (int i = 0; i < titles.Length; i++)
                     Assert.Contains("\n" + titles[i] + "\n", swipes[i]);
@@ -193,10 +144,10 @@ namespace HeartRatePlusII.Tests
         {
             using (var phone = new Phone())
             {
-                Prefs(phone, "MassimaCoerenzaMedia", "75");
-                string output = phone.Run(Tabs + "; tap " + AppResource.String100 + string.Concat(Enumerable.Repeat("; tab 1; tab 0", 4)));
+                phone.Prefs("MassimaCoerenzaMedia", "75");
+                string output = phone.Run(Phone.FirstStart + string.Concat(Enumerable.Repeat("; tab 1; tab 0", 4)));
 
-                var tabs = Screens(output).Where(s => s.StartsWith("tab 0")).ToArray();
+                var tabs = Phone.Screens(output).Where(s => s.StartsWith("tab 0")).ToArray();
                 Assert.Contains("store review: requested", tabs[0]);
                 Assert.Single(Regex.Matches(output, "store review: requested"));
                 Assert.Equal("5", phone.Pref("ContatoreAttivazioni"));
@@ -209,19 +160,19 @@ namespace HeartRatePlusII.Tests
         {
             using (Phone paced = new Phone(), random = new Phone())
             {
-                var rr = Paced(90, 45);
+                var rr = Phone.Paced(90, 45);
                 var generator = new Random(3);
                 var noise = new List<double>();
                 while (noise.Sum() < 45000)
                     noise.Add(Math.Round(60000 / 90.0 * (0.8 + 0.4 * generator.NextDouble())));
-                string commands = Tabs + "; tap " + AppResource.String100 + "; " + Start + "; wait 30; tap BPM:";
+                string commands = Phone.FirstStart + "; " + Phone.StartSession + "; wait 30; tap BPM:";
                 var runs = new[] { (paced, rr), (random, noise) }
-                    .Select(p => Task.Run(() => p.Item1.Run(commands, "--camera", p.Item1.Write("camera.txt", Camera(p.Item2))))).ToArray();
+                    .Select(p => Task.Run(() => p.Item1.Run(commands, "--camera", p.Item1.Write("camera.txt", Phone.Camera(p.Item2))))).ToArray();
                 string[] outputs = runs.Select(r => r.Result).ToArray();
 
-                string file = Assert.Single(Archives(paced));
+                string file = Assert.Single(paced.Archives);
                 string[] lines = File.ReadAllLines(file);
-                int[] archived = ArchivedRR(file);
+                int[] archived = Phone.ArchivedRR(file);
                 // The first beats are ignored, so the archive starts a few beats into the file.
                 var errors = Enumerable.Range(0, 12).Select(k => archived.Select((r, i) => Math.Abs(r - rr[k + i])).ToArray())
                     .OrderBy(e => e.Average()).First();
@@ -245,7 +196,7 @@ namespace HeartRatePlusII.Tests
                 }
                 Assert.InRange(rows.Max(r => int.Parse(r[4])) - int.Parse(lines[9].Split('\t')[2]), 0, 1);
 
-                int pacedScore = Score(After(outputs[0], "tap BPM:")), randomScore = Score(After(outputs[1], "tap BPM:"));
+                int pacedScore = Score(Phone.After(outputs[0], "tap BPM:")), randomScore = Score(Phone.After(outputs[1], "tap BPM:"));
                 Assert.Equal("H\tSCORE-AVERAGE\t" + pacedScore, lines[10]);
                 Assert.True(pacedScore > 2 * randomScore && pacedScore - randomScore >= 10, "paced " + pacedScore + " %, random " + randomScore + " %");
             }
@@ -260,29 +211,29 @@ namespace HeartRatePlusII.Tests
         {
             using (var phone = new Phone())
             {
-                string camera = phone.Write("pulse.txt", MeasuringTests.Camera(MeasuringTests.Paced(72, 110)));
+                string camera = phone.Write("pulse.txt", Phone.Camera(Phone.Paced(72, 110)));
                 // Flags written by hand do not unlock anything: the store's answer at the start decides.
-                MeasuringTests.Prefs(phone, "bluetoothFeature", "True", "cameraFeature", "True");
-                string output = phone.Run(MeasuringTests.Tabs + "; tap " + AppResource.String100 + "; " + MeasuringTests.Start
+                phone.Prefs("bluetoothFeature", "True", "cameraFeature", "True");
+                string output = phone.Run(Phone.FirstStart + "; " + Phone.StartSession
                     + "; wait 86; wait 6; tap " + AppResource.String70 + "; answer OK; back; tap " + AppResource.String58, "--camera", camera);
 
                 Assert.Equal("False", phone.Pref("bluetoothFeature"));
                 Assert.Equal("False", phone.Pref("cameraFeature"));
-                string before = MeasuringTests.After(output, "wait 86");
+                string before = Phone.After(output, "wait 86");
                 Assert.Contains("BPM: ", before);
                 Assert.DoesNotContain(MeasuringTests.Heading("PopUpTryAndBuy/ProInApp_en.html"), before);
-                string stopped = MeasuringTests.After(output, "wait 6");
+                string stopped = Phone.After(output, "wait 6");
                 Assert.Contains(MeasuringTests.Heading("PopUpTryAndBuy/ProInApp_en.html"), stopped);
                 Assert.Contains(AppResource.String58 + "  " + AppResource.String70, stopped);
                 Assert.Contains("torch off", stopped);
-                Assert.Contains(AppResource.String3 + " > " + AppResource.String69, MeasuringTests.After(output, "tap " + AppResource.String70));
-                string closed = MeasuringTests.After(output, "tap " + AppResource.String58);
+                Assert.Contains(AppResource.String3 + " > " + AppResource.String69, Phone.After(output, "tap " + AppResource.String70));
+                string closed = Phone.After(output, "tap " + AppResource.String58, -1);
                 Assert.DoesNotContain(MeasuringTests.Heading("PopUpTryAndBuy/ProInApp_en.html"), closed);
                 Assert.Contains(AppResource.String18 + "...", closed);
 
-                var file = Assert.Single(MeasuringTests.Archives(phone));
+                var file = Assert.Single(phone.Archives);
                 Assert.InRange(int.Parse(File.ReadLines(file).ElementAt(2).Split('\t')[2]), 90, 92);
-                Assert.True(MeasuringTests.ArchivedRR(file).Length > 90);
+                Assert.True(Phone.ArchivedRR(file).Length > 90);
             }
         }
     }
@@ -299,21 +250,21 @@ namespace HeartRatePlusII.Tests
                 // reaches 16 beats after about 15 s and then sleeps, some 25 s from now).
                 DateTime now = DateTime.Now, soon = now.AddSeconds(34);
                 DateTime due = new DateTime(soon.Year, soon.Month, soon.Day, soon.Hour, soon.Minute, 0).AddMinutes(1);
-                MeasuringTests.Prefs(phone, "remaider1", "True", "ts1Hours", due.Hour.ToString(), "ts1Minutes", due.Minute.ToString());
-                string camera = phone.Write("pulse.txt", MeasuringTests.Camera(MeasuringTests.Paced(90, 60)));
+                phone.Prefs("remaider1", "True", "ts1Hours", due.Hour.ToString(), "ts1Minutes", due.Minute.ToString());
+                string camera = phone.Write("pulse.txt", Phone.Camera(Phone.Paced(90, 60)));
                 int asleep = (int)Math.Ceiling((due - now).TotalSeconds) - 19;
-                string output = phone.Run(MeasuringTests.Tabs + "; tap " + AppResource.String100 + "; " + MeasuringTests.Start
+                string output = phone.Run(Phone.FirstStart + "; " + Phone.StartSession
                     + "; wait 17; sleep; wait " + asleep + "; resume", "--camera", camera);
 
-                Assert.Contains("torch on", MeasuringTests.After(output, "wait 17"));
-                string slept = MeasuringTests.After(output, "sleep");
+                Assert.Contains("torch on", Phone.After(output, "wait 17"));
+                string slept = Phone.After(output, "sleep");
                 Assert.Contains("torch off", slept);
                 Assert.DoesNotContain("notifications shown", slept);
-                var file = Assert.Single(MeasuringTests.Archives(phone));
-                Assert.True(MeasuringTests.ArchivedRR(file).Length >= 16);
+                var file = Assert.Single(phone.Archives);
+                Assert.True(Phone.ArchivedRR(file).Length >= 16);
                 Assert.Contains("notification: HeartRate+ PRO " + due.ToString("HH:mm") + " - " + AppResource.String51, output);
-                Assert.Contains("notifications shown: 1", MeasuringTests.After(output, "wait " + asleep));
-                Assert.DoesNotContain("notifications shown", MeasuringTests.After(output, "resume"));
+                Assert.Contains("notifications shown: 1", Phone.After(output, "wait " + asleep, -1));
+                Assert.DoesNotContain("notifications shown", Phone.After(output, "resume"));
             }
         }
 
@@ -322,34 +273,32 @@ namespace HeartRatePlusII.Tests
         {
             // A flash setting (statoFlash) that is no boolean makes the Start tap throw outside any
             // try: the run ends with an unhandled exception after App Center started.
-            string crash = MeasuringTests.Tabs + "; tap " + AppResource.String100 + "; " + MeasuringTests.StartTap;
+            string crash = Phone.FirstStart + "; " + MeasuringTests.StartTap;
             string pending(Phone p) => Path.Combine(p.Data, "appcenter", "pending.txt");
             string log(Phone p) => File.Exists(Path.Combine(p.Data, "appcenter.log")) ? File.ReadAllText(Path.Combine(p.Data, "appcenter.log")) : "";
             string ask = "alert: " + AppResource.String129 + " | " + AppResource.String128;
             using (Phone asked = new Phone(), consented = new Phone())
             {
-                MeasuringTests.Prefs(asked, "statoFlash", "on");
-                MeasuringTests.Prefs(consented, "statoFlash", "on");
+                asked.Prefs("statoFlash", "on");
+                consented.Prefs("statoFlash", "on");
 
                 asked.Run(crash);
                 Assert.Contains("FormatException", File.ReadAllText(pending(asked)));
                 string second = asked.Run("screen; answer " + AppResource.String82 + "; tap " + AppResource.String100 + "; " + MeasuringTests.StartTap);
-                Assert.Contains(ask, After(second, "screen"));
+                Assert.Contains(ask, Phone.After(second, "screen"));
                 Assert.Contains("crash report dropped", log(asked));
                 Assert.DoesNotContain("crash report sent", log(asked));
                 string third = asked.Run("screen; answer " + AppResource.String81);
-                Assert.Contains(ask, After(third, "screen"));
+                Assert.Contains(ask, Phone.After(third, "screen"));
                 Assert.Contains("crash report sent: System.FormatException", log(asked));
                 Assert.False(File.Exists(pending(asked)));
 
-                consented.Run(crash.Replace(MeasuringTests.Tabs, "tap " + AppResource.String123 + "; " + MeasuringTests.Tabs));
+                consented.Run("tap " + AppResource.String123 + "; " + crash);
                 Assert.Equal("True", consented.Secure("CrashPermission"));
                 Assert.True(File.Exists(pending(consented)));
                 Assert.DoesNotContain(AppResource.String129, consented.Run("screen"));
                 Assert.Contains("crash report sent: System.FormatException", log(consented));
             }
         }
-
-        static string After(string output, string command) => MeasuringTests.After(output, command);
     }
 }

@@ -15,30 +15,11 @@ namespace HeartRatePlusII.Tests
     /// <summary>D. Settings (tab 2) and its pages, E. Help (tab 3), through the host; then the rules they rest on.</summary>
     public class SettingsTests
     {
-        /// <summary>First start: accept the privacy policy (analytics too if asked), close the intro pop-up.</summary>
-        static string Open(bool analytics = false) =>
-            (analytics ? "tap " + R.String122 + "; " : "") + "tap " + R.String124 + "; tap " + R.String100 + "; tap " + R.String100 + "; ";
-
-        /// <summary>The screen printed after the Nth typed COMMAND.</summary>
-        static string After(string output, string command, int nth = 1)
-        {
-            var screens = output.Split("\n> ").Where(s => s.StartsWith(command + "\n")).ToList();
-            return screens.Count >= nth ? screens[nth - 1] : "";
-        }
-
         static string Page(string name) => R.String3 + " > " + name;
 
         /// <summary>Starts a camera session on the pulse file (first tap asks the permission) and stops it after SECONDS.</summary>
-        static string Session(Phone phone, string before, int seconds)
-        {
-            double phase = 0;
-            string pulse = phone.Write("pulse.txt", Enumerable.Range(0, 1800).Select(i =>
-            {
-                phase += (1.2 + 0.12 * Math.Sin(2 * Math.PI * i / 300)) / 30;
-                return (120 - 6 * Math.Exp(-6 * (phase % 1))).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
-            }).ToList());
-            return phone.Run(before + "tab 0; tap " + R.String18 + "; answer Allow; wait 1; tap " + R.String11 + "; wait " + seconds + "; tap BPM:", "--camera", pulse);
-        }
+        static string Session(Phone phone, string before, int seconds) =>
+            phone.Run(before + "tab 0; " + Phone.StartSession + "; wait " + seconds + "; tap BPM:", "--camera", phone.Write("pulse.txt", Phone.Camera(Phone.Paced(72, 60))));
 
         [Fact]
         public void OverviewShowsTheSummariesAndEachRowOpensItsPage()
@@ -46,9 +27,9 @@ namespace HeartRatePlusII.Tests
             using (var phone = new Phone())
             {
                 var rows = new[] { R.String23, R.String21, R.String15, R.String49, R.String50, R.String69 };
-                string output = phone.Run(Open() + "tab 2; " + string.Join("; ", rows.Select(r => "tap " + r + "; back")) + "; back; tap " + R.String120);
+                string output = phone.Run(Phone.FirstStart + "; tab 2; " + string.Join("; ", rows.Select(r => "tap " + r + "; back")) + "; back; tap " + R.String120);
 
-                string overview = After(output, "tab 2");
+                string overview = Phone.After(output, "tab 2");
                 Assert.Contains(R.scelta1 + ", " + R.flash + " " + R.yes, overview);
                 Assert.Contains(R.opzionebilanciato + " 1 :  40% 10% 40% 10%", overview);
                 Assert.Contains(R.bluTitolo + ", " + R.predefinita, overview);
@@ -56,9 +37,9 @@ namespace HeartRatePlusII.Tests
                 Assert.Contains("\n" + R.disabilitato + "\n", overview);
                 Assert.Contains(App.versione, overview);
                 foreach (var row in rows)
-                    Assert.Contains(Page(row), After(output, "tap " + row));
-                Assert.Contains(R.String122 + "  [ ]", After(output, "tap " + R.String120));
-                Assert.Contains(App.versione, After(output, "back", rows.Length + 1));
+                    Assert.Contains(Page(row), Phone.After(output, "tap " + row));
+                Assert.Contains(R.String122 + "  [ ]", Phone.After(output, "tap " + R.String120));
+                Assert.Contains(App.versione, Phone.After(output, "back", rows.Length + 1));
             }
         }
 
@@ -68,13 +49,13 @@ namespace HeartRatePlusII.Tests
             using (var phone = new Phone())
             {
                 var presets = new[] { R.String34, R.String35, R.String36 + " 2", R.String36 + " 1" };
-                string output = phone.Run(Open() + "tab 2; " + string.Join("; ", presets.Select(p => "tap " + R.String21 + "; tap " + p + "; back")) + "; tab 0");
+                string output = phone.Run(Phone.FirstStart + "; tab 2; " + string.Join("; ", presets.Select(p => "tap " + R.String21 + "; tap " + p + "; back")) + "; tab 0");
 
-                Assert.Contains(R.opzionerelax + " :  24% 4% 48% 24%", After(output, "back", 1));
-                Assert.Contains(R.opzioneenergia + " :  35% 24% 35% 6%", After(output, "back", 2));
-                Assert.Contains(R.opzionebilanciato + " 2 :  50% 0% 50% 0%", After(output, "back", 3));
-                Assert.Contains(R.opzionebilanciato + " 1 :  40% 10% 40% 10%", After(output, "back", 4));
-                Assert.Contains(R.String36 + " 1 : 10 s", After(output, "tab 0"));
+                Assert.Contains(R.opzionerelax + " :  24% 4% 48% 24%", Phone.After(output, "back", 1));
+                Assert.Contains(R.opzioneenergia + " :  35% 24% 35% 6%", Phone.After(output, "back", 2));
+                Assert.Contains(R.opzionebilanciato + " 2 :  50% 0% 50% 0%", Phone.After(output, "back", 3));
+                Assert.Contains(R.opzionebilanciato + " 1 :  40% 10% 40% 10%", Phone.After(output, "back", 4));
+                Assert.Contains(R.String36 + " 1 : 10 s", Phone.After(output, "tab 0"));
                 Assert.Equal("Bilanciato", phone.Pref("CicloRespiro"));
             }
         }
@@ -84,15 +65,15 @@ namespace HeartRatePlusII.Tests
         {
             using (var phone = new Phone())
             {
-                string output = Session(phone, Open() + "tab 2; tap " + R.String21 + "; tap " + R.String14 + "; drag barraFrecciaDown.png -1000; back; ", 17);
+                string output = Session(phone, Phone.FirstStart + "; tab 2; tap " + R.String21 + "; tap " + R.String14 + "; drag barraFrecciaDown.png -1000; back; ", 17);
 
-                string dragged = After(output, "drag barraFrecciaDown.png -1000");
+                string dragged = Phone.After(output, "drag barraFrecciaDown.png -1000");
                 Assert.Contains(R.String38 + " :  20 %", dragged);
                 Assert.Contains(R.String39 + " :  30 %", dragged);
-                Assert.Contains(R.String14 + "  20% - 30% - 25% - 25%", After(output, "back"));
+                Assert.Contains(R.String14 + "  20% - 30% - 25% - 25%", Phone.After(output, "back"));
                 Assert.Equal("20", phone.Pref("InspirazionePers"));
                 Assert.Equal("30", phone.Pref("Pausa1Pers"));
-                string archive = File.ReadAllText(Directory.GetFiles(phone.Files, "*.hrp").Single());
+                string archive = File.ReadAllText(phone.Archives.Single());
                 Assert.Contains("BREATH-TYPE\t" + R.String14 + "\n", archive);
                 Assert.Contains("BREATH-T1\t20\nH\tBREATH-T2\t30\nH\tBREATH-T3\t25\nH\tBREATH-T4\t25\n", archive);
             }
@@ -106,15 +87,15 @@ namespace HeartRatePlusII.Tests
                 string picture = Path.Combine(phone.Data, "mine.png");
                 File.WriteAllBytes(picture, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGP4z8AAAAMBAQDJ/pLvAAAAAElFTkSuQmCC"));
                 string custom = "tap " + R.String72 + "; tap " + R.String73 + "; tap GalleryOverlap.png; ";
-                string output = phone.Run(Open() + "tab 2; tap " + R.String15 + "; tap " + R.String30 + "; tap " + R.String29 + "; "
+                string output = phone.Run(Phone.FirstStart + "; tab 2; tap " + R.String15 + "; tap " + R.String30 + "; tap " + R.String29 + "; "
                     + custom + "pick; " + custom + "pick " + picture + "; back");
 
-                Assert.Contains("status bar: #D3D3D3", After(output, "tap " + R.String29));
-                string cancelled = After(output, "pick");
+                Assert.Contains("status bar: #D3D3D3", Phone.After(output, "tap " + R.String29));
+                string cancelled = Phone.After(output, "pick");
                 Assert.Contains(R.String72 + "  (more2xblack.png)", cancelled);
                 Assert.Contains("(HeartBackground.png)", cancelled);
-                Assert.Contains("[picture]", After(output, "pick " + picture));
-                Assert.Contains(R.bianco + ", " + R.personalizzata, After(output, "back"));
+                Assert.Contains("[picture]", Phone.After(output, "pick " + picture));
+                Assert.Contains(R.bianco + ", " + R.personalizzata, Phone.After(output, "back"));
                 Assert.Equal("bianco", phone.Pref("CombinazioneColoriScelta"));
                 Assert.Equal("custom", phone.Pref("ImmagineSfondoScelta"));
                 Assert.Equal(File.ReadAllBytes(picture), File.ReadAllBytes(Path.Combine(phone.Files, "HeartRatePlusCustomPicture.png")));
@@ -127,10 +108,10 @@ namespace HeartRatePlusII.Tests
             using (var phone = new Phone())
             {
                 // Heartbeat: open its list (showing No), pick Yes; guide: open its list (the 2nd Yes), pick No.
-                string output = Session(phone, Open() + "tab 2; tap " + R.String49 + "; tap " + R.String82 + "; tap " + R.String81
+                string output = Session(phone, Phone.FirstStart + "; tab 2; tap " + R.String49 + "; tap " + R.String82 + "; tap " + R.String81
                     + "; tap " + R.String81 + "#2; tap " + R.String82 + "; back; ", 8);
 
-                Assert.Contains(R.rumoreBattito + " " + R.yes + ", " + R.guidaAudio + " " + R.no, After(output, "back"));
+                Assert.Contains(R.rumoreBattito + " " + R.yes + ", " + R.guidaAudio + " " + R.no, Phone.After(output, "back"));
                 Assert.Equal("True", phone.Pref("suonaBattito"));
                 Assert.Equal("False", phone.Pref("suonoGuida"));
                 Assert.Contains("sound: play HospitalBeep.m4v", output);
@@ -144,9 +125,9 @@ namespace HeartRatePlusII.Tests
         {
             using (var phone = new Phone())
             {
-                string refused = phone.Run(Open() + "tab 2; tap " + R.String50 + "; answer " + R.yes, "--notifications", "off");
-                Assert.Contains("alert: " + R.allertalodovraigirare + " | " + R.alleerta, After(refused, "tap " + R.String50));
-                Assert.Contains("intent: android.settings.APPLICATION_DETAILS_SETTINGS", After(refused, "answer " + R.yes));
+                string refused = phone.Run(Phone.FirstStart + "; tab 2; tap " + R.String50 + "; answer " + R.yes, "--notifications", "off");
+                Assert.Contains("alert: " + R.allertalodovraigirare + " | " + R.alleerta, Phone.After(refused, "tap " + R.String50));
+                Assert.Contains("intent: android.settings.APPLICATION_DETAILS_SETTINGS", Phone.After(refused, "answer " + R.yes));
 
                 var now = DateTime.Now;
                 var due = now.AddSeconds(-now.Second).AddMinutes(now.Second > 48 ? 2 : 1);
@@ -156,7 +137,7 @@ namespace HeartRatePlusII.Tests
                 string output = phone.Run("tap " + R.String100 + "; tab 2; tap " + R.String50 + "; tap " + R.String82 + "; time " + time
                     + "; tap " + R.String82 + "; time " + time + "; tap " + time + "#2; tap " + R.String82 + "; back; wait " + wait);
 
-                Assert.Contains("\n" + time + "\n", After(output, "back"));
+                Assert.Contains("\n" + time + "\n", Phone.After(output, "back"));
                 Assert.Single(output.Split('\n'), l => l.StartsWith("notification:"));
                 Assert.Contains("notification: HeartRate+ PRO " + time + " - " + R.String51, output);
                 Assert.Equal(due.Hour.ToString(), phone.Pref("ts1Hours"));
@@ -171,11 +152,11 @@ namespace HeartRatePlusII.Tests
         {
             using (var phone = new Phone())
             {
-                string output = phone.Run(Open() + "tab 2; tap " + R.String69 + "; wait 1; answer OK; tap " + R.String70 + "; wait 1");
+                string output = phone.Run(Phone.FirstStart + "; tab 2; tap " + R.String69 + "; wait 1; answer OK; tap " + R.String70 + "; wait 1");
 
-                string list = After(output, "answer OK");
+                string list = Phone.After(output, "answer OK");
                 Assert.Equal(2, list.Split('\n').Count(l => l.EndsWith("  " + R.String70)));
-                Assert.Contains("alert: " + R.String91 + " | " + R.String132, After(output, "wait 1", 2));
+                Assert.Contains("alert: " + R.String91 + " | " + R.String132, Phone.After(output, "wait 1", 2));
                 Assert.Equal("False", phone.Pref("bluetoothFeature"));
                 Assert.Equal("False", phone.Pref("cameraFeature"));
             }
@@ -187,7 +168,7 @@ namespace HeartRatePlusII.Tests
             using (var phone = new Phone())
             {
                 string privacy = "tab 2; tap " + R.String120 + "; tap " + R.String122 + "; ";
-                phone.Run(Open(true) + "tap " + R.String18 + "; answer Allow; wait 1; " + privacy + "tap " + R.String123
+                phone.Run("tap " + R.String122 + "; " + Phone.FirstStart + "; tap " + R.String18 + "; answer Allow; wait 1; " + privacy + "tap " + R.String123
                     + "; tab 0; tap " + R.String11 + "; wait 1; tap " + R.String11);
                 string events = File.ReadAllText(Path.Combine(phone.Data, "appcenter.log"));
                 Assert.Equal("False", phone.Secure("AnalyticsPermission"));
@@ -206,13 +187,13 @@ namespace HeartRatePlusII.Tests
         {
             using (var phone = new Phone())
             {
-                string output = phone.Run(Open() + "tab 3; tap support@example.com; tab 2; tap " + R.String15 + "; tap " + R.String30 + "; tap " + R.String29 + "; tab 3");
+                string output = phone.Run(Phone.FirstStart + "; tab 3; tap support@example.com; tab 2; tap " + R.String15 + "; tap " + R.String30 + "; tap " + R.String29 + "; tab 3");
 
-                string dark = After(output, "tab 3");
+                string dark = Phone.After(output, "tab 3");
                 Assert.Contains("style: StyleSheetDarker.css", dark);
                 Assert.Contains("[support@example.com]", dark);
-                Assert.Contains("launcher: mailto:support@example.com", After(output, "tap support@example.com"));
-                Assert.Contains("style: StyleSheetLighter.css", After(output, "tab 3", 2));
+                Assert.Contains("launcher: mailto:support@example.com", Phone.After(output, "tap support@example.com"));
+                Assert.Contains("style: StyleSheetLighter.css", Phone.After(output, "tab 3", 2));
             }
         }
 
@@ -221,12 +202,12 @@ namespace HeartRatePlusII.Tests
         {
             using (var phone = new Phone())
             {
-                string output = phone.Run(Open() + "tab 2; tap " + R.String21 + "; tap " + R.String14
+                string output = phone.Run(Phone.FirstStart + "; tab 2; tap " + R.String21 + "; tap " + R.String14
                     + "; drag barraFrecciaDown.png#2 1000; drag barraFrecciaUp.png 1000; drag barraFrecciaDown.png 1000");
 
                 string Values(string command)
                 {
-                    string screen = After(output, command);
+                    string screen = Phone.After(output, command);
                     return string.Join(" ", new[] { R.String38, R.String39, R.String40, R.String39 }.Select((c, i) =>
                         screen.Split('\n').Where(l => l.StartsWith(c + " :  ")).ElementAt(i == 3 ? 1 : 0).Substring(c.Length + 4).Split(' ')[0]));
                 }
@@ -242,16 +223,14 @@ namespace HeartRatePlusII.Tests
         {
             using (var phone = new Phone())
             {
-                phone.Run(Open());
-                string prefs = Path.Combine(phone.Data, "shared_prefs", "HeartRate.xml");
-                string owned = File.ReadAllText(prefs).Replace("name=\"bluetoothFeature\">False", "name=\"bluetoothFeature\">True").Replace("name=\"cameraFeature\">False", "name=\"cameraFeature\">True");
-                File.WriteAllText(prefs, owned);
+                phone.Run(Phone.FirstStart);
+                phone.Prefs("bluetoothFeature", "True", "cameraFeature", "True");
 
                 phone.Run("wait 1");
                 Assert.Equal("False", phone.Pref("bluetoothFeature"));
                 Assert.Equal("False", phone.Pref("cameraFeature"));
 
-                File.WriteAllText(prefs, owned);
+                phone.Prefs("bluetoothFeature", "True", "cameraFeature", "True");
                 string list = phone.Run("tab 2; tap " + R.String69 + "; wait 1");
                 Assert.DoesNotContain(R.String90, list);
                 Assert.Equal("False", phone.Pref("bluetoothFeature"));

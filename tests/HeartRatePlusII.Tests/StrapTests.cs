@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using HeartRatePlusII.Resources;
@@ -11,16 +10,9 @@ namespace HeartRatePlusII.Tests
     /// <summary>B5 strap session and D2 sensor page, through the host with the strap of --ble.</summary>
     public class StrapTests
     {
-        static readonly string PrivacyAccepted = "tap " + AppResource.String124 + "; tap " + AppResource.String100;
-
         /// <summary>The sensor already set to the strap (as the sensor page leaves it), intro pop-up off.</summary>
-        static void StrapChosen(Phone phone)
-        {
-            Directory.CreateDirectory(Path.Combine(phone.Data, "shared_prefs"));
-            File.WriteAllText(Path.Combine(phone.Data, "shared_prefs", "HeartRate.xml"),
-                "<map><string name=\"tipoSensoreAttivo\">bluetooth</string><string name=\"BLEconnectedID\">" + StrapAdapter.StrapId +
-                "</string><string name=\"VisualizzaPopUpIniziale\">False</string></map>");
-        }
+        static void StrapChosen(Phone phone) =>
+            phone.Prefs("tipoSensoreAttivo", "bluetooth", "BLEconnectedID", StrapAdapter.StrapId.ToString(), "VisualizzaPopUpIniziale", "False");
 
         [Fact]
         public void SensorPageSavesTheFlashAndConnectsTheStrapShowingItsBeats()
@@ -28,7 +20,7 @@ namespace HeartRatePlusII.Tests
             using (var phone = new Phone())
             {
                 string strap = phone.Write("strap.txt", Enumerable.Repeat("600", 40));
-                string screen = phone.Run(PrivacyAccepted + "; tap " + AppResource.String100 + "; tab 2; tap " + AppResource.String23 +
+                string screen = phone.Run(Phone.FirstStart + "; tab 2; tap " + AppResource.String23 +
                     "; tap " + AppResource.String81 + "; tap " + AppResource.String82 + "; tap " + AppResource.String60 +
                     "; tap Bluetooth; answer Allow; wait 13", "--ble", strap);
 
@@ -57,14 +49,14 @@ namespace HeartRatePlusII.Tests
                 }).ToArray();
                 string strap = phone.Write("strap.txt", rr.Select(r => r.ToString()));
 
-                string screen = phone.Run(PrivacyAccepted + "; tap " + AppResource.String18 + "...; wait 25; tap BPM:", "--ble", strap);
+                string screen = phone.Run(Phone.AcceptPrivacy + "; tap " + AppResource.String18 + "...; wait 25; tap BPM:", "--ble", strap);
 
                 var bpm = Regex.Matches(screen, @"BPM: (\d+)").Select(m => int.Parse(m.Groups[1].Value)).ToList();
                 Assert.NotEmpty(bpm);
                 Assert.All(bpm, b => Assert.InRange(b, 88, 112));
                 Assert.Matches(Regex.Escape(AppResource.String13 + ": ") + @"\d+ %", screen);
-                string archive = Assert.Single(Directory.GetFiles(phone.Files, "*.hrp"));
-                var archived = File.ReadAllLines(archive).Where(l => l.StartsWith("F\t")).Select(l => int.Parse(l.Split('\t')[2])).ToArray();
+                string archive = Assert.Single(phone.Archives);
+                var archived = Phone.ArchivedRR(archive);
                 Assert.True(archived.Length >= 20, archived.Length + " beats archived");
                 // The first five beats are left out of the archive.
                 Assert.Equal(rr.Skip(5).Take(archived.Length), archived);
@@ -77,13 +69,13 @@ namespace HeartRatePlusII.Tests
             using (var phone = new Phone())
             {
                 StrapChosen(phone);
-                string noStrap = phone.Run(PrivacyAccepted + "; tap " + AppResource.String18 + "...; wait 4; tap " + AppResource.String62 +
+                string noStrap = phone.Run(Phone.AcceptPrivacy + "; tap " + AppResource.String18 + "...; wait 4; tap " + AppResource.String62 +
                     "; tab 2; tap " + AppResource.String23 + "; answer Allow; wait 11");
 
                 Assert.Contains(AppResource.String62 + "  (Bluetooth.png)", noStrap);
                 Assert.Contains(AppResource.String97 + "\n", noStrap);
                 Assert.Contains("alert: " + AppResource.String76 + " | " + AppResource.String109, noStrap);
-                Assert.Empty(Directory.GetFiles(phone.Files, "*.hrp"));
+                Assert.Empty(phone.Archives);
                 Assert.Equal(Guid.Empty.ToString(), phone.Pref("BLEconnectedID"));
 
                 string off = phone.Run("tap " + AppResource.String18 + "...; answer " + AppResource.String82 + "; tab 2; tap " + AppResource.String23 +
