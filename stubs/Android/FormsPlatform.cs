@@ -177,8 +177,6 @@ namespace Xamarin.Forms
                     if (string.IsNullOrEmpty(button.Text))
                         return new SizeRequest(new Size(48, 48));
                     return Text(button.Text, button.FontSize, widthConstraint, 32, 24);
-                case Entry entry:
-                    return Text(string.IsNullOrEmpty(entry.Text) ? entry.Placeholder : entry.Text, entry.FontSize, widthConstraint, 8, 24);
                 case TimePicker picker:
                     return Text(DateTime.Today.Add(picker.Time).ToString(picker.Format ?? "t"), picker.FontSize, widthConstraint, 8, 24);
                 case Switch _:

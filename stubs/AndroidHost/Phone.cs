@@ -19,7 +19,7 @@ namespace StandIns.AndroidHost
     {
         readonly Assembly app;
         readonly Handler main = new Handler(Looper.MainLooper);
-        readonly List<object> dialogs = new List<object>();
+        readonly List<AlertArguments> dialogs = new List<AlertArguments>();
         readonly ManualResetEventSlim loaded = new ManualResetEventSlim();
         Activity current;
         Activity chooserActivity;
@@ -36,7 +36,6 @@ namespace StandIns.AndroidHost
         public void Launch()
         {
             MessagingCenter.Subscribe<Page, AlertArguments>(this, Page.AlertSignalName, (page, alert) => dialogs.Add(alert));
-            MessagingCenter.Subscribe<Page, ActionSheetArguments>(this, Page.ActionSheetSignalName, (page, sheet) => dialogs.Add(sheet));
             AndroidDevices.StartActivity = type => main.Post(() => StartActivity(type));
             AndroidDevices.StartActivityForResult = (activity, intent, request) =>
             {
@@ -154,10 +153,9 @@ namespace StandIns.AndroidHost
                     Report(int.TryParse(rest, out int tab) ? screen.Tab(tab) : "tab: say a number");
                     break;
                 case "back":
-                    if (dialogs.LastOrDefault() is AlertArguments open)
+                    var open = dialogs.LastOrDefault();
+                    if (open != null)
                         Answer(open.Cancel ?? open.Accept);
-                    else if (dialogs.LastOrDefault() is ActionSheetArguments sheet)
-                        Answer(sheet.Cancel);
                     else if (!Xamarin.Forms.Application.Current.MainPage.SendBackButtonPressed())
                         Report("back: nothing to go back to");
                     break;
@@ -195,19 +193,14 @@ namespace StandIns.AndroidHost
 
         void Answer(string text)
         {
-            var dialog = dialogs.LastOrDefault();
-            switch (dialog)
+            var alert = dialogs.LastOrDefault();
+            if (alert != null && (text == alert.Accept || text == alert.Cancel))
             {
-                case AlertArguments alert when text == alert.Accept || text == alert.Cancel:
-                    dialogs.Remove(alert);
-                    alert.SetResult(text == alert.Accept);
-                    return;
-                case ActionSheetArguments sheet when text == sheet.Cancel || text == sheet.Destruction || sheet.Buttons.Contains(text):
-                    dialogs.Remove(sheet);
-                    sheet.SetResult(text);
-                    return;
+                dialogs.Remove(alert);
+                alert.SetResult(text == alert.Accept);
+                return;
             }
-            Report(dialog == null ? "answer: no alert is open" : "answer: the alert has no " + text);
+            Report(alert == null ? "answer: no alert is open" : "answer: the alert has no " + text);
         }
 
         /// <summary>The picture chooser's answer: a picture file, or nothing to cancel.</summary>
@@ -235,14 +228,9 @@ namespace StandIns.AndroidHost
         {
             screen.Refresh();
             screen.Print(Console.Out);
-            foreach (var dialog in dialogs)
-            {
-                if (dialog is AlertArguments alert)
-                    Console.Out.WriteLine("alert: " + string.Join(" | ", new[] { alert.Title, alert.Message }.Where(t => !string.IsNullOrEmpty(t)))
-                        + "  " + string.Join(" ", new[] { alert.Accept, alert.Cancel }.Where(t => t != null).Select(t => "[" + t + "]")));
-                else if (dialog is ActionSheetArguments sheet)
-                    Console.Out.WriteLine("choice: " + sheet.Title + "  " + string.Join(" ", sheet.Buttons.Concat(new[] { sheet.Destruction, sheet.Cancel }).Where(t => t != null).Select(t => "[" + t + "]")));
-            }
+            foreach (var alert in dialogs)
+                Console.Out.WriteLine("alert: " + string.Join(" | ", new[] { alert.Title, alert.Message }.Where(t => !string.IsNullOrEmpty(t)))
+                    + "  " + string.Join(" ", new[] { alert.Accept, alert.Cancel }.Where(t => t != null).Select(t => "[" + t + "]")));
             if (chooserActivity != null)
                 Console.Out.WriteLine("chooser: pick a picture (pick FILE, or pick to cancel)");
             if (AndroidDevices.StatusBarColor != null)

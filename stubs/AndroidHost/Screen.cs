@@ -63,16 +63,11 @@ namespace StandIns.AndroidHost
             var root = Root;
             if (root == null)
                 return;
-            var pages = new List<Page> { root };
-            pages.AddRange(root.Navigation.ModalStack);
-            foreach (var page in pages)
-            {
-                Enable(page);
-                if (page.Bounds != new Rectangle(Point.Zero, size))
-                    page.Layout(new Rectangle(Point.Zero, size));
-            }
+            Enable(root);
+            if (root.Bounds != new Rectangle(Point.Zero, size))
+                root.Layout(new Rectangle(Point.Zero, size));
             var chain = new List<Page>();
-            for (Page page = pages.Last(); page != null; page = (page as IPageContainer<Page>)?.CurrentPage)
+            for (Page page = root; page != null; page = (page as IPageContainer<Page>)?.CurrentPage)
                 chain.Add(page);
             foreach (var page in shown.AsEnumerable().Reverse().Where(p => !chain.Contains(p)))
                 page.SendDisappearing();
@@ -106,11 +101,10 @@ namespace StandIns.AndroidHost
             return ((IElementController)element).LogicalChildren;
         }
 
-        /// <summary>The page in view: the top modal page, or the current page of each container.</summary>
+        /// <summary>The page in view: the current page of each container.</summary>
         static Page Shown()
         {
-            var root = Root;
-            Page page = root.Navigation.ModalStack.LastOrDefault() ?? root;
+            Page page = Root;
             while (page is IPageContainer<Page> container && container.CurrentPage != null)
                 page = container.CurrentPage;
             return page;
@@ -162,7 +156,6 @@ namespace StandIns.AndroidHost
                 nodes.Add(rowNode);
                 if (view != null)
                 {
-                    Enable(view);
                     if (view.Bounds != new Rectangle(0, y, width, height))
                         view.Layout(new Rectangle(0, y, width, height));
                     Add(view, rowNode, node.Bounds.Location);
@@ -190,7 +183,7 @@ namespace StandIns.AndroidHost
         static string Describe(Node node)
         {
             if (node.Row >= 0)
-                return node.Cell is TextCell text ? text.Text + (string.IsNullOrEmpty(text.Detail) ? "" : "  " + text.Detail) : null;
+                return null;
             switch (node.Element)
             {
                 case Label label:
@@ -211,8 +204,6 @@ namespace StandIns.AndroidHost
                     return check.IsChecked ? "[x]" : "[ ]";
                 case TimePicker picker:
                     return "time " + picker.Time.ToString(@"hh\:mm");
-                case Entry entry:
-                    return "{" + entry.Text + "}";
                 case ActivityIndicator busy:
                     return busy.IsRunning ? "(busy)" : null;
                 case WebView web:
@@ -260,13 +251,12 @@ namespace StandIns.AndroidHost
             var navigation = page.Parent as NavigationPage;
             string title = !string.IsNullOrEmpty(page.Title) ? page.Title : !string.IsNullOrEmpty(navigation?.Title) ? navigation.Title : page.GetType().Name;
             output.WriteLine("=== " + title + " ===");
-            if (Root is TabbedPage tabs && Root.Navigation.ModalStack.Count == 0)
+            if (Root is TabbedPage tabs)
                 output.WriteLine("tabs: " + string.Join(" | ", tabs.Children.Select((p, i) => i + " " + p.Title + (p == tabs.CurrentPage ? " *" : ""))));
             var toolbar = ToolbarItems(page).Select(t => "[" + (string.IsNullOrEmpty(t.Text) ? FileName(t.IconImageSource) : t.Text) + "]").ToList();
             if (toolbar.Count > 0)
                 output.WriteLine("toolbar: " + string.Join(" ", toolbar));
-            var pieces = nodes.Select(n => new { Node = n, Text = Describe(n) }).Where(p => p.Text != null && !Covered(p.Node))
-                .OrderBy(p => Math.Round(p.Node.Bounds.Center.Y)).ThenBy(p => p.Node.Bounds.X).ToList();
+            var pieces = Visible();
             var line = new List<string>();
             double lineY = double.NaN;
             foreach (var piece in pieces)
@@ -283,6 +273,10 @@ namespace StandIns.AndroidHost
             if (line.Count > 0)
                 output.WriteLine(string.Join("  ", line));
         }
+
+        /// <summary>Each node that shows something and is not hidden, in reading order.</summary>
+        List<(Node Node, string Text)> Visible() => nodes.Select(n => (Node: n, Text: Describe(n))).Where(p => p.Text != null && !Covered(p.Node))
+            .OrderBy(p => Math.Round(p.Node.Bounds.Center.Y)).ThenBy(p => p.Node.Bounds.X).ToList();
 
         static IEnumerable<ToolbarItem> ToolbarItems(Page page)
         {
@@ -305,8 +299,7 @@ namespace StandIns.AndroidHost
                 text = hash.Groups[1].Value;
                 nth = int.Parse(hash.Groups[2].Value);
             }
-            var visible = nodes.Select(n => new { Node = n, Text = Describe(n) }).Where(p => p.Text != null && !Covered(p.Node))
-                .OrderBy(p => Math.Round(p.Node.Bounds.Center.Y)).ThenBy(p => p.Node.Bounds.X).ToList();
+            var visible = Visible();
             string Bare(string t) => t.Trim('[', ']', '(', ')', '_', ' ');
             var matches = visible.Where(p => Bare(p.Text) == text || p.Text == text).ToList();
             if (matches.Count == 0)
@@ -382,7 +375,6 @@ namespace StandIns.AndroidHost
                     check.IsChecked = !check.IsChecked;
                     return true;
                 case TimePicker _:
-                case Entry _:
                     node.Element.SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, true);
                     return true;
                 case View view:
@@ -409,50 +401,43 @@ namespace StandIns.AndroidHost
             return true;
         }
 
-        public string Swipe(string text, SwipeDirection direction)
+        /// <summary>
+        /// A swipe or drag on what shows TEXT: the topmost view under it with a recognizer of that
+        /// kind gets it.
+        /// </summary>
+        string Gesture<T>(string verb, string text, Func<T, bool> wants, Action<View, T> send) where T : GestureRecognizer
         {
             var node = Find(text);
             if (node == null)
-                return "swipe: nothing visible shows " + text;
+                return verb + ": nothing visible shows " + text;
             bool taken = Dispatch(node.Bounds.Center, n =>
             {
                 if (!(n.Element is View view) || n.Row >= 0)
                     return false;
-                var swipes = view.GestureRecognizers.OfType<SwipeGestureRecognizer>().Where(s => s.Direction.HasFlag(direction)).ToList();
-                foreach (var swipe in swipes)
-                    swipe.SendSwiped(view, direction);
-                return swipes.Count > 0;
+                var recognizers = view.GestureRecognizers.OfType<T>().Where(wants).ToList();
+                foreach (var recognizer in recognizers)
+                    send(view, recognizer);
+                return recognizers.Count > 0;
             });
-            return taken ? null : "swipe: nothing there reacts to a swipe";
+            return taken ? null : verb + ": nothing there reacts to it";
         }
 
-        public string Drag(string text, double dx)
+        public string Swipe(string text, SwipeDirection direction) =>
+            Gesture<SwipeGestureRecognizer>("swipe", text, swipe => swipe.Direction.HasFlag(direction), (view, swipe) => swipe.SendSwiped(view, direction));
+
+        public string Drag(string text, double dx) => Gesture<PanGestureRecognizer>("drag", text, pan => true, (view, pan) =>
         {
-            var node = Find(text);
-            if (node == null)
-                return "drag: nothing visible shows " + text;
-            bool taken = Dispatch(node.Bounds.Center, n =>
-            {
-                if (!(n.Element is View view) || n.Row >= 0)
-                    return false;
-                var pans = view.GestureRecognizers.OfType<PanGestureRecognizer>().ToList();
-                foreach (var pan in pans)
-                {
-                    pan.SendPanStarted(view, 1);
-                    for (int step = 1; step <= 5; step++)
-                        pan.SendPan(view, dx * step / 5, 0, 1);
-                    pan.SendPanCompleted(view, 1);
-                }
-                return pans.Count > 0;
-            });
-            return taken ? null : "drag: nothing there can be dragged";
-        }
+            pan.SendPanStarted(view, 1);
+            for (int step = 1; step <= 5; step++)
+                pan.SendPan(view, dx * step / 5, 0, 1);
+            pan.SendPanCompleted(view, 1);
+        });
 
         /// <summary>Sets the visible time picker, then it loses focus, as when its dialog closes.</summary>
         public string SetTime(TimeSpan time)
         {
             Collect();
-            var picker = nodes.Select(n => n.Element).OfType<TimePicker>().FirstOrDefault(p => !Covered(nodes.First(n => n.Element == p)));
+            var picker = nodes.Where(n => n.Element is TimePicker && !Covered(n)).Select(n => (TimePicker)n.Element).FirstOrDefault();
             if (picker == null)
                 return "time: no time picker is visible";
             picker.SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, true);
