@@ -896,6 +896,7 @@ namespace HeartRatePlusII
                 var cts = new CancellationTokenSource();
                 var task = Geolocation.GetLocationAsync(new GeolocationRequest(GeolocationAccuracy.Lowest, TimeSpan.FromSeconds(1)));
                 var completed = await Task.WhenAny(task, Task.Delay(TimeSpan.FromSeconds(5), cts.Token));
+                await completed;
                 return true;
             }
             catch (FeatureNotSupportedException fnsEx)

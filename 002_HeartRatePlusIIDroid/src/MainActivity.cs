@@ -52,6 +52,9 @@ namespace HeartRatePlusII.Droid
             DependencyService.Register<INotificationsInterface, NotificationsInterface>();
 
             LoadApplication(new App());
+
+            // From Android 13 the reminders show only once POST_NOTIFICATIONS is granted.
+            _ = Xamarin.Essentials.Permissions.RequestAsync<NotificationPerms>();
         }
 
         /// <summary>

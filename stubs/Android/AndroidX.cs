@@ -1,6 +1,7 @@
 // Stand-in for AndroidX (Xamarin.AndroidX.AppCompat, Xamarin.AndroidX.Core): AppCompatActivity and NotificationManagerCompat.
 using Android.Content;
 using StandIns;
+using Xamarin.Essentials;
 
 namespace AndroidX.AppCompat.App
 {
@@ -17,7 +18,14 @@ namespace AndroidX.Core.App
 
         public static NotificationManagerCompat From(Context context) => new NotificationManagerCompat();
 
-        /// <summary>HostSettings.NotificationsOn (false with --notifications off).</summary>
-        public bool AreNotificationsEnabled() => HostSettings.NotificationsOn;
+        /// <summary>False with --notifications off, or while POST_NOTIFICATIONS is not granted.</summary>
+        public bool AreNotificationsEnabled() =>
+            HostSettings.NotificationsOn && new PostNotifications().CheckStatusAsync().Result == PermissionStatus.Granted;
+
+        private class PostNotifications : Permissions.BasePlatformPermission
+        {
+            public override (string androidPermission, bool isRuntime)[] RequiredPermissions =>
+                new[] { ("android.permission.POST_NOTIFICATIONS", true) };
+        }
     }
 }

@@ -116,7 +116,7 @@ namespace HeartRatePlusII.Tests
                 string output = phone.Run(Phone.FirstStart + "; tap Slower.png; tap Slower.png"
                     + string.Concat(Enumerable.Repeat("; tap Faster.png", 11)));
 
-                int[] periods = Phone.Screens(output).Skip(3).Take(13).Select(s => int.Parse(Regex.Match(s, " : (\\d+) s\n").Groups[1].Value)).ToArray();
+                int[] periods = Phone.Screens(output).Skip(4).Take(13).Select(s => int.Parse(Regex.Match(s, " : (\\d+) s\n").Groups[1].Value)).ToArray();
                 Assert.Equal(new[] { 5, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15, 15 }, periods);
                 Assert.Equal("15", phone.Pref("secondiCicloRespiro"));
             }
@@ -246,6 +246,8 @@ namespace HeartRatePlusII.Tests
         {
             using (var phone = new Phone())
             {
+                // Reminders are scheduled at a start once notifications are allowed.
+                phone.Run(Phone.AcceptPrivacy);
                 // A reminder due at a whole minute that comes while the app sleeps (the session
                 // reaches 16 beats after about 15 s and then sleeps, some 25 s from now).
                 DateTime now = DateTime.Now, soon = now.AddSeconds(34);
@@ -253,7 +255,7 @@ namespace HeartRatePlusII.Tests
                 phone.Prefs("remaider1", "True", "ts1Hours", due.Hour.ToString(), "ts1Minutes", due.Minute.ToString());
                 string camera = phone.Write("pulse.txt", Phone.Camera(Phone.Paced(90, 60)));
                 int asleep = (int)Math.Ceiling((due - now).TotalSeconds) - 19;
-                string output = phone.Run(Phone.FirstStart + "; " + Phone.StartSession
+                string output = phone.Run("tap " + AppResource.String100 + "; " + Phone.StartSession
                     + "; wait 17; sleep; wait " + asleep + "; resume", "--camera", camera);
 
                 Assert.Contains("torch on", Phone.After(output, "wait 17"));
@@ -293,7 +295,7 @@ namespace HeartRatePlusII.Tests
                 Assert.Contains("crash report sent: System.FormatException", log(asked));
                 Assert.False(File.Exists(pending(asked)));
 
-                consented.Run("tap " + AppResource.String123 + "; " + crash);
+                consented.Run("answer Allow; tap " + AppResource.String123 + "; tap " + AppResource.String124 + "; tap " + AppResource.String100 + "; tap " + AppResource.String100 + "; " + MeasuringTests.StartTap);
                 Assert.Equal("True", consented.Secure("CrashPermission"));
                 Assert.True(File.Exists(pending(consented)));
                 Assert.DoesNotContain(AppResource.String129, consented.Run("screen"));

@@ -14,6 +14,7 @@ namespace HeartRatePlusII.Tests
                 string screen = phone.Run("screen");
 
                 Assert.Contains("=== PrivacyFull ===", screen);
+                Assert.Contains("[Allow] [Deny]", screen);
                 Assert.Contains("[ ]  " + AppResource.String122, screen);
                 Assert.Contains("[ ]  " + AppResource.String123, screen);
                 Assert.Contains("[ ]  " + AppResource.String124, screen);
@@ -31,11 +32,11 @@ namespace HeartRatePlusII.Tests
         {
             using (var phone = new Phone())
             {
-                string refused = phone.Run("tap " + AppResource.String100);
+                string refused = phone.Run("answer Allow; tap " + AppResource.String100);
                 Assert.Contains("alert: " + AppResource.String76 + " | " + AppResource.String127, refused);
                 Assert.Null(phone.Secure("PrivacyRead"));
 
-                string accepted = phone.Run("tap " + AppResource.String122 + "; " + Phone.AcceptPrivacy);
+                string accepted = phone.Run("tap " + AppResource.String122 + "; tap " + AppResource.String124 + "; tap " + AppResource.String100);
                 Assert.Contains("tabs: 0 " + AppResource.String1 + " *", accepted);
                 Assert.Equal("1.0", phone.Secure("PrivacyRead"));
                 Assert.Equal("True", phone.Secure("AnalyticsPermission"));

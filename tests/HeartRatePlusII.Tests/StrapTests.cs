@@ -22,10 +22,11 @@ namespace HeartRatePlusII.Tests
                 string strap = phone.Write("strap.txt", Enumerable.Repeat("600", 40));
                 string screen = phone.Run(Phone.FirstStart + "; tab 2; tap " + AppResource.String23 +
                     "; tap " + AppResource.String81 + "; tap " + AppResource.String82 + "; tap " + AppResource.String60 +
-                    "; tap Bluetooth; answer Allow; wait 13", "--ble", strap);
+                    "; tap Bluetooth; answer Deny; answer OK; tap Bluetooth; tap Bluetooth#2; answer Allow; wait 13", "--ble", strap);
 
                 Assert.Equal("False", phone.Pref("statoFlash"));
-                Assert.Contains("[Allow] [Deny]", screen);
+                Assert.Contains("alert: " + AppResource.String76 + " | " + AppResource.String107, Phone.After(screen, "answer Deny"));
+                Assert.DoesNotContain(StrapAdapter.StrapName, Phone.After(screen, "answer OK"));
                 Assert.Contains(StrapAdapter.StrapName + "\nRSSI: " + StrapAdapter.StrapRssi + "  (IconBluetooth.png)", screen);
                 Assert.Contains(AppResource.String26 + ". " + AppResource.String28 + ": " + StrapAdapter.StrapRssi + " BPM: 100", screen);
                 Assert.Equal("bluetooth", phone.Pref("tipoSensoreAttivo"));
