@@ -123,6 +123,17 @@ namespace StandIns.AndroidHost
 
         void Run(string command, string rest)
         {
+            // An open alert or chooser is modal, as on a phone: nothing beneath it can be touched.
+            var alert = dialogs.LastOrDefault();
+            if (alert != null && command == "tap" && (rest == alert.Accept || rest == alert.Cancel))
+                command = "answer";
+            var acts = alert != null ? new[] { "answer", "back", "screen", "sleep", "resume" }
+                : chooserActivity != null ? new[] { "pick", "back", "screen", "sleep", "resume" } : null;
+            if (acts != null && !acts.Contains(command))
+            {
+                Report(alert != null ? "an alert is open: answer it" : "a chooser is open: pick a picture, or pick to cancel");
+                return;
+            }
             switch (command)
             {
                 case "screen":
@@ -153,9 +164,10 @@ namespace StandIns.AndroidHost
                     Report(int.TryParse(rest, out int tab) ? screen.Tab(tab) : "tab: say a number");
                     break;
                 case "back":
-                    var open = dialogs.LastOrDefault();
-                    if (open != null)
-                        Answer(open.Cancel ?? open.Accept);
+                    if (alert != null)
+                        Answer(alert.Cancel ?? alert.Accept);
+                    else if (chooserActivity != null)
+                        Pick("");
                     else if (!Xamarin.Forms.Application.Current.MainPage.SendBackButtonPressed())
                         Report("back: nothing to go back to");
                     break;
