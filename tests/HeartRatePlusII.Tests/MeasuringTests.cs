@@ -295,7 +295,7 @@ namespace HeartRatePlusII.Tests
                 Assert.Contains("crash report sent: System.FormatException", log(asked));
                 Assert.False(File.Exists(pending(asked)));
 
-                consented.Run("answer Allow; tap " + AppResource.String123 + "; tap " + AppResource.String124 + "; tap " + AppResource.String100 + "; tap " + AppResource.String100 + "; " + MeasuringTests.StartTap);
+                consented.Run("answer Allow; tap " + AppResource.String123 + "; " + Phone.PrivacyPage + "; tap " + AppResource.String100 + "; " + MeasuringTests.StartTap);
                 Assert.Equal("True", consented.Secure("CrashPermission"));
                 Assert.True(File.Exists(pending(consented)));
                 Assert.DoesNotContain(AppResource.String129, consented.Run("screen"));

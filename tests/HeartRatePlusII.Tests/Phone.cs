@@ -18,8 +18,10 @@ namespace HeartRatePlusII.Tests
     {
         public readonly string Data = Path.Combine(Path.GetTempPath(), "hrp-test-" + Guid.NewGuid().ToString("N"));
 
+        /// <summary>The privacy page: tick the policy's acceptance and close the page.</summary>
+        public static readonly string PrivacyPage = "tap " + AppResource.String124 + "; tap " + AppResource.String100;
         /// <summary>First start: allow the notifications the app asks for, then accept the privacy policy.</summary>
-        public static readonly string AcceptPrivacy = "answer Allow; tap " + AppResource.String124 + "; tap " + AppResource.String100;
+        public static readonly string AcceptPrivacy = "answer Allow; " + PrivacyPage;
         /// <summary>First start: accept the privacy policy, then close the intro pop-up of the main tab.</summary>
         public static readonly string FirstStart = AcceptPrivacy + "; tap " + AppResource.String100;
         /// <summary>The first tap on Start asks the camera permission and does not start; the next one (the label reads Stop) does.</summary>

@@ -125,7 +125,7 @@ namespace HeartRatePlusII.Tests
         {
             using (var phone = new Phone())
             {
-                string refused = phone.Run("answer Deny; tap " + R.String124 + "; tap " + R.String100 + "; tap " + R.String100 + "; tab 2; tap " + R.String50 + "; answer " + R.yes);
+                string refused = phone.Run("answer Deny; " + Phone.PrivacyPage + "; tap " + R.String100 + "; tab 2; tap " + R.String50 + "; answer " + R.yes);
                 Assert.Contains("alert: " + R.allertalodovraigirare + " | " + R.alleerta, Phone.After(refused, "tap " + R.String50));
                 Assert.Contains("intent: android.settings.APPLICATION_DETAILS_SETTINGS", Phone.After(refused, "answer " + R.yes));
 
@@ -169,7 +169,7 @@ namespace HeartRatePlusII.Tests
             using (var phone = new Phone())
             {
                 string privacy = "tab 2; tap " + R.String120 + "; tap " + R.String122 + "; ";
-                phone.Run("answer Allow; tap " + R.String122 + "; tap " + R.String124 + "; tap " + R.String100 + "; tap " + R.String100 + "; tap " + R.String18 + "; answer Allow; wait 1; " + privacy + "tap " + R.String123
+                phone.Run("answer Allow; tap " + R.String122 + "; " + Phone.PrivacyPage + "; tap " + R.String100 + "; tap " + R.String18 + "; answer Allow; wait 1; " + privacy + "tap " + R.String123
                     + "; tab 0; tap " + R.String11 + "; wait 1; tap " + R.String11);
                 string events = File.ReadAllText(Path.Combine(phone.Data, "appcenter.log"));
                 Assert.Equal("False", phone.Secure("AnalyticsPermission"));

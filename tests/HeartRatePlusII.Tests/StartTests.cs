@@ -36,7 +36,7 @@ namespace HeartRatePlusII.Tests
                 Assert.Contains("alert: " + AppResource.String76 + " | " + AppResource.String127, refused);
                 Assert.Null(phone.Secure("PrivacyRead"));
 
-                string accepted = phone.Run("tap " + AppResource.String122 + "; tap " + AppResource.String124 + "; tap " + AppResource.String100);
+                string accepted = phone.Run("tap " + AppResource.String122 + "; " + Phone.PrivacyPage);
                 Assert.Contains("tabs: 0 " + AppResource.String1 + " *", accepted);
                 Assert.Equal("1.0", phone.Secure("PrivacyRead"));
                 Assert.Equal("True", phone.Secure("AnalyticsPermission"));
