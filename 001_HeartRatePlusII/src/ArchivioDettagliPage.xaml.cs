@@ -536,7 +536,9 @@ namespace HeartRatePlusII
           }
 
           // Both charts use TimeStamp[0] as the axis minimum, so they are drawn only when at least
-          // one frame was read. Otherwise the plots keep their previous models.
+          // one frame was read. Otherwise the plots are left empty.
+          PlotFrqCard.Model = null;
+          PlotCoherence.Model = null;
           if (fileHRP.TimeStamp.Count != 0)
           {
             DrawFreQCardiaca();
@@ -558,9 +560,8 @@ namespace HeartRatePlusII
 
             using (System.IO.StreamReader sr = new System.IO.StreamReader(path))
             {
-                // Only ArgumentException is handled here. A FormatException or
-                // IndexOutOfRangeException from a malformed frame leaves the method and reaches
-                // the caller.
+                // A malformed frame (a FormatException or IndexOutOfRangeException) ends the
+                // reading there and is reported; the rows read before it are kept.
                 try
                 {
                     string line = sr.ReadLine();
@@ -665,7 +666,7 @@ namespace HeartRatePlusII
                     sr.Close();
                     sr.Dispose();
                 }
-                catch (ArgumentException ex)
+                catch (Exception ex)
                 {
                     Crashes.TrackError(ex, new Dictionary<string, string> { { "Message", ex.Message }, { "Where", "ArchivioDettagli LeggiFile" } });
                 }
@@ -689,8 +690,10 @@ namespace HeartRatePlusII
                         sw.WriteLine("BREATH-TYPE," + fileHRP.BreathType);
                         sw.WriteLine("BREATH-PERIOD," + fileHRP.BreathPeriod + "s");
                         sw.WriteLine("BREATH-STRUCTURE," + fileHRP.BreathT1 + "% - " + fileHRP.BreathT2 + "% - " + fileHRP.BreathT3 + "% - " + fileHRP.BreathT4 + "%");
-                        sw.WriteLine("COHERENCE-AVERAGE," + fileHRP.ScoreAverage + "%");
-                        sw.WriteLine("COHERENCE-MAXIMUM," + fileHRP.ScoreMax + "%");
+                        // Format "1" stores the scores as fractions; they are written as the
+                        // percentages the page shows, such as 0.873 as 87%.
+                        sw.WriteLine("COHERENCE-AVERAGE," + (fileHRP.FileFormat == "1" ? Math.Floor(double.Parse(fileHRP.ScoreAverage, System.Globalization.CultureInfo.InvariantCulture) * 100).ToString() : fileHRP.ScoreAverage) + "%");
+                        sw.WriteLine("COHERENCE-MAXIMUM," + (fileHRP.FileFormat == "1" ? Math.Floor(double.Parse(fileHRP.ScoreMax, System.Globalization.CultureInfo.InvariantCulture) * 100).ToString() : fileHRP.ScoreMax) + "%");
                         sw.WriteLine("TIMESTAMP,RR (ms), BPM (beats/min), COHERENCE%");
 
                         for (int j = 0; j < fileHRP.BPM.Count; j++)

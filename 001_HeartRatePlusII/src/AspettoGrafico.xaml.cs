@@ -246,12 +246,11 @@ namespace HeartRatePlusII
 
         private void UpdateCustomPicture()
         {
-            // Reads the stored image again. The lambda always returns this same stream, so it can
-            // be consumed only once.
+            // Reads the stored image again, and again each time the source loads it.
             Stream stream = App.ReadCustomImage();
             if (stream != null)
             {
-                this.CustomPicture.Source = ImageSource.FromStream(() => stream);
+                this.CustomPicture.Source = ImageSource.FromStream(() => App.ReadCustomImage());
             }
         }
 

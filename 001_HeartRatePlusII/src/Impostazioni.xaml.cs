@@ -66,7 +66,7 @@ namespace HeartRatePlusII
             }
             else if (cicloRespiro == "Bilanciato")
             {
-                sceltaRespiro.Text = AppResource.opzionebilanciato + "1 :  29% 13% 58% 0%";
+                sceltaRespiro.Text = AppResource.opzionebilanciato + " 1 :  40% 10% 40% 10%";
             }
             else if (cicloRespiro == "Bilanciato2")
             {
@@ -370,9 +370,6 @@ namespace HeartRatePlusII
             }
             else if (cicloRespiro == "Bilanciato")
             {
-                // This Bilanciato text differs from the one InitPage writes; because OnAppearing
-                // calls UpdatePage after the constructor, this text is the one the user ends up
-                // seeing.
                 sceltaRespiro.Text = AppResource.opzionebilanciato + " 1 :  40% 10% 40% 10%";
             }
             else if (cicloRespiro == "Bilanciato2")

@@ -85,11 +85,12 @@ namespace HeartRatePlusII
                 MajorStep = 10
             }) ;
 
-            // The reference lines at 80 and 60 lie inside the Y axis range of 50 to 90.
+            // The reference lines at 80 and 60 lie inside the Y axis range of 50 to 90. The lists
+            // are emptied first, so each session starts with 61 points in each.
+            listPointBanda80.Clear();
+            listPointBanda60.Clear();
             for (int k = 0; k <= 60; k++)
             {
-                // listPointBanda80 and listPointBanda60 are not re-created here, so every call to
-                // Init appends another 61 points to each list.
                 listPointBanda80.Add(new DataPoint(k, 80));
             }
 
@@ -339,16 +340,15 @@ namespace HeartRatePlusII
             // Asks on every third activation (counter values 2, 5, 8, ...), only when the best
             // average coherence is at least 60.
             bool variabile = (contatoreAttivazioni % 3 == 2);
-            // Compares only the day of the month ("dd"), so a request made on the 5th also blocks
-            // the 5th of any later month, and a request on a different day is allowed again.
-            bool dataSecondaRecensione = DependencyService.Get<IGetVariables>().GetVariable("DataRichiestaReview") == DateTime.Now.ToString("dd");
+            // Compares the whole date, so only a second request on the same day is blocked.
+            bool dataSecondaRecensione = DependencyService.Get<IGetVariables>().GetVariable("DataRichiestaReview") == DateTime.Now.ToString("yyyy-MM-dd");
             
             if (variabile && altaCoerenza >= 60 && !dataSecondaRecensione)
             { 
                 await Plugin.StoreReview.CrossStoreReview.Current.RequestReview(false);
                 // The day is saved after the request finishes, so a failure in RequestReview
                 // leaves the day unsaved.
-                DependencyService.Get<IGetVariables>().SaveVariable("DataRichiestaReview", DateTime.Now.ToString("dd"));
+                DependencyService.Get<IGetVariables>().SaveVariable("DataRichiestaReview", DateTime.Now.ToString("yyyy-MM-dd"));
             }
         }
         

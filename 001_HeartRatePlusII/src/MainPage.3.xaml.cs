@@ -88,8 +88,9 @@ namespace HeartRatePlusII
                                     }
                                 }
                                 // Without this reset, the next press would run the stop branch
-                                // instead of starting.
+                                // instead of starting; the page goes back to its stopped state.
                                 App.ActiveSession = false;
+                                await StopEsercizio();
                                 return;
                             }
                         }
@@ -211,7 +212,7 @@ namespace HeartRatePlusII
                                         {"Reason", "Normal Stop" },
                                         {"Active Sensor", TipoSensoreAttivo },
                                         {"Score", ScoreRange() },
-                                        {"Duration", ">"+ts.Minutes.ToString()+"min"}
+                                        {"Duration", ">"+((int)ts.TotalMinutes).ToString()+"min"}
 
                                     });
                 
@@ -390,7 +391,7 @@ namespace HeartRatePlusII
                                         {"Reason", "Timeout because Not Purchased" },
                                         {"Active Sensor", TipoSensoreAttivo },
                                         {"Score", ScoreRange() },
-                                        {"Duration", ">"+ts.Minutes.ToString()+"min"}
+                                        {"Duration", ">"+((int)ts.TotalMinutes).ToString()+"min"}
 
                                     });
 
@@ -451,7 +452,7 @@ namespace HeartRatePlusII
                                         {"Reason", "HeartRate Signal Lost" },
                                         {"Active Sensor", TipoSensoreAttivo },
                                         {"Score", ScoreRange() },
-                                        {"Duration", ">"+ts.Minutes.ToString()+"min"}
+                                        {"Duration", ">"+((int)ts.TotalMinutes).ToString()+"min"}
 
                                     });
 

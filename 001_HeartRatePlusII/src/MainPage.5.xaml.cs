@@ -353,8 +353,8 @@ namespace HeartRatePlusII
                     watchTimer.Stop();
                     // One loop pass covers two full breathing cycles, so the expected time is 2 *
                     // secCicoloRespiro * 1000. Whatever the animations took beyond that is taken
-                    // off the next pass to keep the overall rhythm.
-                    TsleepElaborazione = (watchTimer.ElapsedMilliseconds - (App.secCicoloRespiro * 1000 * 2));
+                    // off the next pass, half from each cycle, to keep the overall rhythm.
+                    TsleepElaborazione = (watchTimer.ElapsedMilliseconds - (App.secCicoloRespiro * 1000 * 2)) / 2;
                     watchTimer.Reset();
 
                     // Running faster than expected never lengthens the phases; only an overrun is
@@ -363,9 +363,9 @@ namespace HeartRatePlusII
                     {
                         TsleepElaborazione = 0;
                     }
-                    // Each phase gets its percentage share of one cycle, shortened by the previous
-                    // overrun. Example: Inspirazione 40, secCicoloRespiro 10, overrun 300 ms gives
-                    // 40 * (10000 - 300) / 100 = 3880 ms.
+                    // Each phase gets its percentage share of one cycle, shortened by half the
+                    // previous overrun. Example: Inspirazione 40, secCicoloRespiro 10, a pass
+                    // 600 ms over gives 40 * (10000 - 300) / 100 = 3880 ms.
                     gprInspirazione = Convert.ToInt32((((App.tipoRespoiroSelezionato.Inspirazione * ((App.secCicoloRespiro * 1000) - TsleepElaborazione)) / 100)));
                     gprPausa1 = Convert.ToInt32((((App.tipoRespoiroSelezionato.Pausa1 * ((App.secCicoloRespiro * 1000) - TsleepElaborazione)) / 100)));
                     gprEspirazione = Convert.ToInt32((((App.tipoRespoiroSelezionato.Espirazione * ((App.secCicoloRespiro * 1000) - TsleepElaborazione)) / 100)));

@@ -144,9 +144,9 @@ namespace HeartRatePlusII
                                 popUpAssenzaBattitoBluetooth.IsVisible = true ;
                                 Start.Text = "Bluetooth not connected";
                                 // The Position value tells apart the paths that stop an exercise
-                                // (5 to 10). ts.Minutes is only the minutes part (0–59), so a
-                                // 65-minute session is logged as ">5min".
-                                Analytics.TrackEvent("Stop Exercise", new Dictionary<string, string> { { "IsPurchased", IsPurchased().ToString() }, { "Position", "7" }, { "Reason", "No gatSever Initialized" }, { "Active Sensor", TipoSensoreAttivo }, { "Score", ScoreRange() }, { "Duration", ">" + ts.Minutes.ToString() + "min" } });
+                                // (5 to 10). The whole minutes are logged, so a 65-minute session
+                                // is logged as ">65min".
+                                Analytics.TrackEvent("Stop Exercise", new Dictionary<string, string> { { "IsPurchased", IsPurchased().ToString() }, { "Position", "7" }, { "Reason", "No gatSever Initialized" }, { "Active Sensor", TipoSensoreAttivo }, { "Score", ScoreRange() }, { "Duration", ">" + ((int)ts.TotalMinutes).ToString() + "min" } });
                             }
                         }
 
@@ -180,8 +180,9 @@ namespace HeartRatePlusII
                                                 // value[i - 1] is the low byte and value[i] the high
                                                 // byte, so 0x20, 0x03 give 800/1024 s = 781 ms. The
                                                 // loop runs only while i < value.Count(), so a
-                                                // trailing unpaired byte is dropped.
-                                                for (int i = 3; i < value.Count(); i += 2)                   // Estraggo tutti i valori RR nella lista RR temporanea
+                                                // trailing unpaired byte is dropped. A 16-bit heart
+                                                // rate (bit 0) moves the pairs one byte on.
+                                                for (int i = 3 + flagFormatoValore; i < value.Count(); i += 2)                   // Estraggo tutti i valori RR nella lista RR temporanea
                                                 {
                                                     int t = value[i];
                                                     t <<= 8;
@@ -195,10 +196,11 @@ namespace HeartRatePlusII
                                             int flagEnergyExpendedpresento = GetBit(value[0], 4);         // Estrazione presenza energy expended (bit 4)
                                             if (flagEnergyExpendedpresento != 0)                          // Se c'è il campo energy expended
                                             {
-                                                // Pairs start one byte later than in the other
-                                                // branch: with bit 3 set, the first pair is bytes 3
-                                                // and 4; with bit 3 clear, it is bytes 2 and 3.
-                                                for (int i = 4; i < value.Count(); i += 2)                   // Estraggo tutti i valori RR nella lista RR temporanea
+                                                // Pairs start two bytes later than in the other
+                                                // branch, after the energy expended: with bit 3
+                                                // set, the first pair is bytes 4 and 5; with bit 3
+                                                // clear, it is bytes 2 and 3.
+                                                for (int i = 5 + flagFormatoValore; i < value.Count(); i += 2)                   // Estraggo tutti i valori RR nella lista RR temporanea
                                                 {
                                                     int t = value[i];
                                                     t <<= 8;
@@ -221,7 +223,7 @@ namespace HeartRatePlusII
                                 if (App.gattServer != null) await App.gattServer.Disconnect();
                                 popUpAssenzaBattitoBluetooth.IsVisible = true;
                                 Start.Text = "Bluetooth not connected";
-                                Analytics.TrackEvent("Stop Exercise", new Dictionary<string, string> { { "IsPurchased", IsPurchased().ToString() }, { "Position", "5" }, { "Reason", "Bluetooth not connected" }, { "Active Sensor", TipoSensoreAttivo }, { "Score", ScoreRange() }, { "Duration", ">" + ts.Minutes.ToString() + "min" } });
+                                Analytics.TrackEvent("Stop Exercise", new Dictionary<string, string> { { "IsPurchased", IsPurchased().ToString() }, { "Position", "5" }, { "Reason", "Bluetooth not connected" }, { "Active Sensor", TipoSensoreAttivo }, { "Score", ScoreRange() }, { "Duration", ">" + ((int)ts.TotalMinutes).ToString() + "min" } });
                             }
                         }
 
@@ -237,7 +239,7 @@ namespace HeartRatePlusII
                         if (App.PlayAndFadeOut_cts != null) await Device.InvokeOnMainThreadAsync(() => App.PlayAndFadeOut_cts.Cancel());
                         await Device.InvokeOnMainThreadAsync(() => imgHeart.Source = "Heart3.png");
                         Start.Text = "Bluetooth not connected";
-                        Analytics.TrackEvent("Stop Exercise", new Dictionary<string, string> { { "IsPurchased", IsPurchased().ToString() }, { "Position", "9" }, { "Reason", "No gatServer Inizialized" }, { "Active Sensor", TipoSensoreAttivo }, { "Score", ScoreRange() }, { "Duration", ">" + ts.Minutes.ToString() + "min" } });
+                        Analytics.TrackEvent("Stop Exercise", new Dictionary<string, string> { { "IsPurchased", IsPurchased().ToString() }, { "Position", "9" }, { "Reason", "No gatServer Inizialized" }, { "Active Sensor", TipoSensoreAttivo }, { "Score", ScoreRange() }, { "Duration", ">" + ((int)ts.TotalMinutes).ToString() + "min" } });
                         // DisplayAlert returns true only for the first button, and only then are
                         // the app settings opened so Bluetooth can be switched on.
                         if (await DisplayAlert(AppResource.String76, AppResource.String77, AppResource.String81, AppResource.String82))
@@ -254,7 +256,7 @@ namespace HeartRatePlusII
                     if (App.PlayAndFadeOut_cts != null) await Device.InvokeOnMainThreadAsync(() => App.PlayAndFadeOut_cts.Cancel());
                     await Device.InvokeOnMainThreadAsync(() => imgHeart.Source = "Heart3.png");
                     Start.Text = "Bluetooth not connected";
-                    Analytics.TrackEvent("Stop Exercise", new Dictionary<string, string> { { "IsPurchased", IsPurchased().ToString() }, { "Position", "10" }, { "Reason", "No GatServer Inizialized" }, { "Active Sensor", TipoSensoreAttivo }, { "Score", ScoreRange() }, { "Duration", ">" + ts.Minutes.ToString() + "min" } });
+                    Analytics.TrackEvent("Stop Exercise", new Dictionary<string, string> { { "IsPurchased", IsPurchased().ToString() }, { "Position", "10" }, { "Reason", "No GatServer Inizialized" }, { "Active Sensor", TipoSensoreAttivo }, { "Score", ScoreRange() }, { "Duration", ">" + ((int)ts.TotalMinutes).ToString() + "min" } });
                     await DisplayAlert(AppResource.String76, AppResource.String103, "OK");
                 }
 
@@ -268,7 +270,7 @@ namespace HeartRatePlusII
                 await Device.InvokeOnMainThreadAsync(() => imgHeart.Source = "Heart3.png");
                 popUpAssenzaBattitoBluetooth.IsVisible = true;
                 Start.Text = "Bluetooth not connected";
-                Analytics.TrackEvent("Stop Exercise", new Dictionary<string, string> { { "IsPurchased", IsPurchased().ToString() }, { "Position", "8" }, { "Reason", "No gatServer Inizialized" }, { "Active Sensor", TipoSensoreAttivo }, { "Score", ScoreRange() }, { "Duration", ">" + ts.Minutes.ToString() + "min" } });
+                Analytics.TrackEvent("Stop Exercise", new Dictionary<string, string> { { "IsPurchased", IsPurchased().ToString() }, { "Position", "8" }, { "Reason", "No gatServer Inizialized" }, { "Active Sensor", TipoSensoreAttivo }, { "Score", ScoreRange() }, { "Duration", ">" + ((int)ts.TotalMinutes).ToString() + "min" } });
                 Crashes.TrackError(ex, new Dictionary<string, string> { { "Message", ex.Message }, { "Where", "MainPage Inizializzazione gattServer NON Effettuata " } });
             }
         }
@@ -368,7 +370,7 @@ namespace HeartRatePlusII
                 // A null stream leaves the current image source unchanged.
                 if (value != null)
                 {
-                    CoherenceBackgroundImageCustom.Source = ImageSource.FromStream(() => value);
+                    CoherenceBackgroundImageCustom.Source = ImageSource.FromStream(() => App.ReadCustomImage());
                 }
             }
             catch (Exception ex)
@@ -441,7 +443,7 @@ namespace HeartRatePlusII
                 // Disconnect is not awaited here because OnDisappearing is synchronous.
                 if (App.gattServer != null) App.gattServer.Disconnect();
 
-                Analytics.TrackEvent("Stop Exercise", new Dictionary<string, string> { { "IsPurchased", IsPurchased().ToString() }, { "Position", "6" }, { "Reason", "Change tab" }, { "Active Sensor", TipoSensoreAttivo }, { "Score", ScoreRange() }, { "Duration", ">" + ts.Minutes.ToString() + "min" } });
+                Analytics.TrackEvent("Stop Exercise", new Dictionary<string, string> { { "IsPurchased", IsPurchased().ToString() }, { "Position", "6" }, { "Reason", "Change tab" }, { "Active Sensor", TipoSensoreAttivo }, { "Score", ScoreRange() }, { "Duration", ">" + ((int)ts.TotalMinutes).ToString() + "min" } });
             }
 
         }

@@ -202,7 +202,7 @@ namespace HeartRatePlusII
 		}
 
 		/// <summary>
-		/// Stores the four current percentages. It is called after every completed drag.
+		/// Stores the four current percentages. It is called after every drag, completed or cancelled.
 		/// </summary>
 		private void SaveCiclo()
 		{
@@ -244,14 +244,14 @@ namespace HeartRatePlusII
 					return;
 				}
 				case GestureStatus.Completed:
+				case GestureStatus.Canceled:
 					// TotalX is measured from where the drag began. For that reason the start
-					// position and the touch area are moved only once the gesture completes.
+					// position and the touch area are moved only once the gesture ends.
 					contentView1.TranslationX = segnaLibro1.TranslationX;
 					xStart1 = segnaLibro1.TranslationX;
 					SaveCiclo();
 					return;
 				case GestureStatus.Started:
-				case GestureStatus.Canceled:
 					return;
 				// Any gesture status other than these four throws.
 				default:
@@ -289,12 +289,12 @@ namespace HeartRatePlusII
 					return;
 				}
 				case GestureStatus.Completed:
+				case GestureStatus.Canceled:
 					contentView2.TranslationX = segnaLibro2.TranslationX;
 					xStart2 = segnaLibro2.TranslationX;
 					SaveCiclo();
 					return;
 				case GestureStatus.Started:
-				case GestureStatus.Canceled:
 					return;
 				default:
 					throw new ArgumentOutOfRangeException();
@@ -329,12 +329,12 @@ namespace HeartRatePlusII
 					return;
 				}
 				case GestureStatus.Completed:
+				case GestureStatus.Canceled:
 					contentView3.TranslationX = segnaLibro3.TranslationX;
 					xStart3 = segnaLibro3.TranslationX;
 					SaveCiclo();
 					return;
 				case GestureStatus.Started:
-				case GestureStatus.Canceled:
 					return;
 				default:
 					throw new ArgumentOutOfRangeException();

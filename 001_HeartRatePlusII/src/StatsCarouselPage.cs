@@ -33,7 +33,8 @@ namespace HeartRatePlusII
 
                 //2019-12-06 16-46-03
                 //YYYY-MM DD HH-mm-ss
-                string[] splitStr = _fileName.Split('-');
+                // The date and the time may be split by a space as well as by a hyphen.
+                string[] splitStr = _fileName.Split('-', ' ');
                 Name = splitStr[0] + "/" + splitStr[1] + "/" + splitStr[2] + " " + splitStr[3] + ":" + splitStr[4] + ":" + splitStr[5];
             }
             else if (!_fileName.Contains(".") & !_fileName.Contains(" "))

@@ -59,8 +59,7 @@ namespace HeartRatePlusII
                 // Example: values 30, 10, 50, 10 give "30% - 10% - 50% - 10%".
                 PersonalizzatoPeriod.Text = inspirazione + "% - " + pausa1 + "% - " + espirazione + "% - " + pausa2 + "%";
 
-				// The arrow icon is only ever made visible, never hidden again, even when another
-				// row is picked.
+				// The arrow icon shows beside the custom row while it is selected.
 				PersonalizzatoIconSelected.IsVisible = true;
                 
             }
@@ -145,6 +144,7 @@ namespace HeartRatePlusII
 				// is not awaited, so the values read here are the ones saved before this edit;
 				// OnAppearing refreshes the label text when the page returns.
 				Navigation.PushAsync(new RespiroPersonalizzato());
+				PersonalizzatoIconSelected.IsVisible = true;
 
 				// salvo i valori del ciclo selezionato
 				int[] valori = DependencyService.Get<IGetVariables>().GetCicloRespiroPersonalizzato();
@@ -187,6 +187,7 @@ namespace HeartRatePlusII
 			BloccoBilanciato.StyleClass = nonEvidenziato;
 			BloccoDr.StyleClass = nonEvidenziato;
 			BloccoPersonalizzato.StyleClass = nonEvidenziato;
+			PersonalizzatoIconSelected.IsVisible = false;
 		}
 
 		private void DrawPage()

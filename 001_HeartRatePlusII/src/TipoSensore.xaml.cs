@@ -448,13 +448,17 @@ namespace HeartRatePlusII
                                         int num = value.Count();
                                         // Bit 0 of the flags byte picks the BPM format. When it is
                                         // 0 the value is one byte at index 1, for example flags
-                                        // 0x10 and byte 72 give 72 BPM. When it is 1 this code
-                                        // does not read the value, and bpm stays 0.
+                                        // 0x10 and byte 72 give 72 BPM. When it is 1 the value is
+                                        // two bytes, low byte first, at index 1 and 2.
                                         int start_bit = GetBit(value[0], 0);
                                         int bpm = 0;
                                         if (start_bit == 0)
                                         {
                                             bpm = value[1];
+                                        }
+                                        else
+                                        {
+                                            bpm = value[1] | (value[2] << 8);
                                         }
                                         // Bit 4 of the flags byte says that RR intervals are
                                         // present. The timer reads it to tell whether the sensor
@@ -640,8 +644,10 @@ namespace HeartRatePlusII
                         // ScanForBroadcasts below. Any Cancel on App.BLE_cts ends it sooner.
                         App.BLE_cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
                         // Cleared before the state check, so the list starts empty even when
-                        // Bluetooth turns out to be off.
+                        // Bluetooth turns out to be off, and each scan looks for the stored
+                        // device anew.
                         App.BLEDevices.Clear();
+                        ExistingConnected = false;
                         if (App.ble.CurrentState.Value == EnabledDisabledState.Enabled)
                         {
                             var ScanFilter = new ScanFilter();

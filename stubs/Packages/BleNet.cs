@@ -177,23 +177,32 @@ namespace StandIns
             }
 
             // One Heart Rate Measurement per RR line of the file, each sent when its interval has passed.
+            // A line may give the measurement's flags after the RR, in hex (default 10): bit 0 a
+            // 16-bit heart rate, bit 3 the energy expended (the beats so far, as kJ), bit 4 the RR.
             private void Send(string file, Action<byte[]> onValue, CancellationToken stop)
             {
                 var clock = Stopwatch.StartNew();
                 long due = 0;
+                int beats = 0;
                 string[] lines;
                 try { lines = File.ReadAllLines(file); }
                 catch (Exception) { return; } // no readable file: the strap sends nothing
                 foreach (var line in lines)
                 {
-                    if (!double.TryParse(line.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double rr) || rr <= 0) continue;
+                    string[] fields = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+                    if (fields.Length == 0 || !double.TryParse(fields[0], NumberStyles.Float, CultureInfo.InvariantCulture, out double rr) || rr <= 0) continue;
+                    byte flags = fields.Length > 1 ? Convert.ToByte(fields[1], 16) : (byte)0x10;
+                    beats++;
                     due += (long)Math.Round(rr);
                     long wait = due - clock.ElapsedMilliseconds;
                     if (stop.WaitHandle.WaitOne(TimeSpan.FromMilliseconds(Math.Max(0, wait))) || stop.IsCancellationRequested) return;
                     int rr1024 = Math.Min(ushort.MaxValue, (int)Math.Round(rr * 1024 / 1000));
-                    var value = new byte[] { 0x10, (byte)Math.Max(1, Math.Min(255, Math.Round(60000 / rr))), (byte)(rr1024 & 0xFF), (byte)(rr1024 >> 8) };
-                    lastMeasurement = value;
-                    onValue((byte[])value.Clone());
+                    var value = new List<byte> { flags, (byte)Math.Max(1, Math.Min(255, Math.Round(60000 / rr))) };
+                    if ((flags & 0x01) != 0) value.Add(0);
+                    if ((flags & 0x08) != 0) value.AddRange(new[] { (byte)(beats & 0xFF), (byte)(beats >> 8) });
+                    if ((flags & 0x10) != 0) value.AddRange(new[] { (byte)(rr1024 & 0xFF), (byte)(rr1024 >> 8) });
+                    lastMeasurement = value.ToArray();
+                    onValue(value.ToArray());
                 }
             }
         }

@@ -168,7 +168,9 @@ namespace HeartRatePlusII.Tests
                 string shown = Phone.After(output, "tap 2019/09/25 07:30:43");
                 Assert.Contains(" :  87%  / 73%", shown);
                 Assert.Contains("plot: LineSeries 3 pts, LineSeries 3 pts, LineSeries 3 pts", shown);
-                Assert.Equal(new[] { "0.5,812,74,41%", "2.5,900,74,41%", "3.5,755,74,41%" }, File.ReadAllLines(Path.Combine(phone.Data, "cache", "HeartRatePlusPRO.csv")).Skip(8));
+                var csv = File.ReadAllLines(Path.Combine(phone.Data, "cache", "HeartRatePlusPRO.csv"));
+                Assert.Equal(new[] { "COHERENCE-AVERAGE,87%", "COHERENCE-MAXIMUM,73%" }, csv.Skip(5).Take(2));
+                Assert.Equal(new[] { "0.5,812,74,41%", "2.5,900,74,41%", "3.5,755,74,41%" }, csv.Skip(8));
             }
         }
 
@@ -178,7 +180,8 @@ namespace HeartRatePlusII.Tests
             using (var phone = new Phone())
             {
                 Session(phone, "2024-03-05-10-20-30", "2024/03/05-10:20:30", Beats(4), "DURATION\t0", "BREATH-T1\tx", "SCORE-AVERAGE\t12", "SCORE-MAX\tn/a");
-                Session(phone, "2024-03-06-11-00-00", "2024/03/06-11:00:00-GMT+01:00", Beats(4), "DURATION\tabc");
+                // The fifth frame's RR is unreadable: the page keeps the four before it.
+                Session(phone, "2024-03-06-11-00-00", "2024/03/06-11:00:00-GMT+01:00", Beats(4).Concat(new[] { "F\t4.2\tabc\t75\t20" }).ToArray(), "DURATION\tabc");
                 File.WriteAllLines(Path.Combine(phone.Files, "2024-03-07-12-00-00.hrp"), new[] { "H\tFILEFORMAT", "H\tSCORE-AVERAGE\t44" });
 
                 string output = phone.Run(Open + "; tap 2024/03/05 10:20:30; swipe right " + AppResource.String44);
@@ -189,7 +192,9 @@ namespace HeartRatePlusII.Tests
                 Assert.Contains(AppResource.String45 + " :  ERR", shown);
                 Assert.Contains("ERR  " + AppResource.String93, shown);
                 Assert.Contains(" :  ERR  / ERR", shown);
-                Assert.Contains(AppResource.String45 + " :  ERR", Phone.After(output, "swipe right " + AppResource.String44));
+                string swiped = Phone.After(output, "swipe right " + AppResource.String44);
+                Assert.Contains(AppResource.String45 + " :  ERR", swiped);
+                Assert.Contains("plot: LineSeries 4 pts, LineSeries 4 pts, LineSeries 4 pts", swiped);
             }
         }
 
@@ -201,16 +206,17 @@ namespace HeartRatePlusII.Tests
                 Session(phone, "2019-09-25-07-30-43_LF_L_HF_VHF_2", "2019/09/25-07:30:43-GMT+02:00", Beats(4), "SCORE-AVERAGE\t61");
                 Session(phone, "my session", "2020/01/01-10:00:00-GMT+01:00", Beats(6));
                 Session(phone, "2024-03-05-10-20-30", "2024/03/05-10:20:30-GMT+01:00", Beats(8));
+                Session(phone, "2019-12-06 16-46-03_IB_Hearty_2", "2019/12/06-16:46:03-GMT+01:00", Beats(4), "SCORE-AVERAGE\t48");
 
                 string output = phone.Run(Open + "; tap 2019/09/25 07:30:43; back; tap my session");
 
-                Assert.Equal("my session 55% | 2024/03/05 10:20:30 55% | 2019/09/25 07:30:43 61%", Rows(Phone.After(output, "tab 1")));
+                Assert.Equal("my session 55% | 2024/03/05 10:20:30 55% | 2019/12/06 16:46:03 48% | 2019/09/25 07:30:43 61%", Rows(Phone.After(output, "tab 1")));
                 string underscore = Phone.After(output, "tap 2019/09/25 07:30:43");
-                Assert.Contains(Title + " (3/3)", underscore);
+                Assert.Contains(Title + " (4/4)", underscore);
                 Assert.Contains("2019/09/25 - 07:30:43", underscore);
                 Assert.Contains(" :  61%  / 73%", underscore);
                 string named = Phone.After(output, "tap my session");
-                Assert.Contains(Title + " (1/3)", named);
+                Assert.Contains(Title + " (1/4)", named);
                 Assert.Contains("2020/01/01 - 10:00:00", named);
                 Assert.Contains("plot: LineSeries 6 pts, LineSeries 6 pts, LineSeries 6 pts", named);
             }

@@ -22,7 +22,7 @@ namespace HeartRatePlusII.Tests
                 string camera = phone.Write("pulse.txt", Phone.Camera(Phone.Paced(72, 110)));
                 string commands = string.Join("\n", "answer Allow", "tap " + AppResource.String124, "tap " + AppResource.String100, "tap " + AppResource.String100,
                     "tab 2", "tap " + AppResource.String69, "wait 1", "back", "tab 0",
-                    "tap " + AppResource.String18, "answer Allow", "wait 1.5", "tap " + AppResource.String11, "wait 100", "tap BPM:", "quit");
+                    "tap " + AppResource.String18, "answer Allow", "wait 1.5", "tap " + AppResource.String18, "wait 100", "tap BPM:", "quit");
                 var output = new StringWriter();
                 var console = Console.Out;
                 try

@@ -53,12 +53,15 @@ namespace HeartRatePlusII.Tests
                 phone.Prefs("suonaBattito", "True");
 
                 string output = phone.Run(Phone.FirstStart + "; " + StartTap + "; answer Deny; answer " + AppResource.String81
-                    + "; wait 1; tap " + AppResource.String11 + "; answer Allow; wait 1; tap " + AppResource.String11
+                    + "; wait 1; " + StartTap + "; answer Allow; wait 1; " + StartTap
                     + "; wait 22; swipe left plot:#2; swipe left plot:#2; tap BPM:"
                     + "; wait 1; " + StartTap + "; wait 3; tap " + AppResource.String11, "--camera", camera);
 
                 Assert.Contains("alert: " + AppResource.String76 + " | " + AppResource.String113, Phone.After(output, "answer Deny"));
-                Assert.Contains("intent: android.settings.APPLICATION_DETAILS_SETTINGS", Phone.After(output, "answer " + AppResource.String81));
+                string refused = Phone.After(output, "answer " + AppResource.String81);
+                Assert.Contains("intent: android.settings.APPLICATION_DETAILS_SETTINGS", refused);
+                Assert.Contains("\n" + AppResource.String18 + "...  (Heart1.png)", refused);
+                Assert.DoesNotContain("screen kept on", refused);
                 string measuring = Phone.After(output, "wait 22");
                 Assert.Contains("torch on", measuring);
                 Assert.InRange(int.Parse(Regex.Match(measuring, "BPM: (\\d+)").Groups[1].Value), 62, 82);
@@ -151,7 +154,7 @@ namespace HeartRatePlusII.Tests
                 Assert.Contains("store review: requested", tabs[0]);
                 Assert.Single(Regex.Matches(output, "store review: requested"));
                 Assert.Equal("5", phone.Pref("ContatoreAttivazioni"));
-                Assert.Equal(DateTime.Now.ToString("dd"), phone.Pref("DataRichiestaReview"));
+                Assert.Equal(DateTime.Now.ToString("yyyy-MM-dd"), phone.Pref("DataRichiestaReview"));
             }
         }
 

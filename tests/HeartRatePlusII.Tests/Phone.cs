@@ -24,8 +24,8 @@ namespace HeartRatePlusII.Tests
         public static readonly string AcceptPrivacy = "answer Allow; " + PrivacyPage;
         /// <summary>First start: accept the privacy policy, then close the intro pop-up of the main tab.</summary>
         public static readonly string FirstStart = AcceptPrivacy + "; tap " + AppResource.String100;
-        /// <summary>The first tap on Start asks the camera permission and does not start; the next one (the label reads Stop) does.</summary>
-        public static readonly string StartSession = "tap " + AppResource.String18 + "...; answer Allow; wait 1; tap " + AppResource.String11;
+        /// <summary>The first tap on Start asks the camera permission and does not start; the next one does.</summary>
+        public static readonly string StartSession = "tap " + AppResource.String18 + "...; answer Allow; wait 1; tap " + AppResource.String18 + "...";
 
         public Phone()
         {

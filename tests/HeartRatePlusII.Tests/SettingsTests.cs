@@ -170,7 +170,7 @@ namespace HeartRatePlusII.Tests
             {
                 string privacy = "tab 2; tap " + R.String120 + "; tap " + R.String122 + "; ";
                 phone.Run("answer Allow; tap " + R.String122 + "; " + Phone.PrivacyPage + "; tap " + R.String100 + "; tap " + R.String18 + "; answer Allow; wait 1; " + privacy + "tap " + R.String123
-                    + "; tab 0; tap " + R.String11 + "; wait 1; tap " + R.String11);
+                    + "; tab 0; tap " + R.String18 + "; wait 1; tap " + R.String11);
                 string events = File.ReadAllText(Path.Combine(phone.Data, "appcenter.log"));
                 Assert.Equal("False", phone.Secure("AnalyticsPermission"));
                 Assert.Equal("True", phone.Secure("CrashPermission"));

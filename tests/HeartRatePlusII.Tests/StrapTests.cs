@@ -19,7 +19,8 @@ namespace HeartRatePlusII.Tests
         {
             using (var phone = new Phone())
             {
-                string strap = phone.Write("strap.txt", Enumerable.Repeat("600", 40));
+                // Each measurement with a 16-bit heart rate and the energy expended.
+                string strap = phone.Write("strap.txt", Enumerable.Repeat("600 19", 40));
                 string screen = phone.Run(Phone.FirstStart + "; tab 2; tap " + AppResource.String23 +
                     "; tap " + AppResource.String81 + "; tap " + AppResource.String82 + "; tap " + AppResource.String60 +
                     "; tap Bluetooth; answer Deny; answer OK; tap Bluetooth; tap Bluetooth#2; answer Allow; wait 13", "--ble", strap);
@@ -48,7 +49,8 @@ namespace HeartRatePlusII.Tests
                     t += r / 1000.0;
                     return r;
                 }).ToArray();
-                string strap = phone.Write("strap.txt", rr.Select(r => r.ToString()));
+                // Of every three beats, the second comes with a 16-bit heart rate, the third with the energy expended.
+                string strap = phone.Write("strap.txt", rr.Select((r, i) => r + (i % 3 == 1 ? " 11" : i % 3 == 2 ? " 18" : "")));
 
                 string screen = phone.Run(Phone.AcceptPrivacy + "; tap " + AppResource.String18 + "...; wait 25; tap BPM:", "--ble", strap);
 
