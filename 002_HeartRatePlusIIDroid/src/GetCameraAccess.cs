@@ -49,8 +49,9 @@ namespace HeartRatePlusII.Droid
 		public CameraDevice cameraDevice;
 
 		/// <summary>
-		/// One permit. It is released by PreviewCaptureStateCallback.OnConfigured, or by
-		/// cameraStateCallback on disconnect or error.
+		/// One permit. It is released by PreviewCaptureStateCallback.OnConfigured or
+		/// OnConfigureFailed, by cameraStateCallback on disconnect or error, or where opening or
+		/// the session request fails.
 		/// </summary>
 		public Semaphore cameraOpenCloseLock = new Semaphore(1);
 
@@ -111,6 +112,8 @@ namespace HeartRatePlusII.Droid
 			}
 			catch (CameraAccessException e)
 	        {
+		        // Only the repeating request throws this, after the permit was taken.
+		        cameraOpenCloseLock.Release();
 		        e.PrintStackTrace();
 	        }
 
@@ -119,16 +122,16 @@ namespace HeartRatePlusII.Droid
 
 		/// <summary>
 		/// Rebuilds the repeating request with the torch on or off. It needs previewSession and
-		/// previewBuilder to be set. Java exceptions are swallowed.
+		/// previewBuilder to be set. Exceptions are swallowed, and the permit is given back on every
+		/// path, so CloseCamera can go on to close the device.
 		/// </summary>
 		private void Flash(bool OnOff)
 		{
             try
             {
+                cameraOpenCloseLock.Acquire();
                 if ((Java.Lang.Boolean.True).Equals(characteristics.Get(CameraCharacteristics.FlashInfoAvailable)))  //check if flash avaialable in device
                 {
-                    cameraOpenCloseLock.Acquire();
-
                     if (OnOff)
 					{
 						previewBuilder.Set(CaptureRequest.FlashMode, (int)FlashMode.Torch);
@@ -139,11 +142,14 @@ namespace HeartRatePlusII.Droid
 						
 				}
                 previewSession.SetRepeatingRequest(previewBuilder.Build(), cameraCaptureListener, backgroundHandler);
-                cameraOpenCloseLock.Release();
 			}
-			catch(Java.Lang.Exception e)
+			catch(System.Exception e)
             {
 
+            }
+            finally
+            {
+                cameraOpenCloseLock.Release();
             }
         }
 
@@ -243,11 +249,13 @@ namespace HeartRatePlusII.Droid
             }
             catch (CameraAccessException e)
             {
+                // The open sequence ends here, so the permit is given back.
+                cameraOpenCloseLock.Release();
                 Toast.MakeText(Activity, "Cannot access the camera.", ToastLength.Short).Show();
             }
             catch (NullPointerException e)
             {
-
+                cameraOpenCloseLock.Release();
             }
             catch (InterruptedException e)
             {
@@ -318,10 +326,13 @@ namespace HeartRatePlusII.Droid
             }
         	catch (CameraAccessException e)
     		{
+    		    // OnConfigured will not run, so the open permit is given back here.
+    		    cameraOpenCloseLock.Release();
     		    e.PrintStackTrace();
     		}
             catch (Java.IO.IOException e)
             {
+                cameraOpenCloseLock.Release();
                 e.PrintStackTrace();
             }
     }

@@ -70,7 +70,7 @@ namespace HeartRatePlusII.Droid
         double FrameLuminanzaMedia(byte[] BytesY)
         {
             y = 0;
-            for (j = 0; j < BytesY.Length - 1; j++)
+            for (j = 0; j < BytesY.Length; j++)
             {
                 // An int sum holds about 2^31 / 255 ≈ 8.4 million bytes of 255 before it
                 // overflows.

@@ -22,6 +22,9 @@ namespace HeartRatePlusII.Droid
         {
             base.OnElementChanged(e);
             var element = e.NewElement;
+            // A renderer being detached gets no new element.
+            if (element == null)
+                return;
             var gradient = new GradientDrawable();
             gradient.SetColor(element.BackgroundColor.ToAndroid());
             gradient.SetStroke(2, element.BorderColor.ToAndroid());

@@ -38,6 +38,7 @@ namespace HeartRatePlusII.Droid
 
 		public override void OnConfigureFailed(CameraCaptureSession session)
 		{
+			cameraAccess.cameraOpenCloseLock.Release();
 			if (cameraAccess.Activity != null)
 				Toast.MakeText(cameraAccess.Activity, "Failed", ToastLength.Short).Show();
 		}
