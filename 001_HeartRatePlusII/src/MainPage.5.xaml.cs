@@ -89,7 +89,8 @@ namespace HeartRatePlusII
                 norm = CreateNormalDistributionSeries(valoreCoerenzaIstantanea);
                 modelCoherence.Series.Add(norm);
 
-                // The model is built off the UI thread and only assigned on the main thread.
+                // The callers run on the main thread (the session timer), which takes the model on
+                // its next pass.
                 Device.BeginInvokeOnMainThread(() =>
                 {
                     PlotCoherence.Model = modelCoherence;
