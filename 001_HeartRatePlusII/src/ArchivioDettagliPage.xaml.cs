@@ -692,8 +692,9 @@ namespace HeartRatePlusII
                         sw.WriteLine("BREATH-STRUCTURE," + fileHRP.BreathT1 + "% - " + fileHRP.BreathT2 + "% - " + fileHRP.BreathT3 + "% - " + fileHRP.BreathT4 + "%");
                         // Format "1" stores the scores as fractions; they are written as the
                         // percentages the page shows, such as 0.873 as 87%.
-                        sw.WriteLine("COHERENCE-AVERAGE," + (fileHRP.FileFormat == "1" ? Math.Floor(double.Parse(fileHRP.ScoreAverage, System.Globalization.CultureInfo.InvariantCulture) * 100).ToString() : fileHRP.ScoreAverage) + "%");
-                        sw.WriteLine("COHERENCE-MAXIMUM," + (fileHRP.FileFormat == "1" ? Math.Floor(double.Parse(fileHRP.ScoreMax, System.Globalization.CultureInfo.InvariantCulture) * 100).ToString() : fileHRP.ScoreMax) + "%");
+                        string Percentuale(string score) => fileHRP.FileFormat == "1" ? Math.Floor(double.Parse(score, System.Globalization.CultureInfo.InvariantCulture) * 100).ToString() : score;
+                        sw.WriteLine("COHERENCE-AVERAGE," + Percentuale(fileHRP.ScoreAverage) + "%");
+                        sw.WriteLine("COHERENCE-MAXIMUM," + Percentuale(fileHRP.ScoreMax) + "%");
                         sw.WriteLine("TIMESTAMP,RR (ms), BPM (beats/min), COHERENCE%");
 
                         for (int j = 0; j < fileHRP.BPM.Count; j++)
