@@ -6,9 +6,11 @@ using Xamarin.Forms.PlatformConfiguration;
 using Plugin.LocalNotification;
 using HeartRatePlusII.Resources;
 using Microsoft.AppCenter.Analytics;
+using Microsoft.AppCenter.Crashes;
 
 namespace HeartRatePlusII
 {
+	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class Impostazioni : ContentPage
 	{
         private String combinazioneColori;
