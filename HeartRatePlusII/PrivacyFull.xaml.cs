@@ -33,7 +33,7 @@ namespace HeartRatePlusII
                     // The value written here is a marker that the policy was accepted; the choices
                     // above are saved before it, so a failure part-way leaves no acceptance
                     // recorded.
-                    await SecureStorage.SetAsync("PrivacyRead", "1.0");
+                    await SecureStorage.SetAsync("PrivacyRead", App.PrivacyVersion);
                     // Analytics collection follows the opt-in checkbox; crash consent is only
                     // stored, not applied here.
                     await Analytics.SetEnabledAsync(AnalyticsPermission.IsChecked);
