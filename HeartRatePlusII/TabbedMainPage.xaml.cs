@@ -59,8 +59,7 @@ namespace HeartRatePlusII
                 {
                     // The message name is the tab index as text, so the tabs send "0" to "3", and
                     // subscribers must listen for that exact string.
-                    string var = Children.IndexOf(CurrentPage).ToString();
-                    MessagingCenter.Send<TabbedMainPage>(this, var);
+                    MessagingCenter.Send<TabbedMainPage>(this, Children.IndexOf(CurrentPage).ToString());
                 };
             }
             catch (Exception){

@@ -28,8 +28,7 @@ namespace HeartRatePlusII
             ResourceManager resourceManager = new ResourceManager(ResourceId, typeof(TranslateExtension).GetTypeInfo().Assembly);
             // A key missing for the current culture falls back through parent cultures to the
             // neutral resources; if absent everywhere the result is null.
-            var translation = resourceManager.GetString(Text, CultureInfo.CurrentCulture);
-            return translation;
+            return resourceManager.GetString(Text, CultureInfo.CurrentCulture);
         }
     }
 }
