@@ -27,8 +27,7 @@ namespace HeartRatePlusII
         {
             try
             {
-                AbsoluteLayout absoluteAssoluto = new AbsoluteLayout { Margin = new Thickness(0, 0, 0, 0) };
-                AbsoluteLayout absoluto = absoluteAssoluto;
+                AbsoluteLayout absoluto = new AbsoluteLayout { Margin = new Thickness(0, 0, 0, 0) };
                 absoluto.Padding = App.layoutPagina();
 
                 if(Device.RuntimePlatform == "Android")
