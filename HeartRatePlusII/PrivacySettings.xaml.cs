@@ -53,12 +53,12 @@ namespace HeartRatePlusII
                     AbsoluteLayout.SetLayoutBounds(line, new Rectangle(0, -layoutAbs.Padding.Top, 1, 1));
                 }
                 labelFrame.Text = " " + HeartRatePlusII.Resources.AppResource.String120 + " ";
-                double v = 0;
+                double titleShift = 0;
                 if (Device.RuntimePlatform == "Android")
-                { v = -4; }
+                { titleShift = -4; }
                 // Negative Y lifts the title so it straddles the frame's top border; Android gets
                 // 4 extra units up.
-                AbsoluteLayout.SetLayoutBounds(labelFrame, new Rectangle(10, -labelFrame.FontSize / 2 + v, labelFrame.Width, labelFrame.Height));
+                AbsoluteLayout.SetLayoutBounds(labelFrame, new Rectangle(10, -labelFrame.FontSize / 2 + titleShift, labelFrame.Width, labelFrame.Height));
 
                 htmlSource.Html = HeartRatePlusII.Resources.AppResource.String126.Replace("linkPrivacy", HeartRatePlusII.Resources.AppResource.String125);
                 WebViewer.Source = htmlSource;
