@@ -717,15 +717,13 @@ namespace HeartRatePlusII
         {
             try
             {
-                string filename = customPictureFileName;
-                string fullpath = Path.Combine(FileSystem.AppDataDirectory, filename);
+                string fullpath = Path.Combine(FileSystem.AppDataDirectory, customPictureFileName);
                 if (File.Exists(fullpath))
                 {
                     using (FileStream fileTR = new FileStream(fullpath, FileMode.Open, FileAccess.Read))
                     {
                         byte[] buffer = new byte[fileTR.Length];
-                        long length = fileTR.Length;
-                        fileTR.Read(buffer, 0, (int)length);
+                        fileTR.Read(buffer, 0, (int)fileTR.Length);
                         fileTR.Close();
                         fileTR.Dispose();
                         return new MemoryStream(buffer);
@@ -754,9 +752,7 @@ namespace HeartRatePlusII
         {
             try
             {
-                string filename = customPictureFileName;
-                string fullpath = Path.Combine(FileSystem.AppDataDirectory, filename);
-                return File.Exists(fullpath);
+                return File.Exists(Path.Combine(FileSystem.AppDataDirectory, customPictureFileName));
             }
             catch (Exception ee)
             {
