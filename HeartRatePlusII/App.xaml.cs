@@ -932,18 +932,17 @@ namespace HeartRatePlusII
                         for (int i = primiBattitiIgnorati; i < RR.Count; i++)
                         {
                             timed += RR[i];
-                            var a = (double)(1000.0 / RR[i] * 60);
-                            a = System.Math.Round(a, 0);
-                            int b = 0;
+                            var bpm = 1000.0 / RR[i] * 60;
+                            bpm = System.Math.Round(bpm, 0);
+                            int coherenceScore = 0;
                             // Coerenza is indexed by the same i as RR. Beats beyond its length get
                             // 0, and 0.731 is written as 74 because of Ceiling.
                             if ((Coerenza.Count != 0) && (i<Coerenza.Count))
-                                b = (int)Math.Ceiling(Coerenza[i] * 100);
+                                coherenceScore = (int)Math.Ceiling(Coerenza[i] * 100);
                             // The comma is replaced so the seconds column uses a point in every
                             // culture. BPM has already been rounded to a whole number, so it has
                             // no separator.
-                            string line = "F" + "\t" + (timed / 1000).ToString().Replace(",", ".") + "\t" + RR[i].ToString() + "\t" + a.ToString() + "\t" + b.ToString();
-                            fileDB.WriteLine(line);
+                            fileDB.WriteLine("F" + "\t" + (timed / 1000).ToString().Replace(",", ".") + "\t" + RR[i].ToString() + "\t" + bpm.ToString() + "\t" + coherenceScore.ToString());
                         }
 
 
