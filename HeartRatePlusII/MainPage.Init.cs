@@ -23,8 +23,8 @@ namespace HeartRatePlusII
             
             // Work buffers for the spectrum holding 32768 = 2^15 doubles; the counters below reset
             // along with them.
-            WK1 = new double[32768];
-            WK2 = new double[32768];
+            WK1 = new double[NWK];
+            WK2 = new double[NWK];
             NOUT = 0;
             N = 0;
             JMAX = 0;
