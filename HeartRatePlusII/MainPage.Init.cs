@@ -339,11 +339,11 @@ namespace HeartRatePlusII
             int.TryParse(DependencyService.Get<IGetVariables>().GetVariable("ContatoreAttivazioni"), out contatoreAttivazioni);
             // Asks on every third activation (counter values 2, 5, 8, ...), only when the best
             // average coherence is at least 60.
-            bool variabile = (contatoreAttivazioni % 3 == 2);
+            bool terzaAttivazione = (contatoreAttivazioni % 3 == 2);
             // Compares the whole date, so only a second request on the same day is blocked.
-            bool dataSecondaRecensione = DependencyService.Get<IGetVariables>().GetVariable("DataRichiestaReview") == DateTime.Now.ToString("yyyy-MM-dd");
+            bool richiestaGiaFattaOggi = DependencyService.Get<IGetVariables>().GetVariable("DataRichiestaReview") == DateTime.Now.ToString("yyyy-MM-dd");
             
-            if (variabile && altaCoerenza >= 60 && !dataSecondaRecensione)
+            if (terzaAttivazione && altaCoerenza >= 60 && !richiestaGiaFattaOggi)
             { 
                 await Plugin.StoreReview.CrossStoreReview.Current.RequestReview(false);
                 // The day is saved after the request finishes, so a failure in RequestReview
