@@ -25,8 +25,8 @@ namespace HeartRatePlusII
 
                     // This is the mean of the last two RR intervals in milliseconds. For example,
                     // intervals of 800 and 1000 give 900 ms, which is about 66.7 bpm.
-                    bpmAve = (App.RR[App.RR.Count - 1] + App.RR[App.RR.Count - 2]) / 2;
-                    bpm = (1000 / bpmAve * 60);
+                    mediaRR = (App.RR[App.RR.Count - 1] + App.RR[App.RR.Count - 2]) / 2;
+                    bpm = (1000 / mediaRR * 60);
 
                     modelFreqCard = new PlotModel
                     {

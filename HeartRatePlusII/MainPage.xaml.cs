@@ -114,7 +114,7 @@ namespace HeartRatePlusII
         LineSeries serieBanda80;
         LineSeries serieBanda60;
         double bpm;
-        double bpmAve;
+        double mediaRR;
         bool Draw = false;
         int puntatoreValore0;
         double coerenzaMedia = 0;
