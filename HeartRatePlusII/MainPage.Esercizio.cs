@@ -615,17 +615,17 @@ namespace HeartRatePlusII
 
             // Points added per tick: 2 on iOS, 5 elsewhere. A full beat shape is seven steps after
             // the trigger, so on Android it spans two ticks and on iOS four.
-            int last = 5;
+            int puntiPerTick = 5;
             if (Device.RuntimePlatform == "iOS")
             {
-                last = 2;
+                puntiPerTick = 2;
             }
             if (Device.RuntimePlatform == "Android")
             {
-                last = 5;
+                puntiPerTick = 5;
             }
 
-            for (int k = 0; k < last; k++)
+            for (int k = 0; k < puntiPerTick; k++)
             {
                 //Aggiornamento lista dati
                 NextPoint = 0;
@@ -692,8 +692,8 @@ namespace HeartRatePlusII
             //Clip della lista se viene superato un limite di punti visualizzabile
             if (listPointBattiti.Count > numCampioniGraphBattito)
             {
-                // Trimming after assigning the model means the plot can briefly show up to last
-                // points more than numCampioniGraphBattito.
+                // Trimming after assigning the model means the plot can briefly show up to
+                // puntiPerTick points more than numCampioniGraphBattito.
                 listPointBattiti.RemoveRange(0, listPointBattiti.Count - numCampioniGraphBattito);
             }
 
