@@ -245,63 +245,63 @@ namespace HeartRatePlusII
                     // from the next two cycles.
                     bool audioGuida = Convert.ToBoolean(DependencyService.Get<IGetVariables>().GetVariable("suonoGuida"));
 
-                    double deltax1 = 0, deltax2 = 0;
+                    double deltaX = 0, deltaY = 0;
                     // Each phase rechecks ActiveSession, so stopping a session ends the animation
                     // after the current phase rather than after both cycles.
                     if (App.ActiveSession)
                     {
                         guidaTrattieni2.TextDecorations = TextDecorations.Underline;
-                        deltax1 = WdistFormPausa2 / 2;
-                        deltax2 = 0;
+                        deltaX = WdistFormPausa2 / 2;
+                        deltaY = 0;
                         // The pass opens with half of Pausa2 and closes with the other half, so
                         // that the seam between passes falls in the middle of a pause.
-                        await App.pallino.TranslateTo(deltax1, deltax2, Convert.ToUInt32(gprPausa2 / 2)); ;
+                        await App.pallino.TranslateTo(deltaX, deltaY, Convert.ToUInt32(gprPausa2 / 2)); ;
                     }
 
                     if (App.ActiveSession)
                     {
                         guidaTrattieni2.TextDecorations = TextDecorations.None;
                         guidaInspira.TextDecorations = TextDecorations.Underline;
-                        deltax1 += WdistFormInspirazione;
-                        deltax2 = -altezzaAriaRespiro;
+                        deltaX += WdistFormInspirazione;
+                        deltaY = -altezzaAriaRespiro;
                         if (audioGuida)
                         {
                             // This call is not awaited. The fade runs alongside the movement and
                             // lasts the same gprInspirazione ms.
                             PlayAndFadeOut(GuidaSoundInsp, Convert.ToInt32(gprInspirazione));
                         }
-                        await App.pallino.TranslateTo(deltax1, deltax2, Convert.ToUInt32(gprInspirazione));
+                        await App.pallino.TranslateTo(deltaX, deltaY, Convert.ToUInt32(gprInspirazione));
                     }
 
                     if (App.ActiveSession)
                     {
                         guidaTrattieni1.TextDecorations = TextDecorations.Underline;
                         guidaInspira.TextDecorations = TextDecorations.None;
-                        deltax1 += WdistFormPausa1;
-                        deltax2 = -altezzaAriaRespiro;
-                        await App.pallino.TranslateTo(deltax1, deltax2, Convert.ToUInt32(gprPausa1));
+                        deltaX += WdistFormPausa1;
+                        deltaY = -altezzaAriaRespiro;
+                        await App.pallino.TranslateTo(deltaX, deltaY, Convert.ToUInt32(gprPausa1));
                     }
 
                     if (App.ActiveSession)
                     {
                         guidaTrattieni1.TextDecorations = TextDecorations.None;
                         guidaEspira.TextDecorations = TextDecorations.Underline;
-                        deltax1 += WdistFormEspirazione;
-                        deltax2 = 0;
+                        deltaX += WdistFormEspirazione;
+                        deltaY = 0;
                         if (audioGuida)
                         {
                             PlayAndFadeOut(GuidaSoundEsp, Convert.ToInt32(gprEspirazione));
                         }
-                        await App.pallino.TranslateTo(deltax1, deltax2, Convert.ToUInt32(gprEspirazione));
+                        await App.pallino.TranslateTo(deltaX, deltaY, Convert.ToUInt32(gprEspirazione));
                     }
 
                     if (App.ActiveSession)
                     {
                         guidaTrattieni2.TextDecorations = TextDecorations.Underline;
                         guidaEspira.TextDecorations = TextDecorations.None;
-                        deltax1 += WdistFormPausa2;
-                        deltax2 = 0;
-                        await App.pallino.TranslateTo(deltax1, deltax2, Convert.ToUInt32(gprPausa2));
+                        deltaX += WdistFormPausa2;
+                        deltaY = 0;
+                        await App.pallino.TranslateTo(deltaX, deltaY, Convert.ToUInt32(gprPausa2));
                     }
 
 
@@ -309,35 +309,35 @@ namespace HeartRatePlusII
                     {
                         guidaTrattieni2.TextDecorations = TextDecorations.None;
                         guidaInspira.TextDecorations = TextDecorations.Underline;
-                        deltax1 += WdistFormInspirazione;
-                        deltax2 = -altezzaAriaRespiro;
+                        deltaX += WdistFormInspirazione;
+                        deltaY = -altezzaAriaRespiro;
                         if (audioGuida)
                         {
                             PlayAndFadeOut(GuidaSoundInsp, Convert.ToInt32(gprInspirazione));
                         }
-                        await App.pallino.TranslateTo(deltax1, deltax2, Convert.ToUInt32(gprInspirazione));
+                        await App.pallino.TranslateTo(deltaX, deltaY, Convert.ToUInt32(gprInspirazione));
                     }
 
                     if (App.ActiveSession)
                     {
                         guidaTrattieni1.TextDecorations = TextDecorations.Underline;
                         guidaInspira.TextDecorations = TextDecorations.None;
-                        deltax1 += WdistFormPausa1;
-                        deltax2 = -altezzaAriaRespiro;
-                        await App.pallino.TranslateTo(deltax1, deltax2, Convert.ToUInt32(gprPausa1));
+                        deltaX += WdistFormPausa1;
+                        deltaY = -altezzaAriaRespiro;
+                        await App.pallino.TranslateTo(deltaX, deltaY, Convert.ToUInt32(gprPausa1));
                     }
 
                     if (App.ActiveSession)
                     {
                         guidaTrattieni1.TextDecorations = TextDecorations.None;
                         guidaEspira.TextDecorations = TextDecorations.Underline;
-                        deltax1 += WdistFormEspirazione;
-                        deltax2 = 0;
+                        deltaX += WdistFormEspirazione;
+                        deltaY = 0;
                         if (audioGuida)
                         {
                             PlayAndFadeOut(GuidaSoundEsp, Convert.ToInt32(gprEspirazione));
                         }
-                        await App.pallino.TranslateTo(deltax1, deltax2, Convert.ToUInt32(gprEspirazione));
+                        await App.pallino.TranslateTo(deltaX, deltaY, Convert.ToUInt32(gprEspirazione));
                     }
 
 
@@ -345,9 +345,9 @@ namespace HeartRatePlusII
                     {
                         guidaTrattieni2.TextDecorations = TextDecorations.Underline;
                         guidaEspira.TextDecorations = TextDecorations.None;
-                        deltax1 += WdistFormPausa2 / 2;
-                        deltax2 = 0;
-                        await App.pallino.TranslateTo(deltax1, deltax2, Convert.ToUInt32(gprPausa2 / 2)); ;
+                        deltaX += WdistFormPausa2 / 2;
+                        deltaY = 0;
+                        await App.pallino.TranslateTo(deltaX, deltaY, Convert.ToUInt32(gprPausa2 / 2)); ;
                     }
 
                     // зависит от планшета, при каждой итерации вычисляем задержку
