@@ -268,7 +268,7 @@ namespace HeartRatePlusII
                         {
                             // This call is not awaited. The fade runs alongside the movement and
                             // lasts the same gprInspirazione ms.
-                            PlayAndFadeOut(GuidaSoundInsp, Convert.ToInt32(gprInspirazione));
+                            PlayAndFadeOut(GuidaSoundInsp, gprInspirazione);
                         }
                         await App.pallino.TranslateTo(deltaX, deltaY, Convert.ToUInt32(gprInspirazione));
                     }
@@ -290,7 +290,7 @@ namespace HeartRatePlusII
                         deltaY = 0;
                         if (audioGuida)
                         {
-                            PlayAndFadeOut(GuidaSoundEsp, Convert.ToInt32(gprEspirazione));
+                            PlayAndFadeOut(GuidaSoundEsp, gprEspirazione);
                         }
                         await App.pallino.TranslateTo(deltaX, deltaY, Convert.ToUInt32(gprEspirazione));
                     }
@@ -313,7 +313,7 @@ namespace HeartRatePlusII
                         deltaY = -altezzaAriaRespiro;
                         if (audioGuida)
                         {
-                            PlayAndFadeOut(GuidaSoundInsp, Convert.ToInt32(gprInspirazione));
+                            PlayAndFadeOut(GuidaSoundInsp, gprInspirazione);
                         }
                         await App.pallino.TranslateTo(deltaX, deltaY, Convert.ToUInt32(gprInspirazione));
                     }
@@ -335,7 +335,7 @@ namespace HeartRatePlusII
                         deltaY = 0;
                         if (audioGuida)
                         {
-                            PlayAndFadeOut(GuidaSoundEsp, Convert.ToInt32(gprEspirazione));
+                            PlayAndFadeOut(GuidaSoundEsp, gprEspirazione);
                         }
                         await App.pallino.TranslateTo(deltaX, deltaY, Convert.ToUInt32(gprEspirazione));
                     }
