@@ -393,7 +393,7 @@ namespace HeartRatePlusII
                     {
                         fadeDuration = 1000;
                         fadeCycles = 20;                                // step 
-                        StepX = 1 / (double)fadeCycles;
+                        fadeVolumeStep = 1 / (double)fadeCycles;
                         margineDopo = 100;
                         // The fade normally lasts 1000 ms and ends 100 ms before the phase. Phases
                         // of 1100 ms or less shrink the fade to duration - 100. Example: 800 ms
@@ -414,14 +414,14 @@ namespace HeartRatePlusII
 
                         // fade out update
 
-                        Xs = 1;
+                        fadeVolume = 1;
                         // The volume drops by 1/20 = 0.05 per step from full to silent.
-                        while (Xs > 0)
+                        while (fadeVolume > 0)
                         {
-                            _player.Volume = Xs;
+                            _player.Volume = fadeVolume;
                             await Task.Delay(fadeStepDuration
                                             , App.PlayAndFadeOut_cts.Token);
-                            Xs = Xs - StepX;
+                            fadeVolume = fadeVolume - fadeVolumeStep;
                         }
                         _player.Volume = 0;
                         _player.Stop();

@@ -127,9 +127,9 @@ namespace HeartRatePlusII
         double integraleTotaleFFT=0, integraleInAreaCoerenza=0, passiFreq, valoreCoerenzaIstantanea;
         double XRettangoloRespiro, massimoSpettro,percentualeDiScarto,limiteValoreScartato;
         int fadeDuration, fadeCycles;
-        double StepX;
+        double fadeVolumeStep;
         int margineDopo;
-        double Xs;
+        double fadeVolume;
         int fadeStepDuration;
         /// <summary>
         /// Only frameFiltrato is created here; frameAttuale, frameDerivato and framePrecedente stay
