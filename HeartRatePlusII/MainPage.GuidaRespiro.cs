@@ -84,10 +84,7 @@ namespace HeartRatePlusII
                 CoherenceBackgroundImageDefault.Scale = newScale;
 
 
-                OxyPlot.Series.LineSeries norm = new OxyPlot.Series.LineSeries();
-
-                norm = CreateNormalDistributionSeries(valoreCoerenzaIstantanea);
-                modelCoherence.Series.Add(norm);
+                modelCoherence.Series.Add(CreateNormalDistributionSeries(valoreCoerenzaIstantanea));
 
                 // The callers run on the main thread (the session timer), which takes the model on
                 // its next pass.
