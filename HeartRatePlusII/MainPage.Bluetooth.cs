@@ -62,8 +62,7 @@ namespace HeartRatePlusII
             // With no previous frame, the derivative is 0.
             if (vPrec != null)
             {
-                TimeSpan diff = vAtt.timeStamp - vPrec.timeStamp;
-                int difference = (int)diff.TotalMilliseconds;
+                int difference = (int)(vAtt.timeStamp - vPrec.timeStamp).TotalMilliseconds;
 
                 // The interval is truncated to whole milliseconds before dividing. Example: values
                 // 100 and 40 taken 20 ms apart give 3 per ms.
