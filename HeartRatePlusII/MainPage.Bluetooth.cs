@@ -33,19 +33,19 @@ namespace HeartRatePlusII
 
                 int count = 2;                                                      // Contatore dei valori utilizzati nel contesto
                 double min = bufferDerivate.ElementAt(bufferDerivate.Count - 1).value;                // Estraggo il valore corrente
-                double cont = bufferDerivate.ElementAt(bufferDerivate.Count - 2).value;               // Estraggo il valore precedente
+                double valoreContesto = bufferDerivate.ElementAt(bufferDerivate.Count - 2).value;     // Estraggo il valore precedente
 
                 // The scan goes back from the newest value for as long as the older values stay
                 // negative. Example: for the values 0.2, -0.1, -0.5, -0.3, 0.4 (newest last), min
                 // starts at 0.4 and becomes -0.3, then -0.5. It stays -0.5 at -0.1, and the scan
                 // stops at 0.2.
-                while (cont < 0 && bufferDerivate.Count > count)                      // Se la funzione di derivata non cresce + ferma il loop
+                while (valoreContesto < 0 && bufferDerivate.Count > count)            // Se la funzione di derivata non cresce + ferma il loop
                 {
-                    if (cont < min)                                             // Se il contesto sta scendendo aggiorno il minimo
-                        min = cont;
+                    if (valoreContesto < min)                                   // Se il contesto sta scendendo aggiorno il minimo
+                        min = valoreContesto;
 
                     count++;
-                    cont = bufferDerivate.ElementAt(bufferDerivate.Count - count).value;          // Estraggo il nuovo valore
+                    valoreContesto = bufferDerivate.ElementAt(bufferDerivate.Count - count).value; // Estraggo il nuovo valore
                 }
 
                 return min;
