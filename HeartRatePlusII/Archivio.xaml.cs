@@ -48,11 +48,10 @@ namespace HeartRatePlusII
             try
             {
                 contatoreElementi = 1;
-                AbsoluteLayout al = new AbsoluteLayout()
+                AbsoluteLayout content = new AbsoluteLayout()
                 {
                     Margin = new Thickness(0, 0, 0, 0),
                 };
-                AbsoluteLayout content = al;
                 content.Padding = App.layoutPagina();
 
                 if (Device.RuntimePlatform == "Android")
@@ -260,24 +259,24 @@ namespace HeartRatePlusII
                     Content = listview
                 };
 
-                al.Children.Add(frame);
+                content.Children.Add(frame);
                 AbsoluteLayout.SetLayoutBounds(frame, new Rectangle(0, 0, 1, 1));
                 // Only the size is proportional, so the frame fills the whole layout from absolute
                 // position 0,0.
                 AbsoluteLayout.SetLayoutFlags(frame, AbsoluteLayoutFlags.SizeProportional);
 
                 // Il label "Campione"      
-                Label language = new Label
+                Label labelFrameTitle = new Label
                 {
                     StyleClass = new[] { "FrameTitle", "sfondoLabelSezione" },
                     Text = " " + AppResource.String2 + " ",
                     FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)),
                 };
-                al.Children.Add(language);
+                content.Children.Add(labelFrameTitle);
                 double shift = 0;
                 if (Device.RuntimePlatform == "Android") shift = -4; // su Android la label è spostata in modo non corretto
                 // Moving the title up by half its font size centres it on the frame's top border.
-                AbsoluteLayout.SetLayoutBounds(language, new Rectangle(10, -language.FontSize / 2 + shift, language.Width, language.Height));
+                AbsoluteLayout.SetLayoutBounds(labelFrameTitle, new Rectangle(10, -labelFrameTitle.FontSize / 2 + shift, labelFrameTitle.Width, labelFrameTitle.Height));
 
                 Content = content;
 
