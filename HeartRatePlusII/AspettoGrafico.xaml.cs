@@ -200,12 +200,12 @@ namespace HeartRatePlusII
 
 
             //Richiama InApp per nuovo feature
-            TapGestureRecognizer BuyInAppGsrGarmin = new TapGestureRecognizer();
-            BuyInAppGsrGarmin.Tapped += (s, e) =>
+            TapGestureRecognizer buyInAppTap = new TapGestureRecognizer();
+            buyInAppTap.Tapped += (s, e) =>
             {
                 BuyInApp_Clicked();
             };
-            BuyInApp.GestureRecognizers.Add(BuyInAppGsrGarmin);
+            BuyInApp.GestureRecognizers.Add(buyInAppTap);
 
             DrawPage();
         }
@@ -294,21 +294,20 @@ namespace HeartRatePlusII
 
                 //Titolo cornice
                 Label labelFrameTitle = new Label { StyleClass = new List<string> { "FrameTitle", "sfondoLabelSezione" }, Text =  " " + AppResource.String3 + " > " + AppResource.String15 + " " };
-                double larghezzaSfondoTitolo = 0;
+                double fattoreCorrettivoPlatform = 0;
                 // The title's y offset uses this font size, so it must be set before the bounds
                 // are computed.
                 labelFrameTitle.FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label));
-                var headerFrameTitolo = labelFrameTitle;
-                area.Children.Add(headerFrameTitolo);
+                area.Children.Add(labelFrameTitle);
                 if (Device.RuntimePlatform == "Android")
                 {
-                    larghezzaSfondoTitolo = -4;
+                    fattoreCorrettivoPlatform = -4;
                 }
                 // Puts the title over the frame's top border. The y value starts at minus the page
                 // top padding, adds the font size, subtracts the frame's 7 top margin, and on
                 // Android subtracts 4 more. The width and height are read before the label is laid
                 // out, so they may still be unset.
-                AbsoluteLayout.SetLayoutBounds(headerFrameTitolo, new Rectangle(10, (0 - area.Padding.Top) + labelFrameTitle.FontSize + larghezzaSfondoTitolo - frame.Margin.Top, headerFrameTitolo.Width, headerFrameTitolo.Height));
+                AbsoluteLayout.SetLayoutBounds(labelFrameTitle, new Rectangle(10, (0 - area.Padding.Top) + labelFrameTitle.FontSize + fattoreCorrettivoPlatform - frame.Margin.Top, labelFrameTitle.Width, labelFrameTitle.Height));
                 this.Content = area;
             }
             catch (Exception e)
