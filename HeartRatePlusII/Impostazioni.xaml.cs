@@ -202,8 +202,7 @@ namespace HeartRatePlusII
 
 
 
-            var l2 = new Label { StyleClass = new[] { "FrameTitle", "sfondoLabelSezione" }, Text = " " + AppResource.impostazioni + " ", FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)) };
-            Label headerLabel2 = l2;
+            Label headerLabel2 = new Label { StyleClass = new[] { "FrameTitle", "sfondoLabelSezione" }, Text = " " + AppResource.impostazioni + " ", FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)) };
 
             main.Children.Add(headerLabel2);
             // On Android the title is raised 4 more units so it sits on the frame's top border.
