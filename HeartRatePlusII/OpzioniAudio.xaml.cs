@@ -109,8 +109,8 @@ namespace HeartRatePlusII
 				sceltaSuonaBattitoLabel.Text = AppResource.String82;
 			}
 
-			var panelBattitoFrame = new TapGestureRecognizer();
-			panelBattitoFrame.Tapped += (s, e) =>
+			var panelBattitoTap = new TapGestureRecognizer();
+			panelBattitoTap.Tapped += (s, e) =>
 			{
 				// Header tap toggles the drop-down. While the panel is open the header uses
 				// "nonEvidenziato" and the "less" icon. Closing it restores "evidenziato" and the
@@ -134,7 +134,7 @@ namespace HeartRatePlusII
 					panelSceltaSuonoBattito.IsVisible = true;
 				}                    
             };
-			sceltaSuonaBattitoFrame.GestureRecognizers.Add(panelBattitoFrame);
+			sceltaSuonaBattitoFrame.GestureRecognizers.Add(panelBattitoTap);
 
 			var onSound = new TapGestureRecognizer();
 			// Picking an option updates the header text, closes the panel, restores the
@@ -178,8 +178,8 @@ namespace HeartRatePlusII
 				sceltaSuonoGuidaLabel.Text = AppResource.String82;
 			}
 
-			var panelSuonoGuidaFrame = new TapGestureRecognizer();
-			panelSuonoGuidaFrame.Tapped += (s, e) =>
+			var panelSuonoGuidaTap = new TapGestureRecognizer();
+			panelSuonoGuidaTap.Tapped += (s, e) =>
 			{
 				if (panelSceltaSuonoGuida.IsVisible)
 				{
@@ -200,7 +200,7 @@ namespace HeartRatePlusII
 					panelSceltaSuonoGuida.IsVisible = true;
 				}                  
             };
-			sceltaSuonoGuidaFrame.GestureRecognizers.Add(panelSuonoGuidaFrame);
+			sceltaSuonoGuidaFrame.GestureRecognizers.Add(panelSuonoGuidaTap);
 
 			var onSoundGuida = new TapGestureRecognizer();
 			onSoundGuida.Tapped += (s, e) =>
@@ -242,8 +242,8 @@ namespace HeartRatePlusII
 		/// </summary>
 		async void BuyInApp_Clicked()
 		{
-			InApp sessionePage = new InApp();
-			await Navigation.PushAsync(sessionePage);
+			InApp pagina = new InApp();
+			await Navigation.PushAsync(pagina);
 			return;
 		}
 
