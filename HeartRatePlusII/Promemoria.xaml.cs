@@ -38,11 +38,11 @@ namespace HeartRatePlusII
         {
             InitializeComponent();
 
-            TapGestureRecognizer tapGestureRecognizer1 = new TapGestureRecognizer();
+            TapGestureRecognizer panelPromemoria1Tap = new TapGestureRecognizer();
 
             // Opening the row swaps the highlight class and the arrow icon. Closing restores the
             // resting look that DrawPage and the save handlers also apply.
-            tapGestureRecognizer1.Tapped += (s, e) => 
+            panelPromemoria1Tap.Tapped += (s, e) => 
             {
 
                 if (panelSceltaPromemoria1.IsVisible)
@@ -65,7 +65,7 @@ namespace HeartRatePlusII
                 }
 
             };
-            sceltaPromemoria1Frame.GestureRecognizers.Add(tapGestureRecognizer1);
+            sceltaPromemoria1Frame.GestureRecognizers.Add(panelPromemoria1Tap);
 
             // The time is saved only when the picker loses focus, not each time Time changes. This
             // way setting Time in DrawPage does not count as a user choice and does not save or
@@ -107,8 +107,8 @@ namespace HeartRatePlusII
 
             };
 
-            TapGestureRecognizer tapGestureRecognizer2 = new TapGestureRecognizer();
-            tapGestureRecognizer2.Tapped += (s, e) =>
+            TapGestureRecognizer offPromemoria1Tap = new TapGestureRecognizer();
+            offPromemoria1Tap.Tapped += (s, e) =>
             {
 
                 // Turning a reminder off keeps the saved hours and minutes. Switching it back on
@@ -124,12 +124,12 @@ namespace HeartRatePlusII
                 App.RicaricaPromemoria(1).GetAwaiter();
 
             };
-            offPromemoria1.GestureRecognizers.Add(tapGestureRecognizer2);
+            offPromemoria1.GestureRecognizers.Add(offPromemoria1Tap);
 
 
-            TapGestureRecognizer tapGestureRecognizer3 = new TapGestureRecognizer();
+            TapGestureRecognizer panelPromemoria2Tap = new TapGestureRecognizer();
 
-            tapGestureRecognizer3.Tapped += (s, e) =>
+            panelPromemoria2Tap.Tapped += (s, e) =>
             {
 
                 if (panelSceltaPromemoria2.IsVisible)
@@ -152,7 +152,7 @@ namespace HeartRatePlusII
                 }
 
             };
-            sceltaPromemoria2Frame.GestureRecognizers.Add(tapGestureRecognizer3);
+            sceltaPromemoria2Frame.GestureRecognizers.Add(panelPromemoria2Tap);
 
             timePickerPromemoria2.PropertyChanged += (sender, e) =>
             {
@@ -180,8 +180,8 @@ namespace HeartRatePlusII
 
             };
 
-            TapGestureRecognizer tapGestureRecognizer4 = new TapGestureRecognizer();
-            tapGestureRecognizer4.Tapped += (s, e) =>
+            TapGestureRecognizer offPromemoria2Tap = new TapGestureRecognizer();
+            offPromemoria2Tap.Tapped += (s, e) =>
             {
 
                 sceltaPromemoria2Label.Text = HeartRatePlusII.Resources.AppResource.String82;
@@ -193,12 +193,12 @@ namespace HeartRatePlusII
                 App.RicaricaPromemoria(2).GetAwaiter();
 
             };
-            offPromemoria2.GestureRecognizers.Add(tapGestureRecognizer4);
+            offPromemoria2.GestureRecognizers.Add(offPromemoria2Tap);
 
 
-            TapGestureRecognizer tapGestureRecognizer5 = new TapGestureRecognizer();
+            TapGestureRecognizer panelPromemoria3Tap = new TapGestureRecognizer();
 
-            tapGestureRecognizer5.Tapped += (s, e) =>
+            panelPromemoria3Tap.Tapped += (s, e) =>
             {
 
                 if (panelSceltaPromemoria3.IsVisible)
@@ -221,7 +221,7 @@ namespace HeartRatePlusII
                 }
 
             };
-            sceltaPromemoria3Frame.GestureRecognizers.Add(tapGestureRecognizer5);
+            sceltaPromemoria3Frame.GestureRecognizers.Add(panelPromemoria3Tap);
 
             timePickerPromemoria3.PropertyChanged += (sender, e) =>
             {
@@ -249,8 +249,8 @@ namespace HeartRatePlusII
 
             };
 
-            TapGestureRecognizer tapGestureRecognizer6 = new TapGestureRecognizer();
-            tapGestureRecognizer6.Tapped += (s, e) =>
+            TapGestureRecognizer offPromemoria3Tap = new TapGestureRecognizer();
+            offPromemoria3Tap.Tapped += (s, e) =>
             {
 
                 sceltaPromemoria3Label.Text = HeartRatePlusII.Resources.AppResource.String82;
@@ -262,7 +262,7 @@ namespace HeartRatePlusII
                 App.RicaricaPromemoria(3).GetAwaiter();
 
             };
-            offPromemoria3.GestureRecognizers.Add(tapGestureRecognizer6);
+            offPromemoria3.GestureRecognizers.Add(offPromemoria3Tap);
 
 
         }
