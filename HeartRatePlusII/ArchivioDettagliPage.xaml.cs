@@ -97,7 +97,7 @@ namespace HeartRatePlusII
                     Margin = new Thickness(-15, 0, 0, 0)
                 };
 
-                ICommand shareFileCsv = new Command(async (async) =>
+                ICommand shareFileCsv = new Command(async (_) =>
                 {
                     // The CSV always goes to the same cache file name and is overwritten on each
                     // share.
@@ -106,7 +106,7 @@ namespace HeartRatePlusII
                     await ShareFileCSV(fileNameToSave);
                 });
 
-                ICommand deleteFileCommand = new Command(async (async) =>
+                ICommand deleteFileCommand = new Command(async (_) =>
                 {
                   if (await DisplayAlert(HeartRatePlusII.Resources.AppResource.String76, HeartRatePlusII.Resources.AppResource.String102, HeartRatePlusII.Resources.AppResource.String81, HeartRatePlusII.Resources.AppResource.String82)==true)
                   {
