@@ -66,7 +66,7 @@ namespace HeartRatePlusII {
             // The three frames take 14%, 50% and 26% of frameHeight, which is 90% in total. With
             // frameHeight 698 that is about 97.7, 349 and 181.5.
             var altezzaTopFrame = 14;
-            double startFrameHeight = ((double)altezzaTopFrame) * frameHeight / 100;
+            double startFrameHeight = altezzaTopFrame * frameHeight / 100;
             AbsoluteLayout.SetLayoutBounds(this.StartFrame, new Rectangle(0, valore, 1, startFrameHeight));
             AbsoluteLayout.SetLayoutFlags(this.StartFrame, AbsoluteLayoutFlags.WidthProportional);
 
@@ -150,7 +150,7 @@ namespace HeartRatePlusII {
             // 16 + startFrameHeight.
             var startOfFrame = valore + margin;
             var altezzaFrameMAIN = 50;
-            double middleFrameHeight = ((double)altezzaFrameMAIN) * frameHeight / 100;
+            double middleFrameHeight = altezzaFrameMAIN * frameHeight / 100;
             AbsoluteLayout.SetLayoutBounds(MiddleFrame, new Rectangle(0, startOfFrame + startFrameHeight, 1, middleFrameHeight));
             AbsoluteLayout.SetLayoutFlags(MiddleFrame, AbsoluteLayoutFlags.WidthProportional);
 
@@ -270,7 +270,7 @@ namespace HeartRatePlusII {
             var startOfEndFrame = (startOfFrame + startFrameHeight + middleFrameHeight + margin);
 
             var altezzaBottomFrame = 26;
-            double endFrameHeight = ((double)altezzaBottomFrame) * frameHeight / 100;
+            double endFrameHeight = altezzaBottomFrame * frameHeight / 100;
             double widthButton = App.ScreenWidth - 40;
 
             Ypos = startOfFrame + startFrameHeight + middleFrameHeight + margin;
@@ -631,7 +631,7 @@ namespace HeartRatePlusII {
 
             // The page frame takes 90% of frameHeight. The close/buy row is stacked beneath it.
             MyFrame popTryAndBuyFrame = new MyFrame {
-                HeightRequest = ((double)(90) * frameHeight / 100),
+                HeightRequest = 90 * frameHeight / 100,
                 VerticalOptions = LayoutOptions.StartAndExpand,
                 BorderColor = Color.Gray,
                 BackgroundColor = Color.FromRgb(30, 30, 30),
@@ -778,7 +778,7 @@ namespace HeartRatePlusII {
             popUpIntroWebView.Source = html2;
 
             var popUpIntroFrame = new MyFrame {
-                HeightRequest = ((double)(90) * frameHeight / 100),
+                HeightRequest = 90 * frameHeight / 100,
                 VerticalOptions = LayoutOptions.StartAndExpand,
                 BorderColor = Color.Gray,
                 BackgroundColor = Color.FromRgb(30, 30, 30),
