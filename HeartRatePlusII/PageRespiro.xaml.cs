@@ -34,7 +34,7 @@ namespace HeartRatePlusII {
             layoutAbs.Padding = App.layoutPagina();
             // Vertical origin of the top frame. Every later Y position is built by adding heights
             // and margins to this value.
-            double valore = 0;
+            double startFrameY = 0;
 
             //Creazione bordo iniziale
             if (Device.RuntimePlatform == Device.Android) {
@@ -67,7 +67,7 @@ namespace HeartRatePlusII {
             // frameHeight 698 that is about 97.7, 349 and 181.5.
             var altezzaTopFrame = 14;
             double startFrameHeight = altezzaTopFrame * frameHeight / 100;
-            AbsoluteLayout.SetLayoutBounds(this.StartFrame, new Rectangle(0, valore, 1, startFrameHeight));
+            AbsoluteLayout.SetLayoutBounds(this.StartFrame, new Rectangle(0, startFrameY, 1, startFrameHeight));
             AbsoluteLayout.SetLayoutFlags(this.StartFrame, AbsoluteLayoutFlags.WidthProportional);
 
             // Label titolo finestra in alto
@@ -79,7 +79,7 @@ namespace HeartRatePlusII {
             };
             // The title is centred on the top border of its frame by moving it up half a medium
             // label height.
-            AbsoluteLayout.SetLayoutBounds(startFrameTitle, new Rectangle(0, (valore - (labelHeight / 2)) + spaziaturaTuttiFrame, startFrameTitle.Width, startFrameTitle.Height));
+            AbsoluteLayout.SetLayoutBounds(startFrameTitle, new Rectangle(0, (startFrameY - (labelHeight / 2)) + spaziaturaTuttiFrame, startFrameTitle.Width, startFrameTitle.Height));
 
             // The three columns split the width left after 40 units of side space as 43/14/43
             // percent. With a ScreenWidth of 400 that is 154.8, 50.4 and 154.8.
@@ -146,9 +146,9 @@ namespace HeartRatePlusII {
                 Padding = new Thickness(5, 5, 5, 5),
             };
 
-            // The middle frame starts one margin below the top frame. Its Y is therefore valore +
+            // The middle frame starts one margin below the top frame. Its Y is therefore startFrameY +
             // 16 + startFrameHeight.
-            var startOfFrame = valore + margin;
+            var startOfFrame = startFrameY + margin;
             var altezzaFrameMAIN = 50;
             double middleFrameHeight = altezzaFrameMAIN * frameHeight / 100;
             AbsoluteLayout.SetLayoutBounds(MiddleFrame, new Rectangle(0, startOfFrame + startFrameHeight, 1, middleFrameHeight));
