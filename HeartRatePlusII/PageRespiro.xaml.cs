@@ -207,7 +207,7 @@ namespace HeartRatePlusII {
             // The order here sets the carousel position: 0 is coherence, 1 is heart rate, 2 is
             // spectrum, and 3 is the test plot when it is present. The swipe limit further down
             // has to match this count.
-            var settings = new System.Collections.Generic.List<object>
+            var carouselItems = new System.Collections.Generic.List<object>
             {
                 PlotCoherence,
                 PlotFreqCard,
@@ -215,14 +215,14 @@ namespace HeartRatePlusII {
             };
 
             if (App.viewTestScreen) {
-                settings.Add(PlotTest); //aggiunto il ciclo di test
+                carouselItems.Add(PlotTest); //aggiunto il ciclo di test
             }
 
             myCarousel.Margin = new Thickness(0, 0, 0, 0);
             // Direct interaction with the carousel is turned off. Page changes come only from the
             // swipe recognizers on the middle frame, which set Position.
             myCarousel.IsEnabled = false; //disattivo perchè portava l'indcatore dello swipe a 0 prima di arrivare alla fine
-            myCarousel.ItemsSource = settings;
+            myCarousel.ItemsSource = carouselItems;
             myCarousel.Position = 0;
             myCarousel.InterPageSpacing = 0;
             myCarousel.Orientation = CarouselView.FormsPlugin.Abstractions.CarouselViewOrientation.Horizontal;
@@ -964,7 +964,7 @@ namespace HeartRatePlusII {
                 Direction = SwipeDirection.Left
             };
             swipeSxGesture.Swiped += (s, e) => {
-                // This must equal the number of items in settings: 3 charts, or 4 when the test
+                // This must equal the number of items in carouselItems: 3 charts, or 4 when the test
                 // plot is added.
                 var max = 3; //Grafici
                 if (App.viewTestScreen) {
