@@ -574,40 +574,40 @@ namespace HeartRatePlusII
         /// </summary>
         public int GetBit(byte b, int bitNumber)
         {
-            int valore = 0;
+            int maschera = 0;
             if (bitNumber == 0)
             {
-                valore = 1;
+                maschera = 1;
             }
             else if (bitNumber == 1)
             {
-                valore = 2;
+                maschera = 2;
             }
             else if (bitNumber == 2)
             {
-                valore = 4;
+                maschera = 4;
             }
             else if (bitNumber == 3)
             {
-                valore = 8;
+                maschera = 8;
             }
             else if (bitNumber == 4)
             {
-                valore = 16;
+                maschera = 16;
             }
             else if (bitNumber == 5)
             {
-                valore = 32;
+                maschera = 32;
             }
             else if (bitNumber == 6)
             {
-                valore = 64;
+                maschera = 64;
             }
             else if (bitNumber == 7)
             {
-                valore = 128;
+                maschera = 128;
             }
-            var result = b & valore;
+            var result = b & maschera;
             if (result == 0)
             {
                 return 0;
