@@ -607,8 +607,7 @@ namespace HeartRatePlusII
             {
                 maschera = 128;
             }
-            var result = b & maschera;
-            if (result == 0)
+            if ((b & maschera) == 0)
             {
                 return 0;
             }
@@ -710,8 +709,7 @@ namespace HeartRatePlusII
                             {
                                 if (ExistingConnected == false)
                                 {
-                                    var status = App.BLEDevices[0];
-                                    var connectionCorrect = await BLEConectAsync(status.ID);
+                                    var connectionCorrect = await BLEConectAsync(App.BLEDevices[0].ID);
 
                                     if (connectionCorrect == true)
                                     {
@@ -743,8 +741,7 @@ namespace HeartRatePlusII
                             {
                                 // Index 0 always exists here, because either devices were found or
                                 // the placeholder was just added.
-                                var Item = App.BLEDevices[0];
-                                if (Item.Name == AppResource.String97)
+                                if (App.BLEDevices[0].Name == AppResource.String97)
                                 {
                                     // Cleared when the user has switched to the camera, so the
                                     // warning does not appear after leaving Bluetooth mode.
