@@ -632,7 +632,7 @@ namespace HeartRatePlusII
                 // scan without any further message from this method.
                 if (Device.RuntimePlatform == Device.Android)
                 {
-                    locationIsOk = await CheckLocalization();
+                    locationIsOk = await CheckLocation();
                 }
 
                 if (locationIsOk == true)
@@ -892,7 +892,7 @@ namespace HeartRatePlusII
         /// the location arrives or 5 s pass, whichever comes first, and returns false after showing
         /// an alert for each kind of exception.
         /// </summary>
-        protected async Task<bool> CheckLocalization()
+        protected async Task<bool> CheckLocation()
         {
             try
             {
