@@ -33,7 +33,7 @@ namespace HeartRatePlusII.Droid
 	/// </summary>
 	public class GetCameraAccess : IGetCameraAccess
 	{
-	    public Context Activity;
+	    public Context context;
 
 		private Android.Util.Size videoSize;
 
@@ -71,7 +71,7 @@ namespace HeartRatePlusII.Droid
 			// Runs first in the constructor. It swaps Console.Out before anything else writes to
 			// it.
 			this.fixBugPrint();
-			Activity = Android.App.Application.Context;
+			context = Android.App.Application.Context;
             mOnImageAvailableListener = new ImageAvailableListener();
 		}
 
@@ -219,7 +219,7 @@ namespace HeartRatePlusII.Droid
 
         private void openCamera(bool torch)
         {
-            CameraManager manager = (CameraManager)Activity.GetSystemService(Context.CameraService);
+            CameraManager manager = (CameraManager)context.GetSystemService(Context.CameraService);
             try
             {
                 // Waits at most 2.5 s for a previous open or close to give up the permit.
@@ -251,7 +251,7 @@ namespace HeartRatePlusII.Droid
             {
                 // The open sequence ends here, so the permit is given back.
                 cameraOpenCloseLock.Release();
-                Toast.MakeText(Activity, "Cannot access the camera.", ToastLength.Short).Show();
+                Toast.MakeText(context, "Cannot access the camera.", ToastLength.Short).Show();
             }
             catch (NullPointerException e)
             {

@@ -39,8 +39,8 @@ namespace HeartRatePlusII.Droid
 		public override void OnConfigureFailed(CameraCaptureSession session)
 		{
 			cameraAccess.cameraOpenCloseLock.Release();
-			if (cameraAccess.Activity != null)
-				Toast.MakeText(cameraAccess.Activity, "Failed", ToastLength.Short).Show();
+			if (cameraAccess.context != null)
+				Toast.MakeText(cameraAccess.context, "Failed", ToastLength.Short).Show();
 		}
 	}
 }
