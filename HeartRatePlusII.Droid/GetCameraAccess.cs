@@ -97,7 +97,7 @@ namespace HeartRatePlusII.Droid
 						this.previewBuilder.Set(CaptureRequest.ControlAwbLock, true);
 
                         // don't do autofocus
-                        this.previewBuilder.Set(CaptureRequest.ControlAfMode, (int)0 /* ControlAFModeOff */);
+                        this.previewBuilder.Set(CaptureRequest.ControlAfMode, 0 /* ControlAFModeOff */);
 
 						this.previewSession.SetRepeatingRequest(
 							previewBuilder.Build(),
@@ -289,16 +289,16 @@ namespace HeartRatePlusII.Droid
                 }
 				
     			
-        		this.previewBuilder.Set(CaptureRequest.ControlMode, (int)1);
+        		this.previewBuilder.Set(CaptureRequest.ControlMode, 1);
 
-				this.previewBuilder.Set(CaptureRequest.ControlAeMode, (int)1);
+				this.previewBuilder.Set(CaptureRequest.ControlAeMode, 1);
 				this.previewBuilder.Set(CaptureRequest.ControlAeLock, false);
 
-				this.previewBuilder.Set(CaptureRequest.ControlAfMode, (int)1 /* ControlAFModeAuto */);
+				this.previewBuilder.Set(CaptureRequest.ControlAfMode, 1 /* ControlAFModeAuto */);
 
-				this.previewBuilder.Set(CaptureRequest.ControlAwbMode, (int)1);
+				this.previewBuilder.Set(CaptureRequest.ControlAwbMode, 1);
 
-				this.previewBuilder.Set(CaptureRequest.ControlAfTrigger, (int)1);
+				this.previewBuilder.Set(CaptureRequest.ControlAfTrigger, 1);
 
 
 
