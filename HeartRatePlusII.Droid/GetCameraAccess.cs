@@ -236,7 +236,7 @@ namespace HeartRatePlusII.Droid
                 // The reader size is taken from the output sizes the device reports for
                 // ImageReader.
                 videoSize = ChooseVideoMinSize(map.GetOutputSizes(Java.Lang.Class.FromType(typeof(ImageReader))));
-                var min = map.GetOutputMinFrameDuration(35, videoSize);
+                var min = map.GetOutputMinFrameDuration((int)ImageFormatType.Yuv420888, videoSize);
   
                 // Up to six images can be held at once. The listener takes the latest image and
                 // closes it, freeing the slot. A null handler runs the listener on the looper of
