@@ -309,8 +309,7 @@ namespace HeartRatePlusII.Droid
 
                 var surfaces = new List<Android.Views.Surface>();
 
-                var mImageReaderSurface =  mImageReader.Surface;
-                surfaces.Add(mImageReaderSurface);
+                surfaces.Add(mImageReader.Surface);
 
         		// The reader surface must be both a session output and a request target. Frames
         		// only reach the listener through it.
