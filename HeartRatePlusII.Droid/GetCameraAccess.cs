@@ -420,11 +420,11 @@ namespace HeartRatePlusII.Droid
         /// </summary>
         private Android.Util.Size ChooseVideoMinSize(Android.Util.Size[] choices)
         {
-            int temp = (choices[0].Width * choices[0].Height);
+            int firstArea = (choices[0].Width * choices[0].Height);
             Android.Util.Size ChoosedSize = null;
 			foreach (var s in choices)
             {
-                if(s.Width * s.Height <= temp)
+                if(s.Width * s.Height <= firstArea)
                 {
                     ChoosedSize = s;
                 }
