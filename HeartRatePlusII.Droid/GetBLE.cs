@@ -9,8 +9,7 @@ namespace HeartRatePlusII.Droid
 			// Any failure to obtain the adapter returns null instead of throwing.
 			try
 			{
-				IBluetoothLowEnergyAdapter bluetoothLowEnergyAdapter = BluetoothLowEnergyAdapter.ObtainDefaultAdapter(Android.App.Application.Context);
-				return bluetoothLowEnergyAdapter;
+				return BluetoothLowEnergyAdapter.ObtainDefaultAdapter(Android.App.Application.Context);
 			}
 			catch
 			{
