@@ -19,10 +19,7 @@ namespace HeartRatePlusII.Droid
         {
             Intent intent = new Intent("android.settings.APPLICATION_DETAILS_SETTINGS");
             intent.AddFlags(ActivityFlags.NewTask);
-            string PackagesNames = "it.ixsavio.heartrate";
-
-            Uri uri = Uri.FromParts("package", PackagesNames, null);
-            intent.SetData(uri);
+            intent.SetData(Uri.FromParts("package", "it.ixsavio.heartrate", null));
 
             Android.App.Application.Context.StartActivity(intent);
         }
