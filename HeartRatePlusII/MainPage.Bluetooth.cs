@@ -168,12 +168,12 @@ namespace HeartRatePlusII
                                         int flagFormatoValore = GetBit(value[0], 0);                      // Estrazione flag formato valore (bit 0)
                                         int hr = (flagFormatoValore == 0) ? value[1] : 0;                 // Estrazione frequenza cardiaca se il valore e' nel formato 0
 
-                                        int flagIntervalliRRpresenti = GetBit(value[0], 3);               // Estrazione flag intervalli RR (bit 3)
-                                        if (flagIntervalliRRpresenti == 0)                                // Se il flag e' 0 alloro ci sono gli intervalli RR
+                                        int flagEnergyExpendedPresente = GetBit(value[0], 3);             // Estrazione presenza energy expended (bit 3)
+                                        if (flagEnergyExpendedPresente == 0)                              // Se il flag e' 0 gli intervalli RR seguono la frequenza
                                         {
-                                            int flagEnergyExpendedpresento = GetBit(value[0], 4);         // Estrazione presenza energy expended (bit 4)
+                                            int flagIntervalliRRpresenti = GetBit(value[0], 4);           // Estrazione flag intervalli RR (bit 4)
 
-                                            if (flagEnergyExpendedpresento != 0)                          // Se c'è il campo energy expended
+                                            if (flagIntervalliRRpresenti != 0)                            // Se ci sono gli intervalli RR
                                             {
                                                 // Each RR value is two bytes, low byte first:
                                                 // value[i - 1] is the low byte and value[i] the high
@@ -192,8 +192,8 @@ namespace HeartRatePlusII
                                         }
                                         else
                                         {
-                                            int flagEnergyExpendedpresento = GetBit(value[0], 4);         // Estrazione presenza energy expended (bit 4)
-                                            if (flagEnergyExpendedpresento != 0)                          // Se c'è il campo energy expended
+                                            int flagIntervalliRRpresenti = GetBit(value[0], 4);           // Estrazione flag intervalli RR (bit 4)
+                                            if (flagIntervalliRRpresenti != 0)                            // Se ci sono gli intervalli RR
                                             {
                                                 // Pairs start two bytes later than in the other
                                                 // branch, after the energy expended: with bit 3
@@ -277,42 +277,42 @@ namespace HeartRatePlusII
         //Funzione che torna il valore 1 o 0 associato all'i-esimo bit
         public int GetBit(byte b, int bitNumber)
         {
-            int valore = 0;
+            int maschera = 0;
             if (bitNumber == 0)
             {
-                valore = 0x01;
+                maschera = 0x01;
             }
             else if (bitNumber == 1)
             {
-                valore = 0x02;
+                maschera = 0x02;
             }
             else if (bitNumber == 2)
             {
-                valore = 0x04;
+                maschera = 0x04;
             }
             else if (bitNumber == 3)
             {
-                valore = 0x08;
+                maschera = 0x08;
             }
             else if (bitNumber == 4)
             {
-                valore = 0x10;
+                maschera = 0x10;
             }
             else if (bitNumber == 5)
             {
-                valore = 0x20;
+                maschera = 0x20;
             }
             else if (bitNumber == 6)
             {
-                valore = 0x40;
+                maschera = 0x40;
             }
             else if (bitNumber == 7)
             {
-                valore = 0x80;
+                maschera = 0x80;
             }
             // Bit numbers outside 0–7 leave the mask at 0, so the result is 0. Example: for 0x19,
             // bit 3 gives 1 and bit 1 gives 0.
-            if ((b & valore) != 0)
+            if ((b & maschera) != 0)
             {
                 return 1;
             }

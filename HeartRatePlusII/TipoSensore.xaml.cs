@@ -318,7 +318,7 @@ namespace HeartRatePlusII
         }
 
         /// <summary>
-        /// Runs again with a null item when line 328 clears the selection; the null check makes
+        /// Runs again with a null item when its last line clears the selection; the null check makes
         /// that second call do nothing. The stored ID is parsed before anything else, so it must
         /// always hold a valid GUID string.
         /// </summary>
@@ -511,8 +511,8 @@ namespace HeartRatePlusII
                                         else
                                         {
                                             ContatoreNoRR = 0;
-                                            // A BPM of 0 means no usable reading, for example the
-                                            // 16-bit format, so only the signal strength is shown.
+                                            // A BPM of 0 means no usable reading, so only the
+                                            // signal strength is shown.
                                             if (infBpm != 0)
                                             {
                                                 potenzaSegnale = App.gattServer.Rssi;
@@ -722,8 +722,8 @@ namespace HeartRatePlusII
                             }
                             else
                             {
-                                // Keeps the list from being empty. Line 628 recognises this entry
-                                // by its name.
+                                // Keeps the list from being empty. The check below recognises this
+                                // entry by its name.
                                 Guid free_Id = new Guid("00000000-0000-0000-0000-000000000000");
                                 App.Dev bleDev = new App.Dev(AppResource.String97, free_Id, "", false);
                                 DependencyService.Get<IGetVariables>().SaveVariable("BLEconnectedID", free_Id.ToString());
